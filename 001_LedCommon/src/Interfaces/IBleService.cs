@@ -1,0 +1,38 @@
+using System;
+using Plugin.BLE.Abstractions.Contracts;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using System.Threading;
+using Led.Common.Model;
+
+namespace Led.Common.Interfaces
+{
+    public interface IBleService
+    {
+        bool BluetoothIsOn { get; }
+
+        /// <summary>
+        /// Calls addOrUpdate as each device is seen and returns all found devices when the scan
+        /// ends or times out.
+        /// </summary>
+        Task<IEnumerable<IDevice>> ScanForDevices(CancellationToken token, System.Action<IDevice> addOrUpdate, int timeout);
+
+        Task StopScan();
+
+        /// <summary>
+        /// Only one subscriber is implied by the parameterless unsubscribe.
+        /// </summary>
+        void SubscribeToBleStateChanged(System.Action<BleChangedEventArgs> action);
+
+        void UnsubscribeToBleStateChanged();
+
+        Task<IDeviceService> Connect(Guid deviceId, CancellationToken cancellationToken);
+
+        /// <summary>
+        /// Returns a device service without connecting, so Connected is false.
+        /// </summary>
+        IDeviceService CreateOfflineDevice(Guid deviceId);
+
+        Task Disconnect(IDeviceService device);
+    }
+}

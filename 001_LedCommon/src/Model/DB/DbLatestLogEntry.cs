@@ -1,0 +1,29 @@
+using System;
+using Led.Common.Enums;
+using Led.Common.Model.Diagnostics;
+using Realms;
+
+namespace Led.Common.Model.DB
+{
+    /// <summary>
+    /// The latest log entry of one class. Event and DeviceMode keep raw numbers, so casting them
+    /// back may yield unnamed enum values.
+    /// </summary>
+    public class DbLatestLogEntry : RealmObject
+    {
+        [PrimaryKey]
+        public string Id { get; set; }
+
+        public byte Event { get; set; }
+
+        public DateTimeOffset DateTime { get; set; }
+
+        public int DeviceMode { get; set; }
+
+        public string SubClass { get; set; }
+
+        public uint Parameter1 { get; set; }
+
+        public uint Parameter2 { get; set; }
+    }
+}

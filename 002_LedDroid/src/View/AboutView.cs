@@ -1,0 +1,23 @@
+using Led.Common;
+using Led.Common.ViewModels;
+using Led.Common.ViewModels.Info;
+using Led.Droid.View;
+using MvvmCross.Platforms.Android.Presenters.Attributes;
+using Xamarin.Essentials;
+
+namespace Led.Droid.View
+{
+    /// <summary>
+    /// Shown inside the menu body without adding a back stack entry.
+    /// </summary>
+    [MvxFragmentPresentation(typeof(MenuViewModel), Resource.Id.menuBody, false)]
+    public class AboutView : BaseView<AboutViewModel>
+    {
+        protected override int LayoutResource => Resource.Layout.AboutView;
+
+        public AboutView()
+        {
+
+        }
+    }
+}
