@@ -13,7 +13,7 @@ namespace Led.Common.ControllerProcess
     /// </summary>
     static class CommandGenerator
     {
-        public static List<byte> GenerateReadCommand(string command, byte? prefix)
+        public static List<byte> GenerateReadCommand(string command, byte? prefix = null)
         {
             var payload = new List<byte>();
             if (prefix.HasValue) payload.Add(prefix.Value);
@@ -22,7 +22,7 @@ namespace Led.Common.ControllerProcess
             return GenerateCommand("R" + command, payload.ToArray());
         }        
 
-        public static List<byte> GenerateWriteCommand(string command, string payload, byte? prefix)
+        public static List<byte> GenerateWriteCommand(string command, string payload, byte? prefix = null)
         {
             var p = new List<byte>();
             if (prefix.HasValue) p.Add(prefix.Value);
@@ -51,7 +51,7 @@ namespace Led.Common.ControllerProcess
             return GenerateCommand(command, p.ToArray());
         }
 
-        public static List<byte> GenerateControlCommand(string command, string payload)
+        public static List<byte> GenerateControlCommand(string command, string payload = null)
         {
             var p = new List<byte>();
             if (!string.IsNullOrEmpty(payload))

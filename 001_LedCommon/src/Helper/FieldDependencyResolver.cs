@@ -34,7 +34,7 @@ namespace Led.Common.Helper
         /// </summary>
         public static float GetMaxValue(DeviceConfigurationModel configuration, ConfigurationRowItemViewModel item)
         {
-            var maxValue = item.Max;
+            float maxValue = item.Max;
             if (item is ConfigurationRowNumberItemViewModel numberItem)
             {
                 float borderValue;
@@ -63,7 +63,7 @@ namespace Led.Common.Helper
         /// </summary>
         public static float GetMinValue(DeviceConfigurationModel configuration, ConfigurationRowItemViewModel item)
         {
-            var minValue = item.Min;
+            float minValue = item.Min;
             if (item is ConfigurationRowNumberItemViewModel numberItem)
             {
                 float borderValue;

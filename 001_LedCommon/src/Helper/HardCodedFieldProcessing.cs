@@ -85,7 +85,7 @@ namespace Led.Common.Helper
         /// Applies an incoming field value by Id; returns true only for LLS, which is never updated
         /// directly.
         /// </summary>
-        public static bool SetField(List<ConfigurationFieldModel> fields, ConfigurationFieldModel field)
+        public static bool SetField(this List<ConfigurationFieldModel> fields, ConfigurationFieldModel field)
         {
             var currentField = fields.FirstOrDefault(x => x.Id == field.Id);
             if (currentField != null)

@@ -15,7 +15,7 @@ namespace Led.Common.Interfaces
         /// Calls addOrUpdate as each device is seen and returns all found devices when the scan
         /// ends or times out.
         /// </summary>
-        Task<IEnumerable<IDevice>> ScanForDevices(CancellationToken token, System.Action<IDevice> addOrUpdate, int timeout);
+        Task<IEnumerable<IDevice>> ScanForDevices(CancellationToken token, System.Action<IDevice> addOrUpdate, int timeout = 10000);
 
         Task StopScan();
 

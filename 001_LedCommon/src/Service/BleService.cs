@@ -40,7 +40,7 @@ namespace Led.Common.Service
 
         public bool BluetoothIsOn => _bluetoothLe.IsOn;
 
-        public async Task<IEnumerable<IDevice>> ScanForDevices(CancellationToken token, Action<IDevice> addOrUpdate, int timeout)
+        public async Task<IEnumerable<IDevice>> ScanForDevices(CancellationToken token, Action<IDevice> addOrUpdate, int timeout = 10000)
         {
             TaskCompletionSource<IEnumerable<IDevice>> completionSource = new TaskCompletionSource<IEnumerable<IDevice>>();
 
@@ -507,13 +507,12 @@ namespace Led.Common.Service
 
         private void BluetoothLeOnStateChanged(object sender, BluetoothStateChangedArgs e)
         {
-            // The mapping is inverted relative to the member names: BluetoothState.On becomes
-            // Undefined, and every other state becomes Defined. Subscribers depend on this exact
-            // mapping.
+            // BluetoothState.On becomes On, and every other state (turning on or off, off,
+            // unavailable) becomes Off.
             _bluetoothStateChangedAction?.Invoke(new BleChangedEventArgs
             {
-                NewState = e.NewState == BluetoothState.On ? BleChangedEventArgs.BleState.Undefined : BleChangedEventArgs.BleState.Defined,
-                OldState = e.OldState == BluetoothState.On ? BleChangedEventArgs.BleState.Undefined : BleChangedEventArgs.BleState.Defined
+                NewState = e.NewState == BluetoothState.On ? BleChangedEventArgs.BleState.On : BleChangedEventArgs.BleState.Off,
+                OldState = e.OldState == BluetoothState.On ? BleChangedEventArgs.BleState.On : BleChangedEventArgs.BleState.Off
             });
         }
 

@@ -1,6 +1,9 @@
 using System;
 using System.Linq;
+using System.Collections.Generic;
+using System.Reflection;
 using AutoMapper;
+using AutoMapper.Configuration;
 using Led.Common.Helper;
 using Led.Common.Model;
 using Led.Common.Model.Ble;
@@ -23,6 +26,13 @@ namespace Led.Common.Service
             // Mapper.Map call; calling it again replaces every map below.
             Mapper.Initialize(cfg =>
             {
+                // AutoMapper 8 tries each generic Enumerable method on the mapped types, and the
+                // constrained ones of .NET 7 and later throw there; leaving those out keeps its
+                // behaviour on older runtimes.
+                ((List<MethodInfo>)((IProfileConfiguration)cfg).SourceExtensionMethods).RemoveAll(m =>
+                    m.IsGenericMethodDefinition && m.GetGenericArguments().Any(a =>
+                        a.GetGenericParameterConstraints().Length > 0 || a.GenericParameterAttributes != GenericParameterAttributes.None));
+
                 // The stored BleId is a string and Id holds the device address, while the model
                 // uses a Guid BleId and a DeviceAddress; the four resolvers swap these in both
                 // directions.

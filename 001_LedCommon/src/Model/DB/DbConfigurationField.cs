@@ -5,17 +5,17 @@ using Realms;
 namespace Led.Common.Model.DB
 {
     /// <summary>
-    /// One field value, stored as a string. IsChanged is marked Ignored, so Realm never persists
-    /// it.
+    /// One field of a stored configuration, its value kept as the command string. It has no
+    /// primary key because the same field Id appears in every configuration. IsChanged is marked
+    /// Ignored, so Realm never persists it.
     /// </summary>
     public class DbConfigurationField : RealmObject
     {
-        [PrimaryKey]
         public string Id { get; set; }
 
-        public byte Index { get; set; }
+        public string MessageId { get; set; }
 
-        public string Value { get; set; }
+        public string CommandValue { get; set; }
 
         [Ignored]
         public bool IsChanged { get; set; }

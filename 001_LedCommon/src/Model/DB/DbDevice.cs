@@ -1,43 +1,60 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Led.Common.Enums;
 using Realms;
 
 namespace Led.Common.Model.DB
 {
     /// <summary>
-    /// A known controller keyed by its Bluetooth id. Statuses is get-only because Realm manages
-    /// list contents; items are added to the list, never assigned.
+    /// A known controller keyed by its device address (Id); BleId keeps its Bluetooth id as text.
+    /// The event, index, metric and latest-log collections are get-only backlinks that Realm fills
+    /// from each child's Device link.
     /// </summary>
     public class DbDevice : RealmObject
     {
         [PrimaryKey]
-        public string BluetoothId { get; set; }
+        public string Id { get; set; }
 
         public string Key { get; set; }
 
-        public string Address { get; set; }
+        public string BleId { get; set; }
 
         public string Name { get; set; }
 
-        public int Version { get; set; }
+        public string FirmwareVersion { get; set; }
 
-        public string Pin { get; set; }
+        public string PinCode { get; set; }
 
-        public DateTimeOffset? ConfigurationUpdateTime { get; set; }
+        public string ConfigurationUpdateTime { get; set; }
 
-        public DbFirmwareUpdate FirmwareUpdate { get; set; }
+        public bool IsRemember { get; set; }
 
-        public IList<DbDeviceStatus> Statuses { get; }
+        public bool DeviceAddressUpdated { get; set; }
+
+        public DateTimeOffset LastConnectedTime { get; set; }
+
+        public DateTimeOffset EventLastUpdate { get; set; }
+
+        public DateTimeOffset MetricLastUpdate { get; set; }
+
+        public DbDeviceStatus DeviceStatus { get; set; }
 
         public DbConfiguration Configuration { get; set; }
 
-        public DbUsageData UsageData { get; set; }
+        [Backlink(nameof(DbDeviceEvent.Device))]
+        public IQueryable<DbDeviceEvent> Events { get; }
 
-        public IEnumerable<DbUsageDataHistory> UsageDataHistories { get; set; }
+        [Backlink(nameof(DbEventIndexRange.Device))]
+        public IQueryable<DbEventIndexRange> EventIndexes { get; }
 
-        public IEnumerable<DbMetricCounter> Metrics { get; set; }
+        [Backlink(nameof(DbMetricCounter.Device))]
+        public IQueryable<DbMetricCounter> MetricCounters { get; }
 
-        public IEnumerable<DbMetricHistogram> Histograms { get; set; }
+        [Backlink(nameof(DbMetricHistogram.Device))]
+        public IQueryable<DbMetricHistogram> MetricHistograms { get; }
+
+        [Backlink(nameof(DbLatestLogEntry.Device))]
+        public IQueryable<DbLatestLogEntry> LatestLogs { get; }
     }
 }

@@ -4,21 +4,21 @@ using Realms;
 namespace Led.Common.Model.DB
 {
     /// <summary>
-    /// A status snapshot. DeviceState holds the raw byte, which may not match a named
-    /// DeviceStateEnum value.
+    /// A status snapshot of one device. DeviceState holds the raw number, which may not match a
+    /// named DeviceStateEnum value.
     /// </summary>
     public class DbDeviceStatus : RealmObject
     {
         [PrimaryKey]
         public string Id { get; set; }
 
-        public string DeviceId { get; set; }
+        public DbDevice Device { get; set; }
 
-        public byte DeviceState { get; set; }
+        public int DeviceState { get; set; }
 
         public bool IsLowLevelEnabled { get; set; }
 
-        public byte LowLevel { get; set; }
+        public int LowLevel { get; set; }
 
         public bool IsLevelWarning { get; set; }
     }

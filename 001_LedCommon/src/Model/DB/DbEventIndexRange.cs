@@ -4,17 +4,17 @@ using Realms;
 namespace Led.Common.Model.DB
 {
     /// <summary>
-    /// A stored index span from Start to End, linked to an event.
+    /// A stored span of a device's event indexes, from StartIndex to EndIndex.
     /// </summary>
     public class DbEventIndexRange : RealmObject
     {
         [PrimaryKey]
         public string Id { get; set; }
 
-        public uint Start { get; set; }
+        public int StartIndex { get; set; }
 
-        public uint End { get; set; }
+        public int EndIndex { get; set; }
 
-        public DbDeviceEvent Event { get; set; }
+        public DbDevice Device { get; set; }
     }
 }

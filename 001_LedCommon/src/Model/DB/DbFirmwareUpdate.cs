@@ -3,14 +3,16 @@ using Realms;
 namespace Led.Common.Model.DB
 {
     /// <summary>
-    /// A firmware image stored per device, with DeviceId as the key. Content holds the whole image
-    /// in one byte array.
+    /// The one firmware image the app keeps, under Id 1, with its Version. FirmwareUpdate holds the
+    /// whole image in one byte array.
     /// </summary>
     public class DbFirmwareUpdate : RealmObject
     {
         [PrimaryKey]
-        public string DeviceId { get; set; }
+        public int Id { get; set; } = 1;
 
-        public byte[] Content { get; set; }
+        public string Version { get; set; }
+
+        public byte[] FirmwareUpdate { get; set; }
     }
 }

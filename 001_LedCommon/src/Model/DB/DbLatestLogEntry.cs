@@ -6,24 +6,22 @@ using Realms;
 namespace Led.Common.Model.DB
 {
     /// <summary>
-    /// The latest log entry of one class. Event and DeviceMode keep raw numbers, so casting them
-    /// back may yield unnamed enum values.
+    /// The latest log entry of one type for a device. Type and DeviceMode keep raw numbers, so
+    /// casting them back may yield unnamed enum values.
     /// </summary>
     public class DbLatestLogEntry : RealmObject
     {
         [PrimaryKey]
         public string Id { get; set; }
 
-        public byte Event { get; set; }
+        public byte Type { get; set; }
 
-        public DateTimeOffset DateTime { get; set; }
+        public DateTimeOffset LogDate { get; set; }
 
         public int DeviceMode { get; set; }
 
         public string SubClass { get; set; }
 
-        public uint Parameter1 { get; set; }
-
-        public uint Parameter2 { get; set; }
+        public DbDevice Device { get; set; }
     }
 }

@@ -5,17 +5,22 @@ using Realms;
 namespace Led.Common.Model.DB
 {
     /// <summary>
-    /// One metric value at a recorded time. MetricIndex identifies which metric it is.
+    /// One metric of a device with its user and factory values. MetricId identifies which metric
+    /// it is.
     /// </summary>
     public class DbMetricCounter : RealmObject
     {
         [PrimaryKey]
         public string Id { get; set; }
 
-        public byte MetricIndex { get; set; }
+        public int MetricId { get; set; }
 
-        public float Value { get; set; }
+        public float UserValue { get; set; }
+
+        public float FactoryValue { get; set; }
 
         public DateTimeOffset? RecordTime { get; set; }
+
+        public DbDevice Device { get; set; }
     }
 }

@@ -5,8 +5,8 @@ using Realms;
 namespace Led.Common.Model.DB
 {
     /// <summary>
-    /// A histogram snapshot with exactly ten bins. HistogramType keeps the HistogramType value as a
-    /// byte, and bins beyond ten have no place to go.
+    /// One bin of a device histogram with its user and factory values. HistogramId is the bin's
+    /// 1-based position and HistogramType keeps the HistogramType value as a number.
     /// </summary>
     public class DbMetricHistogram : RealmObject
     {
@@ -15,26 +15,14 @@ namespace Led.Common.Model.DB
 
         public byte HistogramType { get; set; }
 
-        public uint Bin1 { get; set; }
+        public int HistogramId { get; set; }
 
-        public uint Bin2 { get; set; }
+        public long UserValue { get; set; }
 
-        public uint Bin3 { get; set; }
-
-        public uint Bin4 { get; set; }
-
-        public uint Bin5 { get; set; }
-
-        public uint Bin6 { get; set; }
-
-        public uint Bin7 { get; set; }
-
-        public uint Bin8 { get; set; }
-
-        public uint Bin9 { get; set; }
-
-        public uint Bin10 { get; set; }
+        public long FactoryValue { get; set; }
 
         public DateTimeOffset? RecordTime { get; set; }
+
+        public DbDevice Device { get; set; }
     }
 }

@@ -3,44 +3,25 @@ using Realms;
 namespace Led.Common.Model.DB
 {
     /// <summary>
-    /// Usage statistics keyed by DeviceId. The counters are uint, while the IDataUsageDbService
-    /// methods take int values, so a negative value must not reach them.
+    /// App usage counters, kept in a single row that DbService creates on first use. DeviceId is
+    /// not filled in here; the sender sets the phone's id on the mapped model.
     /// </summary>
     public class DbUsageData : RealmObject
     {
-        [PrimaryKey]
         public string DeviceId { get; set; }
 
-        public BooleanDataUsage IsFirstVisit { get; set; }
+        public int ConnectionsToDevicesCount { get; set; }
 
-        public uint ConnectionsToDevicesCount { get; set; }
+        public int BluetoothConnectionTime { get; set; }
 
-        public uint BluetoothConnectionTime { get; set; }
+        public int DeviceDetailsScreenTimeSpent { get; set; }
 
-        public uint DeviceDetailsScreenTimeSpent { get; set; }
+        public int ConfigurationScreensTimeSpent { get; set; }
 
-        public BooleanDataUsage ReadParametersButton { get; set; }
+        public int MetricsRefreshCount { get; set; }
 
-        public uint ConfigurationScreensTimeSpent { get; set; }
+        public int EventLogRefreshCount { get; set; }
 
-        public BooleanDataUsage CloneConfigurationButton { get; set; }
-
-        public BooleanDataUsage WriteParametersButton { get; set; }
-
-        public uint MetricsRefreshCount { get; set; }
-
-        public BooleanDataUsage ResetAllMetricsButton { get; set; }
-
-        public uint EventLogRefreshCount { get; set; }
-
-        public BooleanDataUsage ClearEventLogButton { get; set; }
-
-        public BooleanDataUsage RunTest { get; set; }
-
-        public BooleanDataUsage ClearAlarm { get; set; }
-
-        public BooleanDataUsage ForgetDevice { get; set; }
-
-        public uint AppLaunchCount { get; set; }
+        public int AppLaunchCount { get; set; }
     }
 }

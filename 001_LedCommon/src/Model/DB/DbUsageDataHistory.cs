@@ -4,7 +4,8 @@ using Realms;
 namespace Led.Common.Model.DB
 {
     /// <summary>
-    /// One usage sample, tagged by DeviceId and DataType, with its value at a given Time.
+    /// One usage report waiting to be sent, tagged by DeviceId and DataHistoryType (the
+    /// DataHistoryType value as a number), with the report as JSON in DataToSend.
     /// </summary>
     public class DbUsageDataHistory : RealmObject
     {
@@ -13,10 +14,10 @@ namespace Led.Common.Model.DB
 
         public string DeviceId { get; set; }
 
-        public DateTime Time { get; set; }
+        public string Firmware { get; set; }
 
-        public string DataType { get; set; }
+        public int DataHistoryType { get; set; }
 
-        public uint Value { get; set; }
+        public string DataToSend { get; set; }
     }
 }

@@ -28,12 +28,12 @@ namespace Led.Common.ViewModels.ConfigurationDiff
 		}));
 
 		/// <summary>
-		/// Closes this screen only when a template was picked; a cancelled selection returns null
+		/// Closes this screen only when a configuration was picked; a cancelled selection returns null
 		/// and leaves the diff screen open.
 		/// </summary>
 		public IMvxCommand SelectFromExistingCommand => _selectFromExistingCommand ?? (_selectFromExistingCommand = new MvxAsyncCommand(async () =>
 		{
-			var result = await NavigationService.Navigate<ConfigurationTemplateList.SelectableConfigurationListViewModel, ConfigurationTemplateModel>();
+			var result = await NavigationService.Navigate<ConfigurationTemplateList.SelectableConfigurationListViewModel, ConfigurationTemplateList.ConfigurationItemViewModel>();
 			if (result != null)
 			{
 				await NavigationService.Close(this);

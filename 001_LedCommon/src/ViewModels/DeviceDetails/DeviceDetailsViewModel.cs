@@ -104,7 +104,7 @@ namespace Led.Common.ViewModels.DeviceDetails
 
             _userDialogs.Prompt(new CustomPromptConfig
             {
-                InputType = InputType.Name,
+                InputType = Acr.UserDialogs.InputType.Name,
                 Message = StringRes.UpdateDeviceName,
                 Text = PageTitle,
                 CancelText = StringRes.Cancel,
@@ -621,9 +621,9 @@ namespace Led.Common.ViewModels.DeviceDetails
                 };
 
                 var editConfigurationResult = await NavigationService.Navigate<EditDeviceConfigurationViewModel, EditDeviceConfigurationParameter, EditConfigurationResult>(deviceModel);
-                // A null result or any action other than Save leaves the device and configuration
-                // untouched.
-                if (editConfigurationResult != null && editConfigurationResult.Action == EditConfigurationResult.CrudAction.Save)
+                // A null result or any action other than CreateOrUpdate leaves the device and
+                // configuration untouched.
+                if (editConfigurationResult != null && editConfigurationResult.Action == EditConfigurationResult.CrudAction.CreateOrUpdate)
                 {
                     // The edit is stored locally before any upload, so it is kept even when the
                     // unit is offline or the user declines to upload.

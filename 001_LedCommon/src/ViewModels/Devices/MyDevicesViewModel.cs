@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Acr.UserDialogs;
 using AutoMapper;
 using Led.Common.Enums;
-using Led.Common.Extensions;
 using Led.Common.Helper;
 using Led.Common.Interfaces;
 using Led.Common.Model;
@@ -517,13 +516,13 @@ namespace Led.Common.ViewModels.Devices
 
         private void OnBluetoothStateChanged(BleChangedEventArgs args)
         {
-            if (args.NewState == BluetoothStates.BluetoothOff)
+            if (args.NewState == BleChangedEventArgs.BleState.On)
             {
                 _timer?.Dispose();
                 _timer = null;
                 _timer = new Timer(TimerElapsed, null, 0, 25000, true);
             }
-            else if (args.OldState == BluetoothStates.BluetoothOff)
+            else if (args.OldState == BleChangedEventArgs.BleState.On)
             {
                 StopScanning();
                 _userDialogs.Toast(StringRes.BluetoothOff);

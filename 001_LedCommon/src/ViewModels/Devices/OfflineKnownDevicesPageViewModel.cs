@@ -1,6 +1,5 @@
 using Led.Common.Enums;
 using Led.Common.Interfaces;
-using Led.Common.Model.DbModels;
 using MvvmCross.Commands;
 using System;
 

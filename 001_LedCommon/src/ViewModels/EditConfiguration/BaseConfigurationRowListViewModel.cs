@@ -11,7 +11,6 @@ using Led.Common.Model;
 using Led.Common.Model.Ble;
 using Led.Common.Model.Manager.DeviceSettings;
 using Led.Common.Resources;
-using Led.Common.Services;
 using Led.Common.ViewModels.EditConfiguration.ConfigurationRow;
 using MvvmCross;
 using MvvmCross.Commands;
@@ -280,8 +279,8 @@ namespace Led.Common.ViewModels.EditConfiguration
 
         private async Task ChangeStringNumberValue(ConfigurationRowItemViewModel item)
         {
-            var min = item.Min;
-            var max = item.Max;
+            float min = item.Min;
+            float max = item.Max;
 
             // Only the bound that depends on another field is resolved; the other bound keeps the
             // row's own limit.

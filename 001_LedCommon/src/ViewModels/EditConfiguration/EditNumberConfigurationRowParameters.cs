@@ -5,13 +5,6 @@ using MvvmCross.ViewModels;
 namespace Led.Common.ViewModels.EditConfiguration
 {
     /// <summary>
-    /// Marks row parameters that can describe a child setting.
-    /// </summary>
-    public interface IChild
-    {
-        bool IsChild { get; set; }
-    }
-    /// <summary>
     /// Limits and the current value for a number or text entry screen; DependencyType makes Min or
     /// Max exclusive.
     /// </summary>

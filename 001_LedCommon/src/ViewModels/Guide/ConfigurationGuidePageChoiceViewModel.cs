@@ -3,7 +3,6 @@ using MvvmCross.Commands;
 using MvvmCross.Navigation;
 using MvvmCross.ViewModels;
 using Newtonsoft.Json;
-using Led.Common.Extensions;
 using Led.Common.Helper;
 using Led.Common.Interfaces;
 using Led.Common.Model.Manager;

@@ -13,7 +13,6 @@ using System.Threading.Tasks;
 using MvvmCross.ViewModels;
 using Led.Common.Model.Manager;
 using Led.Common.Messages;
-using Led.Common.Extensions;
 using MvvmCross;
 using Led.Common.Service;
 using AutoMapper;
@@ -122,8 +121,8 @@ namespace Led.Common.ViewModels.Info
                     {
                         new ActionSheetOption(StringRes.UsCustomary, () =>
                         {
-                            measureItem.System = MeasurementSystem.UsCustomary;
-                            _settings.MeasurementSystem = MeasurementSystem.UsCustomary;
+                            measureItem.System = MeasurementSystem.US;
+                            _settings.MeasurementSystem = MeasurementSystem.US;
                             _dbService.SaveSettings(_settings);
                         }),
                         new ActionSheetOption(StringRes.Metric, () =>

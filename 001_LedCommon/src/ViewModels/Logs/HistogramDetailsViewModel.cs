@@ -150,7 +150,7 @@ namespace Led.Common.ViewModels.Logs
             // stays null, and First() throws.
             switch (settings.MeasurementSystem)
             {
-                case MeasurementSystem.American:
+                case MeasurementSystem.US:
                     convertedValues = Constants.CelsiusTemperatures.Select(x => TemperatureConverter.CelciusToFarenheit(x)).ToList();
                     _temperatureUnit = StringRes.Farenheit;
 

@@ -194,8 +194,8 @@ namespace Led.Common.ViewModels.Logs
             var temperatureShortName = string.Empty;
             switch (settings.MeasurementSystem)
             {
-                 case Led.Common.Enums.MeasurementSystem.Standard:
-                    // The bucket bounds are kept in Celsius and converted for the Standard system,
+                 case Led.Common.Enums.MeasurementSystem.US:
+                    // The bucket bounds are kept in Celsius and converted for the US system,
                     // so labels follow the setting while the device data stays unchanged.
                     temperatureValues = Led.Common.Helper.Constants.CelsiusTemperatures.Select(x => Led.Common.Helper.TemperatureConverter.CelciusToFarenheit(x)).ToList();
                    temperatureShortName = Led.Common.Resources.StringRes.Farenheit;
@@ -216,7 +216,7 @@ namespace Led.Common.ViewModels.Logs
             // "60", ">60".
             _temperatureLabels.Add(new Led.Common.ViewModels.Logs.HistogramLabel($"{Led.Common.Resources.StringRes.Temperature} <{temperatureValues.First()}{temperatureShortName}", $"<{temperatureValues.First()}"));
             // The loop runs over the Celsius list count, which equals the converted list count
-            // because the Standard branch maps it one-to-one.
+            // because the US branch maps it one-to-one.
             for (int i= 1;i < Led.Common.Helper.Constants.CelsiusTemperatures.Count; i++)
             {
             

@@ -171,9 +171,4 @@ namespace Led.Common.Model.Manager.DeviceSettings
             }
         }
     }
-
-    public enum DependencyType
-    {
-        Disable
-    }
 }
