@@ -36,6 +36,9 @@ namespace Led.Example
 
         public async Task Start()
         {
+            // A new process on the phone keeps nothing of an earlier start but what is on disk.
+            Realms.Realm.ForgetOpenStores();
+            AutoMapper.Mapper.Reset();
             var ioc = MvxIoCProvider.Initialize();
             ioc.RegisterSingleton<IMvxLog>(new ConsoleLog());
             ioc.RegisterSingleton<IMvxMessenger>(new MvxMessengerHub());

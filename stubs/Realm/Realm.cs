@@ -49,6 +49,18 @@ namespace Realms
             }
         }
 
+        /// <summary>
+        /// Host part, not Realm's: forgets the databases held in memory, as the end of the app's
+        /// process does, so the next GetInstance reads its file again.
+        /// </summary>
+        public static void ForgetOpenStores()
+        {
+            lock (Stores)
+            {
+                Stores.Clear();
+            }
+        }
+
         public IQueryable<T> All<T>() where T : RealmObject
         {
             var store = Store;
