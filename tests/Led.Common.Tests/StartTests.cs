@@ -22,7 +22,9 @@ namespace Led.Common.Tests
             terms.ConnectCommand.Execute();
             Assert.IsType<MyDevicesViewModel>(first.Presenter.Top);
             Assert.DoesNotContain(first.Presenter.Stack, vm => vm is TermsOfUseViewModel);
-            Assert.True(Mvx.IoCProvider.Resolve<ICommonDbService>().GetSettings().TermsOfUseShown);
+            var settings = Mvx.IoCProvider.Resolve<ICommonDbService>().GetSettings();
+            Assert.True(settings.TermsOfUseShown);
+            Assert.Contains(settings.CurrentCulture, new[] { "en", "ru", "fr", "es" });
 
             var second = new HostSetup(dataFolder);
             await second.Start();

@@ -26,20 +26,30 @@ namespace Led.Common.Service
         /// </summary>
         const string EncryptionKey = "EncryptionKey";
 
+        readonly Task _initialization;
+
         /// <summary>
         /// Every read of this property opens a new Realm instance, so each caller must dispose what
-        /// it gets, and objects read from it are only usable while that instance is open.
+        /// it gets, and objects read from it are only usable while that instance is open. It waits
+        /// until Initialize has set the configuration.
         /// </summary>
-        Realm Realm => Realm.GetInstance(_config);
+        Realm Realm
+        {
+            get
+            {
+                _initialization.Wait();
+                return Realm.GetInstance(_config);
+            }
+        }
 
         public DbService()
         {
-            Initialize();
+            _initialization = Task.Run(Initialize);
         }
 
         /// <summary>
-        /// Runs without being awaited from the constructor, so until the storage key arrives
-        /// _config is null and any database call made in that gap has no configuration.
+        /// Runs off the calling thread from the constructor; database calls wait for it through the
+        /// Realm property, so none is made before the storage key has set _config.
         /// </summary>
         async Task Initialize()
         {
@@ -84,7 +94,7 @@ namespace Led.Common.Service
         {
             try
             {
-                using (Realm)
+                using (Realm.GetInstance(_config))
                 {
                     
                 }
