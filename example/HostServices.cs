@@ -1,3 +1,5 @@
+// Stand-ins for the phone services that Led.Droid's Setup registers (date formatting, device info,
+// analytics, share), in plain versions for this machine, and the log that MvvmCross's setup registers.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
