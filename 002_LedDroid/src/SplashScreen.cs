@@ -10,7 +10,6 @@ using Java.IO;
 using Led.Common;
 using Led.Common.Model.Manager;
 using Led.Common.Resources;
-using Led.Droid.Utils;
 using MvvmCross;
 using MvvmCross.Platforms.Android.Views;
 using MvvmCross.ViewModels;

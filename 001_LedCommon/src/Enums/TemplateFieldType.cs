@@ -16,5 +16,7 @@ namespace Led.Common.Enums
         Text,
         Buttons,
         NextScreen,
+        Dropdown,
+        Schedule,
     }
 }

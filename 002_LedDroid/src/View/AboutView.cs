@@ -8,9 +8,9 @@ using Xamarin.Essentials;
 namespace Led.Droid.View
 {
     /// <summary>
-    /// Shown inside the menu body without adding a back stack entry.
+    /// A menu root: shown in the content frame, like the other roots, without adding a back stack entry.
     /// </summary>
-    [MvxFragmentPresentation(typeof(MenuViewModel), Resource.Id.menuBody, false)]
+    [MvxFragmentPresentation(typeof(MenuViewModel), Resource.Id.content_frame, false)]
     public class AboutView : BaseView<AboutViewModel>
     {
         protected override int LayoutResource => Resource.Layout.AboutView;

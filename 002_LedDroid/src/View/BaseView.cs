@@ -4,6 +4,7 @@ using Android.Content;
 using Android.OS;
 using Android.Views;
 using AndroidX.AppCompat.Widget;
+using AndroidX.Core.Content;
 using AndroidX.Core.View;
 using Led.Common;
 using Led.Common.ViewModels;
@@ -67,6 +68,10 @@ namespace Led.Droid.View
             // The layout is inflated with no parent, so it is attached by the fragment manager
             // rather than here.
             var view = this.BindingInflate(LayoutResource, null);
+            // The host's containers lie on top of each other, so a page covers the pages under it and
+            // takes the touches meant for them.
+            view.Clickable = true;
+            view.Background ??= ContextCompat.GetDrawable(Context, Resource.Color.background);
 
             // Each page sets the toolbar title visibility on creation, because the host activity
             // keeps whatever the previous page set.

@@ -7,7 +7,6 @@ using Led.Common.Resources;
 using Led.Common.ViewModels;
 using Led.Droid.Activity;
 using Led.Common.ViewModels.Logs;
-using Led.Droid.Adapter;
 using Led.Droid.View.Diagnostics;
 using MvvmCross.Binding.BindingContext;
 using MvvmCross.Commands;
@@ -16,15 +15,10 @@ using Led.Droid.PresentationAttributes;
 using Google.Android.Material.Chip;
 using Google.Android.Material.Tabs;
 using AndroidX.RecyclerView.Widget;
-using Led.Common.Storage;
-using Led.Droid.Controls.Toolbar;
-using Led.Droid.Interface;
 using MvvmCross.Base;
 using MvvmCross.DroidX.RecyclerView;
 using MvvmCross.Platforms.Android.Binding.BindingContext;
 using MvvmCross.Platforms.Android.Presenters.Attributes;
-using Led.Common.Model.Application;
-using Led.Droid.View.TimeZone;
 
 namespace Led.Droid.View
 {

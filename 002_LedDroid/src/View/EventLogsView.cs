@@ -14,9 +14,7 @@ using Google.Android.Material.TextField;
 using Led.Common.ViewModels;
 using Led.Common.ViewModels.Logs;
 using Led.Droid.Activity;
-using Led.Droid.Adapter;
 using Led.Droid.Controls;
-using Led.Droid.Utils;
 using Led.Droid.View.Diagnostics;
 using MvvmCross.Base;
 using MvvmCross.Binding.BindingContext;
@@ -61,7 +59,7 @@ namespace Led.Droid.View
         public MvxBasePresentationAttribute PresentationAttribute(MvxViewModelRequest request)
         {
             return new MvxTabLayoutPresentationAttribute(Common.Resources.StringRes.Events,
-                Resource.Id.appBarLayout, Resource.Id.tabs,
+                Resource.Id.main_view_pager, Resource.Id.tabs,
                 null, false,
                 typeof(DiagnosticsView));
         }

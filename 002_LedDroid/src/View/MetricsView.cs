@@ -9,7 +9,6 @@ using Android.Runtime;
 using Android.Views;
 using Android.Widget;
 using Led.Common.Resources;
-using Led.Common.Utils;
 using Led.Common.ViewModels.Logs;
 using Led.Droid.Controls;
 using MvvmCross.Platforms.Android.Presenters.Attributes;
@@ -51,7 +50,7 @@ namespace Led.Droid.View
 
         public MvxBasePresentationAttribute PresentationAttribute(MvxViewModelRequest request)
         {
-            return new MvxTabLayoutPresentationAttribute(StringRes.Metrics, Resource.Id.main_view_pager, Resource.Id.main_tab_layout, null, false, typeof(DiagnosticsView), false);
+            return new MvxTabLayoutPresentationAttribute(StringRes.Metrics, Resource.Id.main_view_pager, Resource.Id.tabs, null, false, typeof(DiagnosticsView), false);
         }
 
         private PlotModel CreatePlot(BarViewModel bar)

@@ -8,7 +8,6 @@ using Led.Common.Model.Ble;
 using Led.Common.Model.Manager.DeviceSettings;
 using Led.Common.Resources;
 using Led.Common.ViewModels.EditConfiguration;
-using MvvmCross.Binding.INPC;
 using MvvmCross.Commands;
 using MvvmCross.Navigation;
 using MvvmCross.Plugin.Messenger;

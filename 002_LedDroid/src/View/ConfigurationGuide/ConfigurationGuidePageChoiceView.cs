@@ -2,7 +2,6 @@ using Android.Views;
 using Led.Common.Resources;
 using Led.Common.ViewModels.Guide;
 using Led.Droid.PresentationAttributes;
-using MvvmCross.Platforms.Android.Presenters.Attributes;
 
 namespace Led.Droid.View.ConfigurationGuide
 {

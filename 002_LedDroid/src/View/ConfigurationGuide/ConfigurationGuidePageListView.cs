@@ -10,7 +10,6 @@ using MvvmCross.AdvancedRecyclerView;
 using MvvmCross.AdvancedRecyclerView.Adapters;
 using MvvmCross.AdvancedRecyclerView.Adapters.Expandable;
 using MvvmCross.AdvancedRecyclerView.Data.EventArguments;
-using MvvmCross.Platforms.Android.Presenters.Attributes;
 using static AndroidX.RecyclerView.Widget.RecyclerView;
 
 namespace Led.Droid.View.ConfigurationGuide

@@ -18,7 +18,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System;
 using MvvmCross.Platforms.Android.Binding.BindingContext;
-using Plugin.BLE.Droid;
 
 namespace Led.Droid.View.Diagnostics
 {

@@ -8,9 +8,12 @@ using MvvmCross.Binding.BindingContext;
 using MvvmCross.AdvancedRecyclerView;
 using MvvmCross.Platforms.Android.Presenters.Attributes;
 using Led.Common.ViewModels;
+using Led.Common.Resources;
 
 namespace Led.Droid.View.EditConfiguration
 {
+    using View = Android.Views.View;
+
     [MvxFragmentPresentation(typeof(MenuViewModel), Resource.Id.nav_config, addToBackStack: true)]
     public class EditAdvancedConfigurationView : BaseView<EditAdvancedConfigurationViewModel>
     {
@@ -20,6 +23,7 @@ namespace Led.Droid.View.EditConfiguration
         MvxAdvancedExpandableRecyclerView _recyclerView;
 
         protected override int LayoutResource => Resource.Layout.view_edit_advanced_configuration;
+        protected override int? MenuResource => Resource.Menu.menu_save_settings;
 
         protected override bool ToolbarTitleVisible => false;
         protected override bool SecondaryToolbarTitleVisible => true;
@@ -77,6 +81,7 @@ namespace Led.Droid.View.EditConfiguration
             // Menu state is refreshed from the view model here, because the binding may have fired
             // before the menu existed and _menu was still null.
             SaveEnabled = ViewModel.SaveEnabled;
+            menu.FindItem(Resource.Id.save_settings_action).SetTitle(StringRes.Save);
         }
 
         /// <summary>

@@ -14,6 +14,8 @@ using Led.Common.ViewModels;
 
 namespace Led.Droid.View.EditConfiguration
 {
+    using View = Android.Views.View;
+
     [MvxFragmentPresentation(typeof(MenuViewModel), Resource.Id.nav_config, addToBackStack: true)]
     public class EditConfigurationView : BaseEditConfigurationView<EditConfigurationViewModel, EditConfigurationParameter>
     {

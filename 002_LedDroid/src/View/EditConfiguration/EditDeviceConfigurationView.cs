@@ -9,6 +9,8 @@ using Led.Common.ViewModels;
 
 namespace Led.Droid.View.EditConfiguration
 {
+    using View = Android.Views.View;
+
     [MvxFragmentPresentation(typeof(MenuViewModel), Resource.Id.nav_config, addToBackStack: true)]
     public class EditDeviceConfigurationView : BaseEditConfigurationView<EditDeviceConfigurationViewModel, EditDeviceConfigurationParameter>
     {

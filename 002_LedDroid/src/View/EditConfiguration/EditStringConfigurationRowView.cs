@@ -11,6 +11,8 @@ using Led.Common.ViewModels;
 
 namespace Led.Droid.View.EditConfiguration
 {
+    using View = Android.Views.View;
+
     [MvxFragmentPresentation(typeof(MenuViewModel), Resource.Id.nav_config, addToBackStack: true)]
     [MvxFragmentPresentation(null, Resource.Id.nav_guide_detail, true, fragmentHostViewType: typeof(ConfigurationGuideView))]
     public class EditStringConfigurationRowView : BaseView<EditStringConfigurationRowViewModel>

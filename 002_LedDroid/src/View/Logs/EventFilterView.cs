@@ -17,7 +17,6 @@ using AndroidX.RecyclerView.Widget;
 using Led.Common.Converters;
 using Led.Common.Helper;
 using Led.Common.ViewModels.Logs;
-using Led.Droid.Helper;
 using MvvmCross.AdvancedRecyclerView;
 using MvvmCross.AdvancedRecyclerView.Data.EventArguments;
 using MvvmCross.AdvancedRecyclerView.ViewHolders;
