@@ -13,7 +13,8 @@ namespace Led.Example
     /// <summary>
     /// The Android presenter's part: keeps the screens in a stack and drives their view lifecycle.
     /// Screens other than the terms of use are fragments of the menu activity (MenuViewModel),
-    /// which is shown first when it is not there yet.
+    /// which is shown first when it is not there yet. Dialog fragments (the share dialogs) float over
+    /// the screen below, which neither disappears nor appears again for them.
     /// </summary>
     public class HostPresenter : IMvxViewPresenter
     {
@@ -35,7 +36,7 @@ namespace Led.Example
             }
 
             var covered = Top;
-            if (covered != null && !(covered is MenuViewModel))
+            if (covered != null && !(covered is MenuViewModel) && !IsDialog(viewModel))
             {
                 covered.ViewDisappearing();
                 covered.ViewDisappeared();
@@ -56,22 +57,33 @@ namespace Led.Example
 
         public Task<bool> Close(IMvxViewModel viewModel)
         {
-            if (!_stack.Remove(viewModel))
+            var index = _stack.IndexOf(viewModel);
+            if (index < 0)
             {
                 return Task.FromResult(false);
             }
+
+            // Screens shown above it (the guide's pages are child fragments of the guide) close with it.
+            foreach (var above in _stack.Skip(index + 1).Reverse().ToList())
+            {
+                _stack.Remove(above);
+                above.ViewDestroy(true);
+            }
+            _stack.Remove(viewModel);
 
             viewModel.ViewDisappearing();
             viewModel.ViewDisappeared();
             viewModel.ViewDestroy(true);
 
             var uncovered = Top;
-            if (uncovered != null && !(uncovered is MenuViewModel))
+            if (uncovered != null && !(uncovered is MenuViewModel) && !IsDialog(viewModel))
             {
                 uncovered.ViewAppearing();
                 uncovered.ViewAppeared();
             }
             return Task.FromResult(true);
         }
+
+        static bool IsDialog(IMvxViewModel viewModel) => viewModel.GetType().Name.EndsWith("DialogViewModel");
     }
 }

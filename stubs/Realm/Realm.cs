@@ -137,7 +137,8 @@ namespace Realms
 
         internal string OptionalPath;
 
-        internal string FullPath => Path.GetFullPath(Path.Combine(Stubs.StubSettings.DataDirectory, OptionalPath ?? "default.realm"));
+        /// <summary>Resolved when the configuration is made, as Realm does.</summary>
+        internal string FullPath;
 
         public ulong SchemaVersion { get; set; }
 
@@ -155,6 +156,7 @@ namespace Realms
         public RealmConfiguration(string optionalPath = null)
         {
             OptionalPath = optionalPath;
+            FullPath = Path.GetFullPath(Path.Combine(Stubs.StubSettings.DataDirectory, optionalPath ?? "default.realm"));
         }
 
         public MigrationCallbackDelegate MigrationCallback { get; set; }

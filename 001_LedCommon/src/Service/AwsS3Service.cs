@@ -15,7 +15,7 @@ namespace Led.Common.Service
     {
         public async Task<System.Tuple<FirmwareVersion, string>> ReadFirmwareVersion()
         {
-            var amazonS3 = new AmazonS3Client(new BasicAWSCredentials(Constants.AccessKey, Constants.SecretKey), RegionEndpoint.USEast1);
+            var amazonS3 = new AmazonS3Client(new BasicAWSCredentials(Constants.AccessKey, Constants.SecretKey), ClientConfig());
 
             var listRequest = new ListObjectsV2Request { BucketName = "sample-firmware-bucket" };
 
@@ -31,7 +31,7 @@ namespace Led.Common.Service
 
         public async Task<byte[]> DownloadLastUpdate(string key)
         {
-            var amazonS3 = new AmazonS3Client(new BasicAWSCredentials(Constants.AccessKey, Constants.SecretKey), RegionEndpoint.USEast1);
+            var amazonS3 = new AmazonS3Client(new BasicAWSCredentials(Constants.AccessKey, Constants.SecretKey), ClientConfig());
 
             var request = new GetObjectRequest
             {
@@ -41,6 +41,14 @@ namespace Led.Common.Service
 
             using (Stream s = (await amazonS3.GetObjectAsync(request)).ResponseStream)
                 return ReadFully(s);
+        }
+
+        AmazonS3Config ClientConfig()
+        {
+            if (Constants.S3ServiceUrl == string.Empty)
+                return new AmazonS3Config { RegionEndpoint = RegionEndpoint.USEast1 };
+
+            return new AmazonS3Config { ServiceURL = Constants.S3ServiceUrl, ForcePathStyle = true };
         }
 
         byte[] ReadFully(Stream input)
