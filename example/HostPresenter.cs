@@ -84,6 +84,16 @@ namespace Led.Example
             return Task.FromResult(true);
         }
 
+        /// <summary>The process ends: every screen is gone.</summary>
+        public void EndProcess()
+        {
+            foreach (var viewModel in _stack.AsEnumerable().Reverse().ToList())
+            {
+                _stack.Remove(viewModel);
+                viewModel.ViewDestroy(true);
+            }
+        }
+
         static bool IsDialog(IMvxViewModel viewModel) => viewModel.GetType().Name.EndsWith("DialogViewModel");
     }
 }

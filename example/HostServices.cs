@@ -30,11 +30,11 @@ namespace Led.Example
 
     public class AnalyticsService : IAnalyticsService
     {
-        public static List<string> Events { get; } = new List<string>();
+        public static List<(string Category, Dictionary<string, string> Parameters)> Events { get; } = new List<(string, Dictionary<string, string>)>();
 
         public void LogEvent(string category, Dictionary<string, string> parameters)
         {
-            Events.Add(category);
+            Events.Add((category, parameters));
         }
 
         public void LogNonFatalCrash(Exception exception)

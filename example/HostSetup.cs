@@ -34,9 +34,21 @@ namespace Led.Example
 
         public App App { get; private set; }
 
+        static HostSetup _running;
+        ProcessBluetoothLE _bluetooth;
+
+        /// <summary>The end of this run's process: its screens are gone and its links drop.</summary>
+        void End()
+        {
+            Presenter.EndProcess();
+            _bluetooth?.End();
+        }
+
         public async Task Start()
         {
             // A new process on the phone keeps nothing of an earlier start but what is on disk.
+            _running?.End();
+            _running = this;
             Realms.Realm.ForgetOpenStores();
             AutoMapper.Mapper.Reset();
             var ioc = MvxIoCProvider.Initialize();
@@ -44,9 +56,9 @@ namespace Led.Example
             ioc.RegisterSingleton<IMvxMessenger>(new MvxMessengerHub());
             ioc.RegisterSingleton<IMvxNavigationService>(new MvxNavigationService(Presenter));
 
-            var ble = CrossBluetoothLE.Current;
+            var ble = _bluetooth = new ProcessBluetoothLE((StubBluetoothLE)CrossBluetoothLE.Current);
             ioc.RegisterSingleton<IBluetoothLE>(() => ble);
-            ioc.RegisterSingleton<IAdapter>(() => ble.Adapter);
+            ioc.RegisterSingleton<IAdapter>(() => ble);
             ioc.RegisterType<IPermissions, PermissionsImplementation>();
             ioc.RegisterSingleton<IUserDialogs>(Dialogs);
             ioc.RegisterType<IDateTimeFormatter, DateTimeFormatter>();

@@ -6,9 +6,12 @@
 //    loses every link. While the radio is not On, scans find nothing and connects fail.
 //  - StubAdapter.AddDevice / RemoveDevice put a device in or out of range (out of range loses its
 //    link); StubAdapter.ReportConnectionLost is how a device reports a lost link.
+//  - StubAdapter.ScanLength, when set, is how many ms a scan lasts whatever ScanTimeout the app
+//    asks (every device in range is discovered at its start), so that hosts need not wait 10 s.
 //  - IStubConnectable: IDevice.State is get-only, so the adapter tells a device that implements this
 //    interface when it becomes Connected or Disconnected. A device whose Dispose should end its link,
 //    as on a phone, calls the adapter's DisconnectDeviceAsync from its Dispose.
+//  - ProcessBluetoothLE: the radio and adapter as one run of the app sees them; End ends that run.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -87,6 +90,10 @@ namespace Plugin.BLE
         public ScanMode ScanMode { get; set; } = ScanMode.LowPower;
         public int ScanTimeout { get; set; } = 10000;
 
+        public int? ScanLength { get; set; }
+
+        public bool IsScanning => _scan != null;
+
         /// <summary>A snapshot of the devices linked now.</summary>
         public IList<IDevice> ConnectedDevices
         {
@@ -160,7 +167,7 @@ namespace Plugin.BLE
                 {
                     Discover(scan, device);
                 }
-                var timeout = Task.Delay(ScanTimeout);
+                var timeout = Task.Delay(ScanLength ?? ScanTimeout);
                 timedOut = await Task.WhenAny(timeout, scan.Stopped.Task).ConfigureAwait(false) == timeout;
             }
 
@@ -188,22 +195,19 @@ namespace Plugin.BLE
         {
             cancellationToken.ThrowIfCancellationRequested();
             IDevice device;
+            // One lock, so that a device taken out of range meanwhile is not linked.
             lock (_lock)
             {
                 device = _bluetooth.IsOn ? _inRange.FirstOrDefault(x => x.Id == deviceGuid) : null;
+                if (device != null && !_connected.Contains(device))
+                {
+                    (device as IStubConnectable)?.SetState(DeviceState.Connected);
+                    _connected.Add(device);
+                }
             }
             if (device == null)
             {
                 throw new InvalidOperationException($"Device {deviceGuid} is not in range");
-            }
-
-            (device as IStubConnectable)?.SetState(DeviceState.Connected);
-            lock (_lock)
-            {
-                if (!_connected.Contains(device))
-                {
-                    _connected.Add(device);
-                }
             }
             return device;
         }
@@ -252,6 +256,100 @@ namespace Plugin.BLE
             public readonly HashSet<Guid> Found = new HashSet<Guid>();
             public readonly TaskCompletionSource<bool> Stopped =
                 new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        }
+    }
+}
+
+namespace Plugin.BLE
+{
+    /// <summary>
+    /// The radio and its adapter as one run of the app sees them (host part; the host makes one for
+    /// each start). End is the end of that process: its links drop and its scan stops, and from then
+    /// on it hears no events, its scans find nothing and its connects fail.
+    /// </summary>
+    public class ProcessBluetoothLE : IBluetoothLE, IAdapter
+    {
+        readonly StubBluetoothLE _radio;
+        readonly List<IDevice> _linked = new List<IDevice>();
+        bool _ended, _scanning;
+
+        public ProcessBluetoothLE(StubBluetoothLE radio)
+        {
+            _radio = radio;
+            radio.StateChanged += (sender, e) => { if (!_ended) StateChanged?.Invoke(this, e); };
+            radio.Adapter.DeviceDiscovered += (sender, e) => { if (!_ended) DeviceDiscovered?.Invoke(this, e); };
+            radio.Adapter.ScanTimeoutElapsed += (sender, e) => { if (!_ended) ScanTimeoutElapsed?.Invoke(this, e); };
+            radio.Adapter.DeviceDisconnected += (sender, e) => { if (!_ended) DeviceDisconnected?.Invoke(this, e); };
+            radio.Adapter.DeviceConnectionLost += (sender, e) => { if (!_ended) DeviceConnectionLost?.Invoke(this, e); };
+        }
+
+        public event EventHandler<BluetoothStateChangedArgs> StateChanged;
+        public event EventHandler<DeviceEventArgs> DeviceDiscovered;
+        public event EventHandler ScanTimeoutElapsed;
+        public event EventHandler<DeviceEventArgs> DeviceDisconnected;
+        public event EventHandler<DeviceErrorEventArgs> DeviceConnectionLost;
+
+        public BluetoothState State => _radio.State;
+        public bool IsOn => _radio.IsOn;
+        public IAdapter Adapter => this;
+
+        public ScanMode ScanMode { get => _radio.Adapter.ScanMode; set => _radio.Adapter.ScanMode = value; }
+        public int ScanTimeout { get => _radio.Adapter.ScanTimeout; set => _radio.Adapter.ScanTimeout = value; }
+        public IList<IDevice> ConnectedDevices => _radio.Adapter.ConnectedDevices;
+
+        public async Task StartScanningForDevicesAsync(Guid[] serviceUuids = null, Func<IDevice, bool> deviceFilter = null,
+            bool allowDuplicatesKey = false, CancellationToken cancellationToken = default)
+        {
+            if (_ended)
+            {
+                return;
+            }
+            _scanning = true;
+            try
+            {
+                await _radio.Adapter.StartScanningForDevicesAsync(serviceUuids, deviceFilter, allowDuplicatesKey, cancellationToken);
+            }
+            finally
+            {
+                _scanning = false;
+            }
+        }
+
+        public Task StopScanningForDevicesAsync() => _ended ? Task.CompletedTask : _radio.Adapter.StopScanningForDevicesAsync();
+
+        public async Task<IDevice> ConnectToKnownDeviceAsync(Guid deviceGuid, ConnectParameters connectParameters = default,
+            CancellationToken cancellationToken = default)
+        {
+            if (_ended)
+            {
+                throw new InvalidOperationException("The app's process has ended");
+            }
+            var device = await _radio.Adapter.ConnectToKnownDeviceAsync(deviceGuid, connectParameters, cancellationToken);
+            lock (_linked)
+            {
+                _linked.Add(device);
+            }
+            return device;
+        }
+
+        public Task DisconnectDeviceAsync(IDevice device) => _ended ? Task.CompletedTask : _radio.Adapter.DisconnectDeviceAsync(device);
+
+        public void End()
+        {
+            if (_scanning)
+            {
+                _radio.Adapter.StopScanningForDevicesAsync();
+            }
+            List<IDevice> linked;
+            lock (_linked)
+            {
+                linked = _linked.Distinct().ToList();
+            }
+            foreach (var device in linked)
+            {
+                _radio.Adapter.ReportConnectionLost(device);
+            }
+            _ended = true;
         }
     }
 }

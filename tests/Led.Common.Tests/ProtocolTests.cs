@@ -1,7 +1,16 @@
 using System;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Led.Common.ControllerProcess;
 using Led.Common.Enums;
+using Led.Common.Exceptions;
+using Led.Common.Interfaces;
+using Led.Common.Model.Ble;
+using Led.Example;
+using MvvmCross;
+using Plugin.BLE;
+using Stubs;
 using Xunit;
 
 namespace Led.Common.Tests
@@ -37,6 +46,95 @@ namespace Led.Common.Tests
             var unknown = CommandParser.ParseResponse(new byte[] { 0x41, 0x42, 0x43, 0x00 });
             Assert.Equal(CommandResponseStatus.Unknown, unknown.Status);
             Assert.Null(unknown.Response);
+        }
+    
+        [Theory]
+        [InlineData(1, CommandErrorType.SettingsInvalid)]
+        [InlineData(4, CommandErrorType.AlreadyStarted)]
+        [InlineData(6, CommandErrorType.InvalidPin)]
+        [InlineData(9, CommandErrorType.SequenceError)]
+        [InlineData(11, CommandErrorType.NoLogEntries)]
+        [InlineData(null, CommandErrorType.None)]
+        public void An_error_reply_carries_its_code_as_the_error_type(int? code, CommandErrorType expected)
+        {
+            var frame = new byte[] { 0x45, 0x52, 0x52, 0x01, 0x00, 0x00 }.Concat(code.HasValue ? new[] { (byte)code } : new byte[0]).ToArray();
+
+            var response = CommandParser.ParseResponse(frame);
+
+            Assert.Equal((CommandResponseStatus.Error, expected), (response.Status, response.ErrorType));
+        }
+
+        [Fact]
+        public void Status_replies_are_read_by_position_and_short_ones_refused()
+        {
+            var status = CommandParser.ParseDeviceStatus(new byte[] { 2, 9, 1, 80, 1 });
+            Assert.Equal((DeviceStateEnum.Idle, true, 80, true), (status.DeviceState, status.IsLowLevelEnabled, status.LowLevel, status.IsLevelWarning));
+            var extended = CommandParser.ParseDeviceStatus2(new byte[] { 3, 3, 15, 0, 0, 0, 30, 1, 0, 0 });
+            Assert.Equal((DeviceStateEnum.Lubricating, DeviceModeEnum.RunTimer, 15u, 286u), (extended.DeviceState, extended.DeviceMode, extended.FirstValue, extended.SecondValue));
+            var fault = CommandParser.ParseDeviceStatus3(new byte[] { 6, 6 });
+            Assert.Equal((DeviceAlarmEnum.LowLevel, DeviceWarningEnum.LowLevel), (fault.DeviceAlarm, fault.DeviceWarning));
+
+            Assert.Throws<IncorrectResponseException>(() => CommandParser.ParseDeviceStatus(new byte[4]));
+            Assert.Throws<IncorrectResponseException>(() => CommandParser.ParseDeviceStatus2(new byte[9]));
+            Assert.Throws<IncorrectResponseException>(() => CommandParser.ParseDeviceStatus3(new byte[1]));
+        }
+
+        /// <summary>The app started (left on the terms of use, where nothing scans) and linked to the controller.</summary>
+        static async Task<IDeviceService> Link(SimulatedController controller)
+        {
+            await new HostSetup(TestHost.NewDataFolder()).Start();
+            ((StubBluetoothLE)CrossBluetoothLE.Current).Adapter.AddDevice(controller);
+            return await Mvx.IoCProvider.Resolve<IBleService>().Connect(controller.Id, CancellationToken.None);
+        }
+
+        static void Unlink(SimulatedController controller, IDeviceService device)
+        {
+            device.Dispose();
+            ((StubBluetoothLE)CrossBluetoothLE.Current).Adapter.RemoveDevice(controller);
+        }
+
+        [Theory]
+        [InlineData("1.03.004", "D0AAB12011")]
+        [InlineData("1.03.003", "d02eab102011")]
+        public async Task The_address_is_read_with_RBA_unpadded_from_1_03_004_and_taken_from_the_id_before(string firmware, string expected)
+        {
+            var controller = new SimulatedController(1) { Address = new byte[] { 0xD0, 0x0A, 0xAB, 0x01, 0x20, 0x11 } };
+            var device = await Link(controller);
+            try
+            {
+                var address = await Mvx.IoCProvider.Resolve<IBleDeviceInfoService>().ReadDeviceAddress(device, FirmwareVersion.FromString(firmware), CancellationToken.None);
+
+                Assert.Equal((CommandResponseStatus.OK, expected), (address.Status, address.Result));
+            }
+            finally
+            {
+                Unlink(controller, device);
+            }
+        }
+
+        [Fact]
+        public async Task A_multi_response_command_collects_every_frame_until_the_terminator()
+        {
+            var controller = new SimulatedController(1);
+            controller.Handlers["RLE"] = payload =>
+            {
+                controller.Send(SimulatedController.Ok(7, 0, 0, 0, 0x41, 0));
+                controller.Send(SimulatedController.Err(ControllerError.LogError));
+                return SimulatedController.Ok(0xFF, 0xFF, 0xFF, 0xFF);
+            };
+            var device = await Link(controller);
+            try
+            {
+                var response = await device.SendMultiResponseCommand("RLE", CommandGenerator.GenerateRLECommand(7, 2, 0).ToArray(), CancellationToken.None);
+
+                Assert.Equal(CommandResponseStatus.OK, response.Status);
+                Assert.Equal(new[] { CommandResponseStatus.OK, CommandResponseStatus.Error }, response.Result.Select(x => x.Status));
+                Assert.Equal(new byte[] { 7, 0, 0, 0, 0x41, 0 }, response.Result[0].Response);
+            }
+            finally
+            {
+                Unlink(controller, device);
+            }
         }
     }
 }

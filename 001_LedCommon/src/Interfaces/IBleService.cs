@@ -13,9 +13,10 @@ namespace Led.Common.Interfaces
 
         /// <summary>
         /// Calls addOrUpdate as each device is seen and returns all found devices when the scan
-        /// ends or times out.
+        /// ends or times out. The default timeout ends the scan within the dashboard's 10 s
+        /// budget for it, so that the pass goes on to the new and known devices.
         /// </summary>
-        Task<IEnumerable<IDevice>> ScanForDevices(CancellationToken token, System.Action<IDevice> addOrUpdate, int timeout = 10000);
+        Task<IEnumerable<IDevice>> ScanForDevices(CancellationToken token, System.Action<IDevice> addOrUpdate, int timeout = 9000);
 
         Task StopScan();
 

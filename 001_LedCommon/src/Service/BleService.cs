@@ -40,7 +40,7 @@ namespace Led.Common.Service
 
         public bool BluetoothIsOn => _bluetoothLe.IsOn;
 
-        public async Task<IEnumerable<IDevice>> ScanForDevices(CancellationToken token, Action<IDevice> addOrUpdate, int timeout = 10000)
+        public async Task<IEnumerable<IDevice>> ScanForDevices(CancellationToken token, Action<IDevice> addOrUpdate, int timeout = 9000)
         {
             TaskCompletionSource<IEnumerable<IDevice>> completionSource = new TaskCompletionSource<IEnumerable<IDevice>>();
 

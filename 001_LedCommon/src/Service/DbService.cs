@@ -228,7 +228,7 @@ namespace Led.Common.Service
                     status.Id = deviceAddress.ToString();
                     status.Device = device;
                     device.LastConnectedTime = DateTimeOffset.UtcNow;
-                    realm.Add(status, update: true);
+                    device.DeviceStatus = realm.Add(status, update: true);
                 });
             }
         }

@@ -865,7 +865,7 @@ namespace Led.Common.ViewModels.Devices
             if (_timer == null || _timer.IsCancellationRequested)
             {
                 _timer?.Dispose();
-                // Timer ticks scan every 25 seconds. Each tick runs a 10 second scan plus the save
+                // Timer ticks scan every 25 seconds. Each tick runs a 9 second scan plus the save
                 // and refresh steps.
                 _timer = new Timer(TimerElapsed, "MyDevices", delay, 25000, true);
             }

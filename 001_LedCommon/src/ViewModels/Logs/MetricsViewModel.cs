@@ -674,6 +674,7 @@ namespace Led.Common.ViewModels.Logs
                                     // The new PIN is stored before the retry, so later commands
                                     // use it even if this retry fails.
                                     _deviceDbService.UpdatePin(_deviceAddress, pin);
+                                    _device.PinCode = pin;
                                     await ClearMetrics(pin);
                                 }
                                 else
@@ -733,6 +734,7 @@ namespace Led.Common.ViewModels.Logs
                                 if (!string.IsNullOrEmpty(pin))
                                 {
                                     _deviceDbService.UpdatePin(_deviceAddress, pin);
+                                    _device.PinCode = pin;
                                     await ClearMetricLubricationCount(pin);
                                 }
                                 else

@@ -1,0 +1,249 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using AutoMapper;
+using Led.Common.Interfaces;
+using Led.Common.Model.Ble;
+using Led.Common.Model.Manager;
+using Led.Common.Resources;
+using Led.Common.ViewModels.DeviceDetails;
+using Led.Common.ViewModels.Devices;
+using Led.Common.ViewModels.FirmwareUpdate;
+using Led.Example;
+using MvvmCross;
+using MvvmCross.Commands;
+using MvvmCross.Navigation;
+using Plugin.BLE;
+using Stubs;
+using Xunit;
+
+namespace Led.Common.Tests
+{
+    /// <summary>
+    /// The firmware update against a simulated controller, with the image stored as the start-up
+    /// fetch stores it (version 1.03.005, its first bytes 1, 3, 5 as the controller reads them).
+    /// After each test its controllers leave range and its screens are closed.
+    /// </summary>
+    public class FirmwareUpdateTests : IAsyncLifetime
+    {
+        static readonly StubBluetoothLE Bluetooth = (StubBluetoothLE)CrossBluetoothLE.Current;
+        readonly List<SimulatedController> _inRange = new List<SimulatedController>();
+        readonly List<Task> _flows = new List<Task>();
+        HostSetup _host;
+
+        public async Task InitializeAsync()
+        {
+            Bluetooth.Adapter.ScanLength = 300;
+            await Until(() => !Bluetooth.Adapter.IsScanning);
+        }
+
+        public async Task DisposeAsync()
+        {
+            foreach (var controller in _inRange)
+            {
+                Bluetooth.Adapter.RemoveDevice(controller);
+            }
+            foreach (var viewModel in _host?.Presenter.Stack.Reverse().ToList() ?? new List<MvvmCross.ViewModels.IMvxViewModel>())
+            {
+                await _host.Presenter.Close(viewModel);
+            }
+            await Task.WhenAny(Task.WhenAll(_flows), Task.Delay(5000));
+            await Until(() => !Bluetooth.Adapter.IsScanning);
+            Bluetooth.Adapter.ScanLength = null;
+        }
+
+        Task<T> Flow<T>(Task<T> flow)
+        {
+            _flows.Add(flow);
+            return flow;
+        }
+
+        Task Flow(Task flow)
+        {
+            _flows.Add(flow);
+            return flow;
+        }
+
+        static async Task Until(Func<bool> condition, int timeoutMs = 15000)
+        {
+            var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (!condition() && DateTime.UtcNow < end)
+            {
+                await Task.Delay(20);
+            }
+            Assert.True(condition());
+        }
+
+        async Task<T> Shown<T>()
+        {
+            await Until(() => _host.Presenter.Top is T);
+            return (T)_host.Presenter.Top;
+        }
+
+        /// <summary>Whether the commands come in this order, others (of other screens) between them.</summary>
+        static bool InOrder(IEnumerable<string> received, params string[] commands)
+        {
+            var next = 0;
+            foreach (var command in received)
+            {
+                if (next < commands.Length && command == commands[next])
+                {
+                    next++;
+                }
+            }
+            return next == commands.Length;
+        }
+
+        static string Text(string key) => StringRes.ResourceManager.GetString(key, StringRes.Culture);
+
+        /// <summary>An image of that many 128-byte chunks, the last one short, starting with its version.</summary>
+        static byte[] Image(int chunks) => new byte[] { 1, 3, 5 }.Concat(Enumerable.Range(0, chunks * 128 - 31).Select(x => (byte)(x % 251 + 1))).ToArray();
+
+        /// <summary>
+        /// A new data folder with the image and the controller remembered (firmware 1.03.003, so its
+        /// address is the last group of its id; the default settings), the controller in range and
+        /// the app left on the terms of use, where nothing scans.
+        /// </summary>
+        async Task<string> Stored(SimulatedController controller, byte[] image)
+        {
+            var dataFolder = TestHost.NewDataFolder();
+            _host = new HostSetup(dataFolder);
+            await _host.Start();
+            Mvx.IoCProvider.Resolve<ICommonDbService>().UpdateFirmware(FirmwareVersion.FromString("1.03.005"), image);
+            var configuration = Mapper.Map<ShortcutConfigurationModel>(Mvx.IoCProvider.Resolve<IConfigurationManager>().GetDefaultDeviceConfiguration());
+            configuration.ConfigurationId = Guid.NewGuid();
+            configuration.ConfigurationName = "Stored";
+            Mvx.IoCProvider.Resolve<IDeviceDbService>().SaveOrUpdateDevice(new DeviceModel
+            {
+                BleId = controller.Id,
+                DeviceAddress = controller.Id.ToString().Split('-').Last(),
+                Name = controller.FriendlyName,
+                FirmwareVersion = "1.03.003",
+                PinCode = controller.Pin,
+                IsRemember = true,
+                DeviceAddressUpdated = true,
+                Configuration = configuration
+            });
+            _inRange.Add(controller);
+            Bluetooth.Adapter.AddDevice(controller);
+            return dataFolder;
+        }
+
+        /// <summary>
+        /// The update screen opened straight on a link to the stored controller, with this PIN; the
+        /// task ends when it closes.
+        /// </summary>
+        async Task<Task<bool>> OpenUpdate(SimulatedController controller, string pin, int chunks)
+        {
+            await Stored(controller, Image(chunks));
+            var deviceService = await Mvx.IoCProvider.Resolve<IBleService>().Connect(controller.Id, CancellationToken.None);
+            return Flow(Mvx.IoCProvider.Resolve<IMvxNavigationService>().Navigate<FirmwareUpdateViewModel, FirmwareUpdateParameter, bool>(
+                new FirmwareUpdateParameter(deviceService)
+                {
+                    BleId = controller.Id,
+                    DeviceName = controller.FriendlyName,
+                    PinCode = pin,
+                    DeviceAddress = controller.Id.ToString().Split('-').Last()
+                }));
+        }
+
+        [Fact]
+        public async Task From_the_details_the_update_uploads_reboots_reconnects_writes_the_settings_back_and_saves_the_new_version()
+        {
+            var controller = new SimulatedController(1) { Firmware = new byte[] { 1, 3, 3 } };
+            var image = Image(25);
+            var dataFolder = await Stored(controller, image);
+            _host = await TestHost.StartOnMyDevices(dataFolder);
+            var myDevices = Assert.IsType<MyDevicesViewModel>(_host.Presenter.Top);
+            await Until(() => myDevices.OnlineDevices.Devices.Count == 1);
+            var opening = Flow(myDevices.OnlineDevices.KnownDeviceClickCommand.ExecuteAsync(myDevices.OnlineDevices.Devices.Single()));
+            var details = await Shown<DeviceDetailsViewModel>();
+            var offer = details.AdditionalActions.Single(x => x.Type == DeviceDetailsConfigurationActionType.FirmwareUpdateAvailable);
+            Assert.Equal("1.03.005", offer.Value);
+
+            var updating = Flow(details.AdditionalActionClickCommand.ExecuteAsync(offer));
+            var enterPin = await Shown<EnterPinViewModel>();
+            enterPin.PinCode = controller.Pin;
+            await ((IMvxAsyncCommand)enterPin.ConfirmPinCommand).ExecuteAsync();
+            var update = await Shown<FirmwareUpdateViewModel>();
+            await Until(() => update.UploadConfigurationFinished, 30000);
+            var stored = Mvx.IoCProvider.Resolve<IDeviceDbService>();
+            await Until(() => stored.FindDeviceByBleId(controller.Id).FirmwareVersion == "1.03.005");
+
+            Assert.Equal(FirmwareUpdateViewModel.FirmwareUpdateStatus.UploadConfigurationFinished, update.Status);
+            // Reported at chunks 0, 10 and 20 of 25.
+            Assert.Equal(80, update.Progress);
+            Assert.Equal(image, controller.Image);
+            Assert.Equal(new byte[] { 1, 3, 5 }, controller.Firmware);
+            // The link the end of the upload dropped is made again, the settings written back, then
+            // the address read as the new firmware gives it.
+            var afterReboot = controller.Received.Skip(controller.Received.LastIndexOf("FWC") + 1).ToList();
+            Assert.True(InOrder(afterReboot, "R26", "CLA", "STA", "W20", "W28", "APL", "R22", "RBA"), string.Join(" ", afterReboot));
+            Assert.Equal("D02EAB102011", stored.FindDeviceByBleId(controller.Id).DeviceAddress);
+
+            await ((IMvxAsyncCommand)update.GoBackCommand).ExecuteAsync();
+            await updating;
+            Assert.DoesNotContain(details.AdditionalActions, x => x.Type == DeviceDetailsConfigurationActionType.FirmwareUpdateAvailable);
+            await details.OnBackPressed();
+            await opening;
+        }
+
+        [Theory]
+        [InlineData(ControllerError.InvalidPin, nameof(StringRes.PinInvalid), 1)]
+        [InlineData(ControllerError.UnresolvedAlarmPresent, nameof(StringRes.UnresolvedAlarmPresent), 4)]
+        [InlineData(ControllerError.SequenceError, nameof(StringRes.ChunkSendFailed), 1)]
+        public async Task A_refused_update_is_tried_as_often_as_the_answer_allows_then_alerts_and_closes_with_false(ControllerError answer, string message, int starts)
+        {
+            var controller = new SimulatedController(1);
+            if (answer == ControllerError.UnresolvedAlarmPresent)
+            {
+                controller.LowLevel = 0;
+            }
+            if (answer == ControllerError.SequenceError)
+            {
+                // Chunk 3 reaches the controller twice.
+                var chunk = controller.Handlers["FWC"];
+                controller.Handlers["FWC"] = payload =>
+                {
+                    if (payload.Length > 2 && BitConverter.ToUInt16(payload, 0) == 3)
+                    {
+                        chunk(payload);
+                    }
+                    return chunk(payload);
+                };
+            }
+
+            var closed = await OpenUpdate(controller, answer == ControllerError.InvalidPin ? "9999" : controller.Pin, 25);
+
+            Assert.False(await closed.WaitAsync(TimeSpan.FromSeconds(30)));
+            Assert.Equal(Text(message), _host.Dialogs.Alerts.Last());
+            Assert.Equal(starts, controller.Received.Count(x => x == "FWS"));
+            Assert.Null(controller.Image);
+            Assert.Equal(new byte[] { 1, 3, 4 }, controller.Firmware);
+        }
+
+        [Fact]
+        public async Task An_update_already_started_is_cancelled_and_started_again_and_back_asks_then_cancels_it()
+        {
+            // Left open by an earlier upload.
+            var controller = new SimulatedController(1) { Upload = new List<byte>() };
+            var closed = await OpenUpdate(controller, controller.Pin, 400);
+            var update = await Shown<FirmwareUpdateViewModel>();
+            await Until(() => controller.Received.LastIndexOf("FWS") > controller.Received.IndexOf("FWS") && controller.Upload?.Count > 0);
+
+            _host.Dialogs.ConfirmAnswers.Enqueue(false);
+            Assert.True(await update.OnBackPressed());
+            Assert.False(closed.IsCompleted);
+            _host.Dialogs.ConfirmAnswers.Enqueue(true);
+            await update.OnBackPressed();
+
+            Assert.False(await closed.WaitAsync(TimeSpan.FromSeconds(30)));
+            await Until(() => controller.Upload == null);
+            Assert.True(InOrder(controller.Received, "CLA", "FWS", "FWC", "CLA", "FWS", "FWC"));
+            Assert.Null(controller.Image);
+            Assert.Equal(new byte[] { 1, 3, 4 }, controller.Firmware);
+        }
+    }
+}
