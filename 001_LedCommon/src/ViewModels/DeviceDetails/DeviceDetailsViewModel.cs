@@ -524,7 +524,7 @@ namespace Led.Common.ViewModels.DeviceDetails
                 // Polling resumes 2000 ms after the command. With ConfigureAwait(false), the lines
                 // after this may run off the UI thread.
                 await Task.Delay(ReadStatusDelay).ConfigureAwait(false);
-                item.IsRunning = true;
+                item.Enabled = true;
                 StartReadStatusAfterCommand();
             }
         }));
