@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using AutoMapper;
 using Led.Common.Interfaces;
 using Led.Common.Model.Manager;
 using Led.Common.Resources;
@@ -10,67 +8,19 @@ using Led.Common.ViewModels.DeviceDetails;
 using Led.Common.ViewModels.Devices;
 using Led.Common.ViewModels.EditConfiguration;
 using Led.Common.ViewModels.Guide;
-using Led.Example;
 using MvvmCross;
 using MvvmCross.Commands;
 using MvvmCross.Navigation;
-using Plugin.BLE;
 using Plugin.BLE.Abstractions.Contracts;
 using Stubs;
 using Xunit;
 
 namespace Led.Common.Tests
 {
-    /// <summary>
-    /// The dashboard's jobs against simulated controllers. Scans are cut to 300 ms. After each
-    /// test its controllers leave range, its screens are closed (which stops their timers), and the
-    /// flows and the scan it started are waited for, so that nothing of it meets the next test's
-    /// controllers.
-    /// </summary>
-    public class DashboardTests : IAsyncLifetime
+    /// <summary>The dashboard's jobs against simulated controllers.</summary>
+    public class DashboardTests : HostTests
     {
-        static readonly StubBluetoothLE Bluetooth = (StubBluetoothLE)CrossBluetoothLE.Current;
-        readonly List<SimulatedController> _inRange = new List<SimulatedController>();
-        readonly List<Task> _flows = new List<Task>();
-        HostSetup _host;
-
-        public async Task InitializeAsync()
-        {
-            Bluetooth.Adapter.ScanLength = 300;
-            await Until(() => !Bluetooth.Adapter.IsScanning);
-        }
-
-        public async Task DisposeAsync()
-        {
-            foreach (var controller in _inRange)
-            {
-                Bluetooth.Adapter.RemoveDevice(controller);
-            }
-            Bluetooth.SetState(BluetoothState.On);
-            foreach (var viewModel in _host?.Presenter.Stack.Reverse().ToList() ?? new List<MvvmCross.ViewModels.IMvxViewModel>())
-            {
-                await _host.Presenter.Close(viewModel);
-            }
-            await Task.WhenAny(Task.WhenAll(_flows), Task.Delay(5000));
-            await Until(() => !Bluetooth.Adapter.IsScanning);
-            Bluetooth.Adapter.ScanLength = null;
-        }
-
-        /// <summary>A flow that waits on screens; the test awaits it, or DisposeAsync does.</summary>
-        Task Flow(Task flow)
-        {
-            _flows.Add(flow);
-            return flow;
-        }
-
         SimulatedController InRange(int number) => InRange(new SimulatedController(number));
-
-        SimulatedController InRange(SimulatedController controller)
-        {
-            _inRange.Add(controller);
-            Bluetooth.Adapter.AddDevice(controller);
-            return controller;
-        }
 
         async Task<MyDevicesViewModel> Start(string dataFolder = null)
         {
@@ -78,54 +28,11 @@ namespace Led.Common.Tests
             return Assert.IsType<MyDevicesViewModel>(_host.Presenter.Top);
         }
 
-        static async Task Until(Func<bool> condition, int timeoutMs = 15000)
-        {
-            var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-            while (!condition() && DateTime.UtcNow < end)
-            {
-                await Task.Delay(50);
-            }
-            Assert.True(condition());
-        }
-
-        static string AddressOf(SimulatedController controller) => string.Concat(controller.Address.Select(x => x.ToString("X")));
-
-        static DeviceModel Remembered(SimulatedController controller, Guid? bleId = null) => new DeviceModel
-        {
-            BleId = bleId ?? controller.Id,
-            DeviceAddress = AddressOf(controller),
-            Name = controller.FriendlyName,
-            FirmwareVersion = "1.03.004",
-            PinCode = controller.Pin,
-            IsRemember = true,
-            DeviceAddressUpdated = true
-        };
-
         /// <summary>
         /// Saves the devices, with the default settings as their configuration "Stored", then starts
         /// the app again over the same data folder.
         /// </summary>
-        async Task<MyDevicesViewModel> RestartWith(params DeviceModel[] devices)
-        {
-            var dataFolder = TestHost.NewDataFolder();
-            // Left on the terms of use, where nothing scans yet.
-            await new HostSetup(dataFolder).Start();
-            var configuration = Mapper.Map<ShortcutConfigurationModel>(Mvx.IoCProvider.Resolve<IConfigurationManager>().GetDefaultDeviceConfiguration());
-            configuration.ConfigurationId = Guid.NewGuid();
-            configuration.ConfigurationName = "Stored";
-            foreach (var device in devices)
-            {
-                device.Configuration = configuration;
-                Mvx.IoCProvider.Resolve<IDeviceDbService>().SaveOrUpdateDevice(device);
-            }
-            return await Start(dataFolder);
-        }
-
-        async Task<T> Shown<T>()
-        {
-            await Until(() => _host.Presenter.Top is T);
-            return (T)_host.Presenter.Top;
-        }
+        async Task<MyDevicesViewModel> RestartWith(params DeviceModel[] devices) => await Start(await StartOnTermsOfUse(devices));
 
         /// <summary>Takes the first choice on each page of the guide, then names both.</summary>
         async Task RunGuide(string configurationName, string deviceName)
@@ -153,8 +60,6 @@ namespace Led.Common.Tests
                 await Until(() => _host.Presenter.Top != page);
             }
         }
-
-        static string Text(string key) => StringRes.ResourceManager.GetString(key, StringRes.Culture);
 
         [Fact]
         public async Task Scan_sorts_controllers_into_new_online_and_offline_and_binds_an_imported_record()
@@ -185,7 +90,7 @@ namespace Led.Common.Tests
             await Until(() => myDevices.NewDevices.Any(x => x.DisplayName != null));
             _host.Dialogs.ActionSheetAnswers.Enqueue(StringRes.BasicSetup);
 
-            var adding = Flow(myDevices.AddDeviceCommand.ExecuteAsync(myDevices.NewDevices.Single()));
+            var adding = myDevices.AddDeviceCommand.ExecuteAsync(myDevices.NewDevices.Single());
             var enterPin = await Shown<EnterPinViewModel>();
             enterPin.PinCode = "9999";
             await ((IMvxAsyncCommand)enterPin.ConfirmPinCommand).ExecuteAsync();
@@ -220,7 +125,7 @@ namespace Led.Common.Tests
             _host.Dialogs.ActionSheetAnswers.Enqueue(Text(option));
             _host.Dialogs.PromptAnswers.Enqueue("Settings of " + deviceName);
 
-            var adding = Flow(myDevices.AddDeviceCommand.ExecuteAsync(myDevices.NewDevices.Single()));
+            var adding = myDevices.AddDeviceCommand.ExecuteAsync(myDevices.NewDevices.Single());
             var settings = await Shown<EditDeviceConfigurationViewModel>();
             settings.PageTitle = deviceName;
             await ((IMvxAsyncCommand)settings.SaveOrEditCommand).ExecuteAsync();
@@ -250,7 +155,7 @@ namespace Led.Common.Tests
             InRange(controller);
             await Until(() => myDevices.OnlineDevices.Devices.Any(x => x.IsConfigurationMismatch));
 
-            var opening = Flow(myDevices.OnlineDevices.KnownDeviceClickCommand.ExecuteAsync(myDevices.OnlineDevices.Devices.Single()));
+            var opening = myDevices.OnlineDevices.KnownDeviceClickCommand.ExecuteAsync(myDevices.OnlineDevices.Devices.Single());
             var compare = await Shown<CompareDeviceConfigurationViewModel>();
             var details = _host.Presenter.Stack.OfType<DeviceDetailsViewModel>().Single();
             Assert.Equal("Renamed", details.PageTitle);
@@ -274,7 +179,7 @@ namespace Led.Common.Tests
             var myDevices = await RestartWith(Remembered(controller));
             var item = Assert.Single(myDevices.OfflineDevices.Devices);
 
-            var opening = Flow(myDevices.OfflineDevices.KnownDeviceClickCommand.ExecuteAsync(item));
+            var opening = myDevices.OfflineDevices.KnownDeviceClickCommand.ExecuteAsync(item);
             var details = await Shown<DeviceDetailsViewModel>();
             Assert.Equal(("Pump 1", false), (details.PageTitle, details.IsOnline));
             Assert.Equal("Stored", details.AdditionalActions.First().Value);

@@ -4,21 +4,17 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using AutoMapper;
 using Led.Common.ControllerProcess;
 using Led.Common.Converters;
 using Led.Common.Enums;
 using Led.Common.Helper;
 using Led.Common.Interfaces;
 using Led.Common.Model.Diagnostics;
-using Led.Common.Model.Manager;
 using Led.Common.Resources;
 using Led.Common.ViewModels.DeviceDetails;
 using Led.Common.ViewModels.Devices;
 using Led.Common.ViewModels.Logs;
-using Led.Example;
 using MvvmCross;
-using Plugin.BLE;
 using Stubs;
 using Xamarin.Essentials;
 using Xunit;
@@ -27,60 +23,15 @@ namespace Led.Common.Tests
 {
     /// <summary>
     /// Diagnostics of a remembered controller, opened as the user does: My devices, the online
-    /// device, its Diagnostics action. After each test the controller leaves range and the screens
-    /// are closed.
+    /// device, its Diagnostics action.
     /// </summary>
-    public class DiagnosticsTests : IAsyncLifetime
+    public class DiagnosticsTests : HostTests
     {
-        static readonly StubBluetoothLE Bluetooth = (StubBluetoothLE)CrossBluetoothLE.Current;
         readonly SimulatedController _controller = new SimulatedController(1);
-        HostSetup _host;
-        Task _opening;
 
         static IDiagnosticsDbService Db => Mvx.IoCProvider.Resolve<IDiagnosticsDbService>();
 
-        string Address => string.Concat(_controller.Address.Select(x => x.ToString("X")));
-
-        public async Task InitializeAsync()
-        {
-            Bluetooth.Adapter.ScanLength = 300;
-            await Until(() => !Bluetooth.Adapter.IsScanning);
-        }
-
-        /// <summary>
-        /// Back to the device details and from them, so that the flow that opened them ends while My
-        /// devices is shown (it restarts the scan only there), then the rest closed.
-        /// </summary>
-        public async Task DisposeAsync()
-        {
-            var details = _host?.Presenter.Stack.OfType<DeviceDetailsViewModel>().SingleOrDefault();
-            while (details != null && _host.Presenter.Top != details)
-            {
-                await _host.Presenter.Close(_host.Presenter.Top);
-            }
-            if (details != null)
-            {
-                await details.OnBackPressed();
-            }
-            await Task.WhenAny(_opening ?? Task.CompletedTask, Task.Delay(5000));
-            foreach (var viewModel in _host?.Presenter.Stack.Reverse().ToList() ?? new List<MvvmCross.ViewModels.IMvxViewModel>())
-            {
-                await _host.Presenter.Close(viewModel);
-            }
-            Bluetooth.Adapter.RemoveDevice(_controller);
-            await Until(() => !Bluetooth.Adapter.IsScanning);
-            Bluetooth.Adapter.ScanLength = null;
-        }
-
-        static async Task Until(Func<bool> condition, int timeoutMs = 15000)
-        {
-            var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-            while (!condition() && DateTime.UtcNow < end)
-            {
-                await Task.Delay(20);
-            }
-            Assert.True(condition());
-        }
+        string Address => AddressOf(_controller);
 
         /// <summary>
         /// Remembers the controller (with the stored PIN given) in a new data folder, sets the
@@ -88,22 +39,9 @@ namespace Led.Common.Tests
         /// </summary>
         async Task<DiagnosticsViewModel> OpenDiagnostics(string storedPin = "1234", MeasurementSystem units = MeasurementSystem.US)
         {
-            var dataFolder = TestHost.NewDataFolder();
-            await new HostSetup(dataFolder).Start();
-            var configuration = Mapper.Map<ShortcutConfigurationModel>(Mvx.IoCProvider.Resolve<IConfigurationManager>().GetDefaultDeviceConfiguration());
-            configuration.ConfigurationId = Guid.NewGuid();
-            configuration.ConfigurationName = "Stored";
-            Mvx.IoCProvider.Resolve<IDeviceDbService>().SaveOrUpdateDevice(new DeviceModel
-            {
-                BleId = _controller.Id,
-                DeviceAddress = Address,
-                Name = _controller.FriendlyName,
-                FirmwareVersion = "1.03.004",
-                PinCode = storedPin,
-                IsRemember = true,
-                DeviceAddressUpdated = true,
-                Configuration = configuration
-            });
+            var device = Remembered(_controller);
+            device.PinCode = storedPin;
+            var dataFolder = await StartOnTermsOfUse(device);
             var settings = Mvx.IoCProvider.Resolve<ICommonDbService>().GetSettings();
             settings.MeasurementSystem = units;
             settings.TermsOfUseShown = true;
@@ -111,12 +49,11 @@ namespace Led.Common.Tests
 
             _host = await TestHost.StartOnMyDevices(dataFolder);
             var myDevices = Assert.IsType<MyDevicesViewModel>(_host.Presenter.Top);
-            Bluetooth.Adapter.AddDevice(_controller);
+            InRange(_controller);
             // Online, and the status refresh after the scan has let it go.
             await Until(() => myDevices.OnlineDevices.Devices.Count == 1 && _controller.Received.Contains("RS1") && !Bluetooth.Adapter.ConnectedDevices.Any());
-            _opening = myDevices.OnlineDevices.KnownDeviceClickCommand.ExecuteAsync(myDevices.OnlineDevices.Devices.Single());
-            await Until(() => _host.Presenter.Top is DeviceDetailsViewModel);
-            var details = (DeviceDetailsViewModel)_host.Presenter.Top;
+            _ = myDevices.OnlineDevices.KnownDeviceClickCommand.ExecuteAsync(myDevices.OnlineDevices.Devices.Single());
+            var details = await Shown<DeviceDetailsViewModel>();
             await details.DeviceActionClickCommand.ExecuteAsync(details.DeviceActions.Single(x => x.Type == DeviceDetailsActionType.Diagnostics));
             var diagnostics = Assert.IsType<DiagnosticsViewModel>(_host.Presenter.Top);
             await diagnostics.ShowInitialViewModels();
@@ -133,8 +70,6 @@ namespace Led.Common.Tests
             _controller.Log(eventId, type, value);
             _controller.ClockOffset = TimeSpan.Zero;
         }
-
-        static string Text(string key) => StringRes.ResourceManager.GetString(key, StringRes.Culture);
 
         static float Hours(uint seconds) => (float)Math.Round((decimal)(seconds / 3600f), 1);
 

@@ -3,19 +3,15 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using AutoMapper;
 using Led.Common.Interfaces;
 using Led.Common.Model.Ble;
-using Led.Common.Model.Manager;
 using Led.Common.Resources;
 using Led.Common.ViewModels.DeviceDetails;
 using Led.Common.ViewModels.Devices;
 using Led.Common.ViewModels.FirmwareUpdate;
-using Led.Example;
 using MvvmCross;
 using MvvmCross.Commands;
 using MvvmCross.Navigation;
-using Plugin.BLE;
 using Stubs;
 using Xunit;
 
@@ -24,64 +20,9 @@ namespace Led.Common.Tests
     /// <summary>
     /// The firmware update against a simulated controller, with the image stored as the start-up
     /// fetch stores it (version 1.03.005, its first bytes 1, 3, 5 as the controller reads them).
-    /// After each test its controllers leave range and its screens are closed.
     /// </summary>
-    public class FirmwareUpdateTests : IAsyncLifetime
+    public class FirmwareUpdateTests : HostTests
     {
-        static readonly StubBluetoothLE Bluetooth = (StubBluetoothLE)CrossBluetoothLE.Current;
-        readonly List<SimulatedController> _inRange = new List<SimulatedController>();
-        readonly List<Task> _flows = new List<Task>();
-        HostSetup _host;
-
-        public async Task InitializeAsync()
-        {
-            Bluetooth.Adapter.ScanLength = 300;
-            await Until(() => !Bluetooth.Adapter.IsScanning);
-        }
-
-        public async Task DisposeAsync()
-        {
-            foreach (var controller in _inRange)
-            {
-                Bluetooth.Adapter.RemoveDevice(controller);
-            }
-            foreach (var viewModel in _host?.Presenter.Stack.Reverse().ToList() ?? new List<MvvmCross.ViewModels.IMvxViewModel>())
-            {
-                await _host.Presenter.Close(viewModel);
-            }
-            await Task.WhenAny(Task.WhenAll(_flows), Task.Delay(5000));
-            await Until(() => !Bluetooth.Adapter.IsScanning);
-            Bluetooth.Adapter.ScanLength = null;
-        }
-
-        Task<T> Flow<T>(Task<T> flow)
-        {
-            _flows.Add(flow);
-            return flow;
-        }
-
-        Task Flow(Task flow)
-        {
-            _flows.Add(flow);
-            return flow;
-        }
-
-        static async Task Until(Func<bool> condition, int timeoutMs = 15000)
-        {
-            var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-            while (!condition() && DateTime.UtcNow < end)
-            {
-                await Task.Delay(20);
-            }
-            Assert.True(condition());
-        }
-
-        async Task<T> Shown<T>()
-        {
-            await Until(() => _host.Presenter.Top is T);
-            return (T)_host.Presenter.Top;
-        }
-
         /// <summary>Whether the commands come in this order, others (of other screens) between them.</summary>
         static bool InOrder(IEnumerable<string> received, params string[] commands)
         {
@@ -96,8 +37,6 @@ namespace Led.Common.Tests
             return next == commands.Length;
         }
 
-        static string Text(string key) => StringRes.ResourceManager.GetString(key, StringRes.Culture);
-
         /// <summary>An image of that many 128-byte chunks, the last one short, starting with its version.</summary>
         static byte[] Image(int chunks) => new byte[] { 1, 3, 5 }.Concat(Enumerable.Range(0, chunks * 128 - 31).Select(x => (byte)(x % 251 + 1))).ToArray();
 
@@ -108,26 +47,12 @@ namespace Led.Common.Tests
         /// </summary>
         async Task<string> Stored(SimulatedController controller, byte[] image)
         {
-            var dataFolder = TestHost.NewDataFolder();
-            _host = new HostSetup(dataFolder);
-            await _host.Start();
+            var device = Remembered(controller);
+            device.DeviceAddress = controller.Id.ToString().Split('-').Last();
+            device.FirmwareVersion = "1.03.003";
+            var dataFolder = await StartOnTermsOfUse(device);
             Mvx.IoCProvider.Resolve<ICommonDbService>().UpdateFirmware(FirmwareVersion.FromString("1.03.005"), image);
-            var configuration = Mapper.Map<ShortcutConfigurationModel>(Mvx.IoCProvider.Resolve<IConfigurationManager>().GetDefaultDeviceConfiguration());
-            configuration.ConfigurationId = Guid.NewGuid();
-            configuration.ConfigurationName = "Stored";
-            Mvx.IoCProvider.Resolve<IDeviceDbService>().SaveOrUpdateDevice(new DeviceModel
-            {
-                BleId = controller.Id,
-                DeviceAddress = controller.Id.ToString().Split('-').Last(),
-                Name = controller.FriendlyName,
-                FirmwareVersion = "1.03.003",
-                PinCode = controller.Pin,
-                IsRemember = true,
-                DeviceAddressUpdated = true,
-                Configuration = configuration
-            });
-            _inRange.Add(controller);
-            Bluetooth.Adapter.AddDevice(controller);
+            InRange(controller);
             return dataFolder;
         }
 
@@ -139,14 +64,14 @@ namespace Led.Common.Tests
         {
             await Stored(controller, Image(chunks));
             var deviceService = await Mvx.IoCProvider.Resolve<IBleService>().Connect(controller.Id, CancellationToken.None);
-            return Flow(Mvx.IoCProvider.Resolve<IMvxNavigationService>().Navigate<FirmwareUpdateViewModel, FirmwareUpdateParameter, bool>(
+            return Mvx.IoCProvider.Resolve<IMvxNavigationService>().Navigate<FirmwareUpdateViewModel, FirmwareUpdateParameter, bool>(
                 new FirmwareUpdateParameter(deviceService)
                 {
                     BleId = controller.Id,
                     DeviceName = controller.FriendlyName,
                     PinCode = pin,
                     DeviceAddress = controller.Id.ToString().Split('-').Last()
-                }));
+                });
         }
 
         [Fact]
@@ -158,12 +83,12 @@ namespace Led.Common.Tests
             _host = await TestHost.StartOnMyDevices(dataFolder);
             var myDevices = Assert.IsType<MyDevicesViewModel>(_host.Presenter.Top);
             await Until(() => myDevices.OnlineDevices.Devices.Count == 1);
-            var opening = Flow(myDevices.OnlineDevices.KnownDeviceClickCommand.ExecuteAsync(myDevices.OnlineDevices.Devices.Single()));
+            var opening = myDevices.OnlineDevices.KnownDeviceClickCommand.ExecuteAsync(myDevices.OnlineDevices.Devices.Single());
             var details = await Shown<DeviceDetailsViewModel>();
             var offer = details.AdditionalActions.Single(x => x.Type == DeviceDetailsConfigurationActionType.FirmwareUpdateAvailable);
             Assert.Equal("1.03.005", offer.Value);
 
-            var updating = Flow(details.AdditionalActionClickCommand.ExecuteAsync(offer));
+            var updating = details.AdditionalActionClickCommand.ExecuteAsync(offer);
             var enterPin = await Shown<EnterPinViewModel>();
             enterPin.PinCode = controller.Pin;
             await ((IMvxAsyncCommand)enterPin.ConfirmPinCommand).ExecuteAsync();

@@ -15,7 +15,6 @@ using Led.Example;
 using MvvmCross;
 using MvvmCross.Navigation;
 using Newtonsoft.Json.Linq;
-using Plugin.BLE;
 using Stubs;
 using Xunit;
 
@@ -43,57 +42,10 @@ namespace Led.Common.Tests
         }
     }
 
-    /// <summary>
-    /// Scans are cut to 300 ms. After each test, and before each new start, the screens are closed,
-    /// which stops their scans.
-    /// </summary>
-    public class UsageDataTests : IDisposable
+    /// <summary>The usage data: its counters, their report at start and the history posted.</summary>
+    public class UsageDataTests : HostTests
     {
-        readonly List<HostSetup> _hosts = new List<HostSetup>();
-
-        public UsageDataTests()
-        {
-            Adapter.ScanLength = 300;
-        }
-
         static IDataUsageDbService Db => Mvx.IoCProvider.Resolve<IDataUsageDbService>();
-
-        static StubAdapter Adapter => ((StubBluetoothLE)CrossBluetoothLE.Current).Adapter;
-
-        static async Task Until(Func<bool> condition)
-        {
-            for (var i = 0; i < 1000 && !condition(); i++)
-            {
-                await Task.Delay(10);
-            }
-            Assert.True(condition());
-        }
-
-        /// <summary>Closes the screens of the earlier start, as the end of its process would, and starts again.</summary>
-        async Task<HostSetup> Start(string dataFolder = null)
-        {
-            CloseScreens();
-            var host = await TestHost.StartOnMyDevices(dataFolder);
-            _hosts.Add(host);
-            return host;
-        }
-
-        public void Dispose()
-        {
-            CloseScreens();
-            Adapter.ScanLength = null;
-        }
-
-        void CloseScreens()
-        {
-            foreach (var host in _hosts)
-            {
-                foreach (var viewModel in host.Presenter.Stack.Reverse().ToList())
-                {
-                    host.Presenter.Close(viewModel);
-                }
-            }
-        }
 
         [Fact]
         public async Task At_start_the_counters_go_to_analytics_are_cleared_the_kept_history_is_sent_and_the_launch_counted()
@@ -101,13 +53,13 @@ namespace Led.Common.Tests
             using (var server = new UsageServer())
             {
                 var dataFolder = TestHost.NewDataFolder();
-                await Start(dataFolder);
+                await TestHost.StartOnMyDevices(dataFolder);
                 Assert.Equal(1, Db.GetUsageData().AppLaunchCount);
                 Db.MetricsRefreshCount(2);
                 Db.AddUsageDataHistory(new UsageDataHistoryModel { Id = "a1b2c3d4e5f6", Events = new Dictionary<string, EventNetModel>() });
 
                 AnalyticsService.Events.Clear();
-                await Start(dataFolder);
+                await TestHost.StartOnMyDevices(dataFolder);
                 await Until(() => Db.GetUsageData().AppLaunchCount == 1 && Db.GetUsageDataHistory().Count == 0);
 
                 var sent = Assert.Single(AnalyticsService.Events);
@@ -126,7 +78,7 @@ namespace Led.Common.Tests
         {
             using (var server = new UsageServer())
             {
-                await Start();
+                await TestHost.StartOnMyDevices();
                 var service = Mvx.IoCProvider.Resolve<IUsageDataRemoteService>();
                 var configuration = Mvx.IoCProvider.Resolve<IConfigurationManager>().GetDefaultDeviceConfiguration();
                 UsageDataHistoryModel Report(string name, Dictionary<int, MetricNetModel> metrics = null, Dictionary<string, EventNetModel> events = null, Dictionary<string, string> configs = null)
@@ -169,71 +121,44 @@ namespace Led.Common.Tests
         public async Task Counters_grow_with_connections_time_connected_time_on_screens_and_refreshes()
         {
             var controller = new SimulatedController(1);
-            try
+            // Known before My devices first appears, past the terms of use of a first start.
+            await StartOnTermsOfUse(Remembered(controller));
+            var presenter = _host.Presenter;
+            InRange(controller);
+            ((TermsOfUseViewModel)presenter.Top).ConnectCommand.Execute();
+            var myDevices = (MyDevicesViewModel)presenter.Top;
+            // Online, and the status refresh that follows each scan has read it and let it go.
+            await Until(() => myDevices.OnlineDevices.Devices.Count == 1 && controller.Received.Contains("RS1") && !Bluetooth.Adapter.ConnectedDevices.Any());
+            var connections = Db.GetUsageData().ConnectionsToDevicesCount;
+            var opening = myDevices.OnlineDevices.KnownDeviceClickCommand.ExecuteAsync(myDevices.OnlineDevices.Devices.Single());
+            await Until(() => presenter.Top is DeviceDetailsViewModel);
+            var details = (DeviceDetailsViewModel)presenter.Top;
+            Assert.Equal(connections + 1, Db.GetUsageData().ConnectionsToDevicesCount);
+
+            await Task.Delay(1050);
+            await details.DeviceActionClickCommand.ExecuteAsync(details.DeviceActions.Single(x => x.Type == DeviceDetailsActionType.Diagnostics));
+            Assert.True(Db.GetUsageData().DeviceDetailsScreenTimeSpent >= 1);
+            var diagnostics = presenter.Stack.OfType<DiagnosticsViewModel>().Single();
+            await diagnostics.ShowInitialViewModels();
+            await diagnostics.UpdateCommand.ExecuteAsync();
+            diagnostics.ItemIndex = 1;
+            await diagnostics.UpdateCommand.ExecuteAsync();
+            Assert.Equal((1, 1), (Db.GetUsageData().MetricsRefreshCount, Db.GetUsageData().EventLogRefreshCount));
+            while (presenter.Top != details)
             {
-                // Known before My devices first appears, past the terms of use of a first start.
-                var host = new HostSetup(TestHost.NewDataFolder());
-                _hosts.Add(host);
-                await host.Start();
-                var presenter = host.Presenter;
-                var configuration = AutoMapper.Mapper.Map<ShortcutConfigurationModel>(Mvx.IoCProvider.Resolve<IConfigurationManager>().GetDefaultDeviceConfiguration());
-                configuration.ConfigurationId = Guid.NewGuid();
-                configuration.ConfigurationName = "Stored";
-                Mvx.IoCProvider.Resolve<IDeviceDbService>().SaveOrUpdateDevice(new DeviceModel
-                {
-                    BleId = controller.Id,
-                    DeviceAddress = string.Concat(controller.Address.Select(x => x.ToString("X"))),
-                    Name = controller.FriendlyName,
-                    FirmwareVersion = "1.03.004",
-                    PinCode = controller.Pin,
-                    IsRemember = true,
-                    DeviceAddressUpdated = true,
-                    Configuration = configuration
-                });
-                // A scan that an earlier test's My devices started as it closed would take the
-                // controller too.
-                await Adapter.StopScanningForDevicesAsync();
-                await Until(() => !Adapter.IsScanning);
-                Adapter.AddDevice(controller);
-                ((TermsOfUseViewModel)presenter.Top).ConnectCommand.Execute();
-                var myDevices = (MyDevicesViewModel)presenter.Top;
-                // Online, and the status refresh that follows each scan has read it and let it go.
-                await Until(() => myDevices.OnlineDevices.Devices.Count == 1 && controller.Received.Contains("RS1") && !Adapter.ConnectedDevices.Any());
-                var connections = Db.GetUsageData().ConnectionsToDevicesCount;
-                var opening = myDevices.OnlineDevices.KnownDeviceClickCommand.ExecuteAsync(myDevices.OnlineDevices.Devices.Single());
-                await Until(() => presenter.Top is DeviceDetailsViewModel);
-                var details = (DeviceDetailsViewModel)presenter.Top;
-                Assert.Equal(connections + 1, Db.GetUsageData().ConnectionsToDevicesCount);
-
-                await Task.Delay(1050);
-                await details.DeviceActionClickCommand.ExecuteAsync(details.DeviceActions.Single(x => x.Type == DeviceDetailsActionType.Diagnostics));
-                Assert.True(Db.GetUsageData().DeviceDetailsScreenTimeSpent >= 1);
-                var diagnostics = presenter.Stack.OfType<DiagnosticsViewModel>().Single();
-                await diagnostics.ShowInitialViewModels();
-                await diagnostics.UpdateCommand.ExecuteAsync();
-                diagnostics.ItemIndex = 1;
-                await diagnostics.UpdateCommand.ExecuteAsync();
-                Assert.Equal((1, 1), (Db.GetUsageData().MetricsRefreshCount, Db.GetUsageData().EventLogRefreshCount));
-                while (presenter.Top != details)
-                {
-                    await presenter.Close(presenter.Top);
-                }
-
-                var editing = details.AdditionalActionClickCommand.ExecuteAsync(details.AdditionalActions.Single(x => x.Type == DeviceDetailsConfigurationActionType.Configuration));
-                await Until(() => presenter.Top is EditDeviceConfigurationViewModel);
-                await Task.Delay(1050);
-                await Mvx.IoCProvider.Resolve<IMvxNavigationService>().Close((EditDeviceConfigurationViewModel)presenter.Top, (EditConfigurationResult)null);
-                await editing;
-                Assert.True(Db.GetUsageData().ConfigurationScreensTimeSpent >= 1);
-
-                await details.OnBackPressed();
-                await opening;
-                await Until(() => Db.GetUsageData().BluetoothConnectionTime >= 2);
+                await presenter.Close(presenter.Top);
             }
-            finally
-            {
-                Adapter.RemoveDevice(controller);
-            }
+
+            var editing = details.AdditionalActionClickCommand.ExecuteAsync(details.AdditionalActions.Single(x => x.Type == DeviceDetailsConfigurationActionType.Configuration));
+            await Until(() => presenter.Top is EditDeviceConfigurationViewModel);
+            await Task.Delay(1050);
+            await Mvx.IoCProvider.Resolve<IMvxNavigationService>().Close((EditDeviceConfigurationViewModel)presenter.Top, (EditConfigurationResult)null);
+            await editing;
+            Assert.True(Db.GetUsageData().ConfigurationScreensTimeSpent >= 1);
+
+            await details.OnBackPressed();
+            await opening;
+            await Until(() => Db.GetUsageData().BluetoothConnectionTime >= 2);
         }
     }
 }
