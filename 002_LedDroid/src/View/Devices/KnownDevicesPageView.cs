@@ -14,8 +14,26 @@ namespace Led.Droid.View.Devices
     /// <summary>
     /// The Online tab of MyDevicesView.
     /// </summary>
-    public class OnlineKnownDevicesPageView : MvxFragment<OnlineKnownDevicesPageViewModel>, IMvxOverridePresentationAttribute
+    public class OnlineKnownDevicesPageView : KnownDevicesPageView<OnlineKnownDevicesPageViewModel>
     {
+        protected override string Title => StringRes.Online;
+    }
+
+    /// <summary>
+    /// The Offline tab of MyDevicesView.
+    /// </summary>
+    public class OfflineKnownDevicesPageView : KnownDevicesPageView<OfflineKnownDevicesPageViewModel>
+    {
+        protected override string Title => StringRes.Offline;
+    }
+
+    /// <summary>
+    /// A tab of MyDevicesView: one list of known devices.
+    /// </summary>
+    public abstract class KnownDevicesPageView<T> : MvxFragment<T>, IMvxOverridePresentationAttribute where T : KnownDevicesPageViewModel
+    {
+        protected abstract string Title { get; }
+
         public override Android.Views.View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
             base.OnCreateView(inflater, container, savedInstanceState);
@@ -24,7 +42,7 @@ namespace Led.Droid.View.Devices
 
         public MvxBasePresentationAttribute PresentationAttribute(MvxViewModelRequest request)
         {
-            return new MvxTabLayoutPresentationAttribute(StringRes.Online, Resource.Id.main_view_pager, Resource.Id.main_tab_layout, null, false, typeof(MyDevicesView));
+            return new MvxTabLayoutPresentationAttribute(Title, Resource.Id.main_view_pager, Resource.Id.main_tab_layout, null, false, typeof(MyDevicesView));
         }
     }
 }
