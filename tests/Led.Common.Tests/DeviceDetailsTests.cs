@@ -1,15 +1,12 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using AutoMapper;
 using Led.Common.ControllerProcess;
 using Led.Common.Enums;
 using Led.Common.Helper;
 using Led.Common.Interfaces;
 using Led.Common.Model;
 using Led.Common.Model.Ble;
-using Led.Common.Model.Manager;
 using Led.Common.Resources;
 using Led.Common.Service;
 using Led.Common.ViewModels;
@@ -18,12 +15,9 @@ using Led.Common.ViewModels.DeviceDetails;
 using Led.Common.ViewModels.Devices;
 using Led.Common.ViewModels.DevicesForConfiguration;
 using Led.Common.ViewModels.EditConfiguration;
-using Led.Example;
 using MvvmCross;
 using MvvmCross.Commands;
 using MvvmCross.Navigation;
-using MvvmCross.ViewModels;
-using Plugin.BLE;
 using Stubs;
 using Xunit;
 
@@ -31,63 +25,14 @@ namespace Led.Common.Tests
 {
     /// <summary>
     /// The device details jobs on a simulated controller, opened from the Online tab of My devices
-    /// (or from a configuration's devices for C6). Scans are cut to 300 ms. After each test its
-    /// controllers leave range and its screens close, which stops the 2 s status poll; a refresh
-    /// that My devices starts as the details close is let run out while scans are still short.
-    /// Each test has a controller of its own number, so that nothing left of a test meets the next
-    /// test's controller.
+    /// (or from a configuration's devices for C6). Each test has a controller of its own number, so
+    /// that nothing left of a test meets the next test's controller.
     /// </summary>
-    public class DeviceDetailsTests : IAsyncLifetime
+    public class DeviceDetailsTests : HostTests
     {
-        static readonly StubBluetoothLE Bluetooth = (StubBluetoothLE)CrossBluetoothLE.Current;
-        readonly List<SimulatedController> _inRange = new List<SimulatedController>();
-        readonly List<Task> _flows = new List<Task>();
         static int _number = 20;
-        HostSetup _host;
-
-        public async Task InitializeAsync()
-        {
-            Bluetooth.Adapter.ScanLength = 300;
-            await Until(() => !Bluetooth.Adapter.IsScanning);
-        }
-
-        public async Task DisposeAsync()
-        {
-            foreach (var controller in _inRange)
-            {
-                Bluetooth.Adapter.RemoveDevice(controller);
-            }
-            foreach (var viewModel in _host?.Presenter.Stack.Reverse().ToList() ?? new List<IMvxViewModel>())
-            {
-                await _host.Presenter.Close(viewModel);
-            }
-            await Task.WhenAny(Task.WhenAll(_flows), Task.Delay(5000));
-            await Task.Delay(200);
-            await Until(() => !Bluetooth.Adapter.IsScanning);
-            Bluetooth.Adapter.ScanLength = null;
-        }
 
         static T Resolve<T>() where T : class => Mvx.IoCProvider.Resolve<T>();
-
-        static string Text(string key) => StringRes.ResourceManager.GetString(key, StringRes.Culture);
-
-        static async Task Until(Func<bool> condition, int timeoutMs = 15000)
-        {
-            var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-            while (!condition() && DateTime.UtcNow < end)
-            {
-                await Task.Delay(50);
-            }
-            Assert.True(condition());
-        }
-
-        async Task<T> Shown<T>()
-        {
-            await Until(() => _host.Presenter.Top is T);
-            return (T)_host.Presenter.Top;
-        }
-
-        static string AddressOf(SimulatedController controller) => string.Concat(controller.Address.Select(x => x.ToString("X")));
 
         static byte[] Uint(uint value) => BitConverter.GetBytes(value);
 
@@ -100,25 +45,11 @@ namespace Led.Common.Tests
         /// </summary>
         async Task<MyDevicesViewModel> StartWith(SimulatedController controller, string storedPin = null)
         {
-            _host = new HostSetup(TestHost.NewDataFolder());
-            await _host.Start();
             // Stored while the terms of use are shown, before My devices reads the known devices.
-            var configuration = Mapper.Map<ShortcutConfigurationModel>(Resolve<IConfigurationManager>().GetDefaultDeviceConfiguration());
-            configuration.ConfigurationId = Guid.NewGuid();
-            configuration.ConfigurationName = "Stored";
-            Resolve<IDeviceDbService>().SaveOrUpdateDevice(new DeviceModel
-            {
-                BleId = controller.Id,
-                DeviceAddress = AddressOf(controller),
-                Name = controller.FriendlyName,
-                FirmwareVersion = "1.03.004",
-                PinCode = storedPin ?? controller.Pin,
-                IsRemember = true,
-                DeviceAddressUpdated = true,
-                Configuration = configuration
-            });
-            _inRange.Add(controller);
-            Bluetooth.Adapter.AddDevice(controller);
+            var device = Remembered(controller);
+            device.PinCode = storedPin ?? controller.Pin;
+            await StartOnTermsOfUse(device);
+            InRange(controller);
             ((TermsOfUseViewModel)_host.Presenter.Top).ConnectCommand.Execute();
             var myDevices = await Shown<MyDevicesViewModel>();
             await Until(() => myDevices.OnlineDevices.Devices.Count == 1 && controller.Received.Contains("RLL")
@@ -130,7 +61,7 @@ namespace Led.Common.Tests
         async Task<DeviceDetailsViewModel> Open(SimulatedController controller, string storedPin = null)
         {
             var myDevices = await StartWith(controller, storedPin);
-            _flows.Add(myDevices.OnlineDevices.KnownDeviceClickCommand.ExecuteAsync(myDevices.OnlineDevices.Devices.Single()));
+            _ = myDevices.OnlineDevices.KnownDeviceClickCommand.ExecuteAsync(myDevices.OnlineDevices.Devices.Single());
             await Until(() => _host.Presenter.Stack.OfType<DeviceDetailsViewModel>().Any());
             return _host.Presenter.Stack.OfType<DeviceDetailsViewModel>().Single();
         }
@@ -224,7 +155,7 @@ namespace Led.Common.Tests
             Assert.Contains(StringRes.DeviceSettingsNotMatch, _host.Dialogs.Alerts);
             var rows = compare.Items.SelectMany(x => x.Rows).ToList();
             Assert.Equal("00:00:45", rows.Single(x => x.Id == "20").ConfigurationMismatchValue);
-            _flows.Add(compare.RowClickCommand.ExecuteAsync(rows.Single(x => x.Type == TemplateFieldType.NextScreen)));
+            _ = compare.RowClickCommand.ExecuteAsync(rows.Single(x => x.Type == TemplateFieldType.NextScreen));
             var advanced = await Shown<CompareAdvancedConfigurationViewModel>();
             Assert.Equal("7", advanced.Items.SelectMany(x => x.Rows).Single(x => x.Id == "30").ConfigurationMismatchValue);
             Assert.All(advanced.Items.SelectMany(x => x.Rows), x => Assert.False(x.IsInEditMode));
@@ -342,7 +273,8 @@ namespace Led.Common.Tests
 
             await details.ClearAlarmCommand.ExecuteAsync();
             Assert.Equal(ControllerState.Idle, controller.Status);
-            await Until(() => !details.IsAlarm);
+            // The actions follow at the end of the tick that found the alarm gone.
+            await Until(() => !details.IsAlarm && details.DeviceActions.All(x => x.Enabled));
             Assert.All(details.DeviceActions, x => Assert.True(x.Enabled));
         }
 
@@ -358,7 +290,7 @@ namespace Led.Common.Tests
             longRun.Fields.Single(x => x.Id == "20").WriteValue("45");
             manager.SaveConfiguration(longRun);
 
-            _flows.Add(details.AdditionalActionClickCommand.ExecuteAsync(details.AdditionalActions.First()));
+            _ = details.AdditionalActionClickCommand.ExecuteAsync(details.AdditionalActions.First());
             var edit = await Shown<EditDeviceConfigurationViewModel>();
             Assert.Equal(("Stored", false, controller.FriendlyName), (edit.ConfigurationName, edit.IsEditMode, edit.PageTitle));
             edit.SelectConfigurationCommand.Execute();
@@ -402,7 +334,7 @@ namespace Led.Common.Tests
             var devices = await Shown<DevicesForConfigurationViewModel>();
             var device = Assert.Single(devices.Devices);
             Assert.Equal(controller.FriendlyName, device.Name);
-            _flows.Add(devices.ShowDeviceCommand.ExecuteAsync(device));
+            _ = devices.ShowDeviceCommand.ExecuteAsync(device);
             var compare = await Shown<CompareDeviceConfigurationViewModel>();
             var details = _host.Presenter.Stack.OfType<DeviceDetailsViewModel>().Single();
             Assert.Equal((controller.FriendlyName, true), (details.PageTitle, details.IsOnline));
