@@ -20,6 +20,7 @@ using MvvmCross;
 using MvvmCross.Navigation;
 using MvvmCross.ViewModels;
 using Xunit;
+using static Led.Common.Tests.TestHost;
 
 namespace Led.Common.Tests
 {
@@ -29,30 +30,15 @@ namespace Led.Common.Tests
     /// </summary>
     public class ConfigurationTests
     {
-        static string Text(string id) => StringRes.ResourceManager.GetString(id, StringRes.Culture);
-
         static T Resolve<T>() where T : class => Mvx.IoCProvider.Resolve<T>();
 
-        static async Task Eventually(Func<bool> condition)
-        {
-            for (var i = 0; i < 200 && !condition(); i++)
-            {
-                await Task.Delay(10);
-            }
-            Assert.True(condition());
-        }
-
-        static async Task<T> WaitForTop<T>(HostSetup host) where T : class, IMvxViewModel
-        {
-            await Eventually(() => host.Presenter.Top is T);
-            return (T)host.Presenter.Top;
-        }
+        static Task Eventually(Func<bool> condition) => Until(condition, 2000);
 
         static async Task<ConfigurationListViewModel> OpenConfigurations(HostSetup host)
         {
             var menu = host.Presenter.Stack.OfType<MenuViewModel>().Single();
             menu.ShowCommand.Execute(menu.MenuItemList.Single(x => x.MenuItem == MenuItems.Configurations));
-            return await WaitForTop<ConfigurationListViewModel>(host);
+            return await Shown<ConfigurationListViewModel>(host, 2000);
         }
 
         /// <summary>A configuration stored as the app stores one: the defaults with some values changed.</summary>
@@ -92,7 +78,7 @@ namespace Led.Common.Tests
 
         static async Task PickFromList(HostSetup host, string displayValue)
         {
-            var editor = await WaitForTop<EditListConfigurationRowViewModel>(host);
+            var editor = await Shown<EditListConfigurationRowViewModel>(host, 2000);
             editor.SelectCommand.Execute(editor.Items.Single(x => x.Name == displayValue));
         }
 
@@ -134,7 +120,7 @@ namespace Led.Common.Tests
             var list = await OpenConfigurations(host);
 
             list.Configurations.Single(x => x.Name == "Alpha").ViewCommand.Execute();
-            var edit = await WaitForTop<EditConfigurationViewModel>(host);
+            var edit = await Shown<EditConfigurationViewModel>(host, 2000);
             Assert.Equal("Alpha", edit.PageTitle);
             Assert.False(edit.IsEditMode);
             Assert.False(Row(edit.Items, "21").CanEdit);
@@ -153,7 +139,7 @@ namespace Led.Common.Tests
             edit.PageTitle = "Alpha 2";
             edit.RowClickCommand.Execute(Row(edit.Items, "21"));
             await PickFromList(host, Text("CfgPumpCycles"));
-            await WaitForTop<EditConfigurationViewModel>(host);
+            await Shown<EditConfigurationViewModel>(host, 2000);
             await Eventually(() => Row(edit.Items, "16") != null);
 
             // Alpha now has Beta's settings: declining the duplicate keeps the screen, accepting saves.
@@ -165,7 +151,7 @@ namespace Led.Common.Tests
             host.Dialogs.ActionSheetAnswers.Enqueue(StringRes.SaveChangesToExisting);
             host.Dialogs.ConfirmAnswers.Enqueue(true);
             edit.SaveOrEditCommand.Execute();
-            await WaitForTop<ConfigurationListViewModel>(host);
+            await Shown<ConfigurationListViewModel>(host, 2000);
             await Eventually(() => list.Configurations.Any(x => x.Name == "Alpha 2"));
             Assert.Equal(Text("CfgPumpCycles"), list.Configurations.Single(x => x.Name == "Alpha 2").EndType);
             Assert.Equal("Alpha 2", Stored(alpha).ConfigurationName);
@@ -174,16 +160,16 @@ namespace Led.Common.Tests
 
             // Save as new under a name already taken asks for another name.
             list.Configurations.Single(x => x.Name == "Beta").EditCommand.Execute();
-            edit = await WaitForTop<EditConfigurationViewModel>(host);
+            edit = await Shown<EditConfigurationViewModel>(host, 2000);
             Assert.True(edit.IsEditMode);
             edit.RowClickCommand.Execute(Row(edit.Items, "14"));
             await PickFromList(host, Text("CfgMachineCount"));
-            await WaitForTop<EditConfigurationViewModel>(host);
+            await Shown<EditConfigurationViewModel>(host, 2000);
             await Eventually(() => Row(edit.Items, "11") != null);
             host.Dialogs.ActionSheetAnswers.Enqueue(StringRes.SaveChangesAsNew);
             host.Dialogs.PromptAnswers.Enqueue("Beta copy");
             edit.SaveOrEditCommand.Execute();
-            await WaitForTop<ConfigurationListViewModel>(host);
+            await Shown<ConfigurationListViewModel>(host, 2000);
             await Eventually(() => list.Configurations.Count == 3);
             Assert.Equal(new[] { "Alpha 2", "Beta", "Beta copy" }, list.Configurations.Select(x => x.Name));
             var copy = list.Configurations.Single(x => x.Name == "Beta copy").Id;
@@ -218,10 +204,10 @@ namespace Led.Common.Tests
 
             // From the configuration's own screen.
             list.Configurations.Single(x => x.Name == "Old").ViewCommand.Execute();
-            var edit = await WaitForTop<EditConfigurationViewModel>(host);
+            var edit = await Shown<EditConfigurationViewModel>(host, 2000);
             host.Dialogs.ConfirmAnswers.Enqueue(true);
             await edit.DeleteConfigurationCommand.ExecuteAsync();
-            await WaitForTop<ConfigurationListViewModel>(host);
+            await Shown<ConfigurationListViewModel>(host, 2000);
             await Eventually(() => list.Configurations.Count == 1);
             Assert.Null(Stored(old));
             Assert.Equal("Used", list.Configurations.Single().Name);
@@ -235,38 +221,38 @@ namespace Led.Common.Tests
 
             host.Dialogs.ActionSheetAnswers.Enqueue(StringRes.BasicSetup);
             list.AddClickCommand.Execute();
-            var start = await WaitForTop<ConfigurationGuidePageChoiceViewModel>(host);
+            var start = await Shown<ConfigurationGuidePageChoiceViewModel>(host, 2000);
             Assert.Equal(new[] { Text("CfgMachineCount"), Text("CfgTimer") }, start.Choices.Select(x => x.Name));
             start.SelectSensorChoice.Execute(start.Choices[0]);
 
-            var machineCount = await WaitForTop<ConfigurationGuidePageListViewModel>(host);
+            var machineCount = await Shown<ConfigurationGuidePageListViewModel>(host, 2000);
             Assert.Equal(Text("CfgMachineCountSettings"), machineCount.PageTitle);
             machineCount.RowClickCommand.Execute(Row(machineCount.Items, "11"));
-            var target = await WaitForTop<EditStringConfigurationRowViewModel>(host);
+            var target = await Shown<EditStringConfigurationRowViewModel>(host, 2000);
             target.Value = "300";
             target.SaveCommand.Execute();
             await Eventually(() => Row(machineCount.Items, "11").DisplayValue == "300");
             machineCount.NextCommand.Execute();
 
-            var end = await WaitForTop<ConfigurationGuidePageChoiceViewModel>(host);
+            var end = await Shown<ConfigurationGuidePageChoiceViewModel>(host, 2000);
             end.SelectSensorChoice.Execute(end.Choices.Single(x => x.Name == Text("CfgPressure")));
             await Eventually(() => host.Presenter.Top != end);
-            var pressureInput = await WaitForTop<ConfigurationGuidePageChoiceViewModel>(host);
+            var pressureInput = await Shown<ConfigurationGuidePageChoiceViewModel>(host, 2000);
             pressureInput.SelectSensorChoice.Execute(pressureInput.Choices.Single(x => x.Name == Text("CfgSensor")));
-            var sensor = await WaitForTop<ConfigurationGuidePageListViewModel>(host);
+            var sensor = await Shown<ConfigurationGuidePageListViewModel>(host, 2000);
             Assert.NotNull(Row(sensor.Items, "17"));
             sensor.NextCommand.Execute();
 
-            var lowLevel = await WaitForTop<ConfigurationGuidePageChoiceViewModel>(host);
+            var lowLevel = await Shown<ConfigurationGuidePageChoiceViewModel>(host, 2000);
             // A paddle needs input 4, which the machine count takes.
             Assert.False(lowLevel.Choices.Single(x => x.Name == Text("CfgPaddle")).Enabled);
             Assert.Equal(StringRes.Input4MachineCount, lowLevel.ErrorDescription);
             lowLevel.SelectSensorChoice.Execute(lowLevel.Choices.Single(x => x.Name == Text("CfgSwitch")));
-            var lowLevelSwitch = await WaitForTop<ConfigurationGuidePageListViewModel>(host);
+            var lowLevelSwitch = await Shown<ConfigurationGuidePageListViewModel>(host, 2000);
             Assert.NotNull(Row(lowLevelSwitch.Items, "LLW"));
             lowLevelSwitch.NextCommand.Execute();
 
-            var complete = await WaitForTop<CompleteConfigurationGuideViewModel>(host);
+            var complete = await Shown<CompleteConfigurationGuideViewModel>(host, 2000);
             complete.ConfigurationName = "";
             await complete.DoneCommand.ExecuteAsync();
             Assert.Equal(StringRes.FieldRequired, complete.ConfigurationNameError);
@@ -281,10 +267,10 @@ namespace Led.Common.Tests
             // Back from each page, down to leaving the guide.
             host.Dialogs.ActionSheetAnswers.Enqueue(StringRes.BasicSetup);
             list.AddClickCommand.Execute();
-            start = await WaitForTop<ConfigurationGuidePageChoiceViewModel>(host);
+            start = await Shown<ConfigurationGuidePageChoiceViewModel>(host, 2000);
             var guide = host.Presenter.Stack.OfType<ConfigurationGuideViewModel>().Last();
             start.SelectSensorChoice.Execute(start.Choices[1]);
-            await WaitForTop<ConfigurationGuidePageListViewModel>(host);
+            await Shown<ConfigurationGuidePageListViewModel>(host, 2000);
             guide.LeftButtonCommand.Execute();
             await Eventually(() => host.Presenter.Top == start);
             guide.LeftButtonCommand.Execute();
@@ -294,9 +280,9 @@ namespace Led.Common.Tests
             // Skip on the first page opens advanced setup over what the guide holds.
             host.Dialogs.ActionSheetAnswers.Enqueue(StringRes.BasicSetup);
             list.AddClickCommand.Execute();
-            start = await WaitForTop<ConfigurationGuidePageChoiceViewModel>(host);
+            start = await Shown<ConfigurationGuidePageChoiceViewModel>(host, 2000);
             start.SkipCommand.Execute();
-            var edit = await WaitForTop<EditConfigurationViewModel>(host);
+            var edit = await Shown<EditConfigurationViewModel>(host, 2000);
             Assert.True(edit.IsEditMode);
             edit.PageTitle = "Skipped first";
             edit.SaveOrEditCommand.Execute();
@@ -305,11 +291,11 @@ namespace Led.Common.Tests
             // Skip later keeps the choices made so far.
             host.Dialogs.ActionSheetAnswers.Enqueue(StringRes.BasicSetup);
             list.AddClickCommand.Execute();
-            start = await WaitForTop<ConfigurationGuidePageChoiceViewModel>(host);
+            start = await Shown<ConfigurationGuidePageChoiceViewModel>(host, 2000);
             start.SelectSensorChoice.Execute(start.Choices[0]);
-            machineCount = await WaitForTop<ConfigurationGuidePageListViewModel>(host);
+            machineCount = await Shown<ConfigurationGuidePageListViewModel>(host, 2000);
             machineCount.SkipCommand.Execute();
-            edit = await WaitForTop<EditConfigurationViewModel>(host);
+            edit = await Shown<EditConfigurationViewModel>(host, 2000);
             Assert.Equal(Text("CfgMachineCount"), Row(edit.Items, "14").DisplayValue);
             edit.PageTitle = "Skipped later";
             edit.SaveOrEditCommand.Execute();
@@ -327,7 +313,7 @@ namespace Led.Common.Tests
 
             // A warning level of 1 leaves no room for an alarm level below it.
             list.Configurations.Single(x => x.Name == "Low warning").EditCommand.Execute();
-            var edit = await WaitForTop<EditConfigurationViewModel>(host);
+            var edit = await Shown<EditConfigurationViewModel>(host, 2000);
             var useAlarmLevel = (ConfigurationRowSwitchItemViewModel)Row(edit.Items, "UseAlarmLevel");
             Assert.False(useAlarmLevel.On);
             useAlarmLevel.On = true;
@@ -335,27 +321,27 @@ namespace Led.Common.Tests
             Assert.Null(Row(edit.Items, "09"));
             host.Dialogs.ConfirmAnswers.Enqueue(true);
             edit.LeftButtonCommand.Execute();
-            await WaitForTop<ConfigurationListViewModel>(host);
+            await Shown<ConfigurationListViewModel>(host, 2000);
             Assert.Equal("0", StoredValue(lowWarning, "09"));
 
             host.Dialogs.ActionSheetAnswers.Enqueue(StringRes.AdvancedSetup);
             list.AddClickCommand.Execute();
-            edit = await WaitForTop<EditConfigurationViewModel>(host);
+            edit = await Shown<EditConfigurationViewModel>(host, 2000);
             Assert.True(edit.IsEditMode);
 
             // List
             edit.RowClickCommand.Execute(Row(edit.Items, "14"));
-            var listEditor = await WaitForTop<EditListConfigurationRowViewModel>(host);
+            var listEditor = await Shown<EditListConfigurationRowViewModel>(host, 2000);
             Assert.Equal(new[] { Text("CfgMachineCount"), Text("CfgTimer") }, listEditor.Items.Select(x => x.Name));
             Assert.True(listEditor.Items[1].Selected);
             listEditor.SelectCommand.Execute(listEditor.Items[0]);
-            await WaitForTop<EditConfigurationViewModel>(host);
+            await Shown<EditConfigurationViewModel>(host, 2000);
             await Eventually(() => Row(edit.Items, "11") != null);
             Assert.Null(Row(edit.Items, "13"));
 
             // Number with a large range: the text editor
             edit.RowClickCommand.Execute(Row(edit.Items, "11"));
-            var stringEditor = await WaitForTop<EditStringConfigurationRowViewModel>(host);
+            var stringEditor = await Shown<EditStringConfigurationRowViewModel>(host, 2000);
             Assert.Equal(1, stringEditor.Min);
             Assert.Equal(9999, stringEditor.Max);
             stringEditor.Value = "0";
@@ -365,7 +351,7 @@ namespace Led.Common.Tests
             Assert.Same(stringEditor, host.Presenter.Top);
             stringEditor.Value = "250";
             stringEditor.SaveCommand.Execute();
-            await WaitForTop<EditConfigurationViewModel>(host);
+            await Shown<EditConfigurationViewModel>(host, 2000);
             await Eventually(() => Row(edit.Items, "11").DisplayValue == "250");
 
             // String number, under the choices that reveal it
@@ -376,31 +362,31 @@ namespace Led.Common.Tests
             await PickFromList(host, Text("CfgSensor"));
             await Eventually(() => Row(edit.Items, "17") != null);
             edit.RowClickCommand.Execute(Row(edit.Items, "17"));
-            stringEditor = await WaitForTop<EditStringConfigurationRowViewModel>(host);
+            stringEditor = await Shown<EditStringConfigurationRowViewModel>(host, 2000);
             Assert.Equal(2, stringEditor.NumbersAfterComma);
             stringEditor.Value = "12.5";
             stringEditor.SaveCommand.Execute();
-            await WaitForTop<EditConfigurationViewModel>(host);
+            await Shown<EditConfigurationViewModel>(host, 2000);
             await Eventually(() => Row(edit.Items, "17").DisplayValue == "12.5");
 
             // Time
             edit.RowClickCommand.Execute(Row(edit.Items, "31"));
-            var timeEditor = await WaitForTop<EditTimeConfigurationRowViewModel>(host);
+            var timeEditor = await Shown<EditTimeConfigurationRowViewModel>(host, 2000);
             Assert.Equal(TimeSpan.FromHours(1), timeEditor.Items.Time);
             timeEditor.Items.Hours = 2;
             timeEditor.Items.Minutes = 30;
             timeEditor.SaveCommand.Execute();
-            await WaitForTop<EditConfigurationViewModel>(host);
+            await Shown<EditConfigurationViewModel>(host, 2000);
             await Eventually(() => Row(edit.Items, "31").DisplayValue == "02:30:00");
 
             // Number with a small range; its minimum follows the alarm level it must stay above
             edit.RowClickCommand.Execute(Row(edit.Items, "05"));
-            var numberEditor = await WaitForTop<EditNumberConfigurationRowViewModel>(host);
+            var numberEditor = await Shown<EditNumberConfigurationRowViewModel>(host, 2000);
             Assert.Equal(11, numberEditor.Min);
             Assert.Equal(100, numberEditor.Max);
             numberEditor.Value = 40;
             numberEditor.SaveCommand.Execute();
-            await WaitForTop<EditConfigurationViewModel>(host);
+            await Shown<EditConfigurationViewModel>(host, 2000);
             await Eventually(() => Row(edit.Items, "05").DisplayValue == "40");
 
             // Switch
@@ -413,31 +399,31 @@ namespace Led.Common.Tests
 
             // Next screen, saved
             edit.RowClickCommand.Execute(Row(edit.Items, "AdvancedSettings"));
-            var advanced = await WaitForTop<EditAdvancedConfigurationViewModel>(host);
+            var advanced = await Shown<EditAdvancedConfigurationViewModel>(host, 2000);
             Assert.Equal(Text("CfgAdvancedSettings"), advanced.PageTitle);
             advanced.RowClickCommand.Execute(Row(advanced.Items, "06"));
-            numberEditor = await WaitForTop<EditNumberConfigurationRowViewModel>(host);
+            numberEditor = await Shown<EditNumberConfigurationRowViewModel>(host, 2000);
             // The warning count stays below the alarm count (5).
             Assert.Equal(4, numberEditor.Max);
             numberEditor.Value = 2;
             numberEditor.SaveCommand.Execute();
-            await WaitForTop<EditAdvancedConfigurationViewModel>(host);
+            await Shown<EditAdvancedConfigurationViewModel>(host, 2000);
             await Eventually(() => Row(advanced.Items, "06").DisplayValue == "2");
             advanced.SaveCommand.Execute();
-            await WaitForTop<EditConfigurationViewModel>(host);
+            await Shown<EditConfigurationViewModel>(host, 2000);
 
             // Next screen, backed out of: its changes stay
             edit.RowClickCommand.Execute(Row(edit.Items, "AdvancedSettings"));
-            advanced = await WaitForTop<EditAdvancedConfigurationViewModel>(host);
+            advanced = await Shown<EditAdvancedConfigurationViewModel>(host, 2000);
             Assert.Equal("2", Row(advanced.Items, "06").DisplayValue);
             ((ConfigurationRowSwitchItemViewModel)Row(advanced.Items, "UseAlarmCountThreshold")).On = false;
             await Eventually(() => Row(advanced.Items, "30") == null);
             advanced.LeftButtonCommand.Execute();
-            await WaitForTop<EditConfigurationViewModel>(host);
+            await Shown<EditConfigurationViewModel>(host, 2000);
 
             edit.PageTitle = "Machine line";
             edit.SaveOrEditCommand.Execute();
-            await WaitForTop<ConfigurationListViewModel>(host);
+            await Shown<ConfigurationListViewModel>(host, 2000);
             await Eventually(() => list.Configurations.Any(x => x.Name == "Machine line"));
             Assert.Equal(new[] { "Low warning", "Machine line" }, list.Configurations.Select(x => x.Name));
             var created = list.Configurations.Single(x => x.Name == "Machine line").Id;
@@ -455,15 +441,15 @@ namespace Led.Common.Tests
 
             var parameter = new EditDeviceConfigurationParameter(manager.GetConfigurationByDeviceId("D1E2F3"), FirmwareVersion.FromString("1.03.004"), false) { FriendlyName = "Pump D1E2F3" };
             var closed = Resolve<IMvxNavigationService>().Navigate<EditDeviceConfigurationViewModel, EditDeviceConfigurationParameter, EditConfigurationResult>(parameter);
-            var edit = await WaitForTop<EditDeviceConfigurationViewModel>(host);
+            var edit = await Shown<EditDeviceConfigurationViewModel>(host, 2000);
             Assert.Equal("Own", edit.ConfigurationName);
             edit.SaveOrEditCommand.Execute();
 
             edit.SelectConfigurationCommand.Execute();
-            var pick = await WaitForTop<SelectableConfigurationListViewModel>(host);
+            var pick = await Shown<SelectableConfigurationListViewModel>(host, 2000);
             Assert.Equal(new[] { "Own", "Pumps" }, pick.Configurations.Select(x => x.Name));
             pick.Configurations.Single(x => x.Name == "Pumps").ViewCommand.Execute();
-            await WaitForTop<EditDeviceConfigurationViewModel>(host);
+            await Shown<EditDeviceConfigurationViewModel>(host, 2000);
             await Eventually(() => edit.ConfigurationName == "Pumps");
             Assert.Equal(Text("CfgPumpCycles"), Row(edit.Items, "21").DisplayValue);
             Assert.Equal("Pump D1E2F3", edit.PageTitle);

@@ -14,6 +14,7 @@ using MvvmCross.Navigation;
 using Plugin.BLE.Abstractions.Contracts;
 using Stubs;
 using Xunit;
+using static Led.Common.Tests.TestHost;
 
 namespace Led.Common.Tests
 {

@@ -20,6 +20,7 @@ using MvvmCross.Commands;
 using MvvmCross.Navigation;
 using Stubs;
 using Xunit;
+using static Led.Common.Tests.TestHost;
 
 namespace Led.Common.Tests
 {

@@ -18,6 +18,7 @@ using MvvmCross;
 using Stubs;
 using Xamarin.Essentials;
 using Xunit;
+using static Led.Common.Tests.TestHost;
 
 namespace Led.Common.Tests
 {

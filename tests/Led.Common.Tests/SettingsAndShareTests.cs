@@ -17,6 +17,7 @@ using MvvmCross;
 using Newtonsoft.Json;
 using Xamarin.Essentials;
 using Xunit;
+using static Led.Common.Tests.TestHost;
 
 namespace Led.Common.Tests
 {
@@ -151,15 +152,15 @@ namespace Led.Common.Tests
             App.AppShareInfo = JsonConvert.DeserializeObject<ShareAppInfoModel>(content);
             var host = new HostSetup(dataFolder);
             await host.Start();
-            var devicesDialog = await Shown<ShareDevicesDialogViewModel>(host);
+            var devicesDialog = await Shown<ShareDevicesDialogViewModel>(host, 5000);
             Assert.Equal(new[] { "Pump AA:00:00:00:00:01", "Pump AA:00:00:00:00:02" }, devicesDialog.Items.Select(x => x.Name));
             devicesDialog.SelectItemCommand.Execute(devicesDialog.Items[1]);
             devicesDialog.DoneCommand.Execute();
-            var configurationsDialog = await Shown<ShareConfigurationsDialogViewModel>(host);
+            var configurationsDialog = await Shown<ShareConfigurationsDialogViewModel>(host, 5000);
             Assert.Equal(new[] { false, true }, configurationsDialog.Items.Select(x => x.CanDeselect));
             configurationsDialog.DoneCommand.Execute();
-            var myDevices = await Shown<MyDevicesViewModel>(host);
-            await WaitUntil(() => App.AppShareInfo == null);
+            var myDevices = await Shown<MyDevicesViewModel>(host, 5000);
+            await Until(() => App.AppShareInfo == null, 5000);
 
             Assert.Equal(new[] { "Grease A", "Oil B" }, Mvx.IoCProvider.Resolve<IConfigurationDbService>().ListConfigurations().Select(x => x.ConfigurationName));
             var device = Assert.Single(Mvx.IoCProvider.Resolve<IDeviceDbService>().GetKnownDevices());
@@ -185,9 +186,9 @@ namespace Led.Common.Tests
             var host = new HostSetup(dataFolder);
             host.Dialogs.ActionSheetAnswers.Enqueue(StringRes.ResourceManager.GetString(answer, StringRes.Culture));
             await host.Start();
-            (await Shown<ShareDevicesDialogViewModel>(host)).DoneCommand.Execute();
-            (await Shown<ShareConfigurationsDialogViewModel>(host)).DoneCommand.Execute();
-            await WaitUntil(() => App.AppShareInfo == null);
+            (await Shown<ShareDevicesDialogViewModel>(host, 5000)).DoneCommand.Execute();
+            (await Shown<ShareConfigurationsDialogViewModel>(host, 5000)).DoneCommand.Execute();
+            await Until(() => App.AppShareInfo == null, 5000);
 
             var configurations = Mvx.IoCProvider.Resolve<IConfigurationDbService>().ListConfigurations();
             Assert.Equal(names, configurations.Select(x => x.ConfigurationName));
@@ -245,21 +246,6 @@ namespace Led.Common.Tests
                 IsRemember = true,
                 DeviceAddressUpdated = addressUpdated
             });
-        }
-
-        static async Task<T> Shown<T>(HostSetup host) where T : class
-        {
-            await WaitUntil(() => host.Presenter.Top is T);
-            return (T)(object)host.Presenter.Top;
-        }
-
-        static async Task WaitUntil(Func<bool> condition)
-        {
-            for (var i = 0; i < 250 && !condition(); i++)
-            {
-                await Task.Delay(20);
-            }
-            Assert.True(condition());
         }
     }
 }

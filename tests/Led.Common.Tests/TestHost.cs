@@ -37,6 +37,25 @@ namespace Led.Common.Tests
             (host.Presenter.Top as TermsOfUseViewModel)?.ConnectCommand.Execute();
             return host;
         }
+
+        /// <summary>Waits until the condition holds, then asserts it.</summary>
+        public static async Task Until(Func<bool> condition, int timeoutMs = 15000)
+        {
+            var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (!condition() && DateTime.UtcNow < end)
+            {
+                await Task.Delay(20);
+            }
+            Assert.True(condition());
+        }
+
+        public static async Task<T> Shown<T>(HostSetup host, int timeoutMs = 15000)
+        {
+            await Until(() => host.Presenter.Top is T, timeoutMs);
+            return (T)host.Presenter.Top;
+        }
+
+        public static string Text(string key) => StringRes.ResourceManager.GetString(key, StringRes.Culture);
     }
 
     /// <summary>
@@ -74,23 +93,7 @@ namespace Led.Common.Tests
             return controller;
         }
 
-        protected static async Task Until(Func<bool> condition, int timeoutMs = 15000)
-        {
-            var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-            while (!condition() && DateTime.UtcNow < end)
-            {
-                await Task.Delay(20);
-            }
-            Assert.True(condition());
-        }
-
-        protected async Task<T> Shown<T>()
-        {
-            await Until(() => _host.Presenter.Top is T);
-            return (T)_host.Presenter.Top;
-        }
-
-        protected static string Text(string key) => StringRes.ResourceManager.GetString(key, StringRes.Culture);
+        protected Task<T> Shown<T>() => TestHost.Shown<T>(_host);
 
         protected static string AddressOf(SimulatedController controller) => string.Concat(controller.Address.Select(x => x.ToString("X")));
 

@@ -17,6 +17,7 @@ using MvvmCross.Navigation;
 using Newtonsoft.Json.Linq;
 using Stubs;
 using Xunit;
+using static Led.Common.Tests.TestHost;
 
 namespace Led.Common.Tests
 {
