@@ -42,15 +42,18 @@ namespace Led.Common.Tests
         static byte[] Image(int chunks) => new byte[] { 1, 3, 5 }.Concat(Enumerable.Range(0, chunks * 128 - 31).Select(x => (byte)(x % 251 + 1))).ToArray();
 
         /// <summary>
-        /// A new data folder with the image and the controller remembered (firmware 1.03.003, so its
-        /// address is the last group of its id; the default settings), the controller in range and
-        /// the app left on the terms of use, where nothing scans.
+        /// A new data folder with the image and the controller remembered (unless it runs 1.03.004,
+        /// firmware 1.03.003, so its address is the last group of its id; the default settings), the
+        /// controller in range and the app left on the terms of use, where nothing scans.
         /// </summary>
-        async Task<string> Stored(SimulatedController controller, byte[] image)
+        async Task<string> Stored(SimulatedController controller, byte[] image, bool crossing = true)
         {
             var device = Remembered(controller);
-            device.DeviceAddress = controller.Id.ToString().Split('-').Last();
-            device.FirmwareVersion = "1.03.003";
+            if (crossing)
+            {
+                device.DeviceAddress = controller.Id.ToString().Split('-').Last();
+                device.FirmwareVersion = "1.03.003";
+            }
             var dataFolder = await StartOnTermsOfUse(device);
             Mvx.IoCProvider.Resolve<ICommonDbService>().UpdateFirmware(FirmwareVersion.FromString("1.03.005"), image);
             InRange(controller);
@@ -75,12 +78,14 @@ namespace Led.Common.Tests
                 });
         }
 
-        [Fact]
-        public async Task From_the_details_the_update_uploads_reboots_reconnects_writes_the_settings_back_and_saves_the_new_version()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public async Task From_the_details_the_update_uploads_reboots_reconnects_writes_the_settings_back_and_saves_the_new_version(bool crossing)
         {
-            var controller = new SimulatedController(1) { Firmware = new byte[] { 1, 3, 3 } };
+            var controller = new SimulatedController(1) { Firmware = new byte[] { 1, 3, (byte)(crossing ? 3 : 4) } };
             var image = Image(25);
-            var dataFolder = await Stored(controller, image);
+            var dataFolder = await Stored(controller, image, crossing);
             _host = await TestHost.StartOnMyDevices(dataFolder);
             var myDevices = Assert.IsType<MyDevicesViewModel>(_host.Presenter.Top);
             await Until(() => myDevices.OnlineDevices.Devices.Count == 1);
@@ -103,14 +108,21 @@ namespace Led.Common.Tests
             Assert.Equal(80, update.Progress);
             Assert.Equal(image, controller.Image);
             Assert.Equal(new byte[] { 1, 3, 5 }, controller.Firmware);
-            // The link the end of the upload dropped is made again, the settings written back, then
-            // the address read as the new firmware gives it.
+            // The link the end of the upload dropped is made again, the settings written back, then,
+            // across 1.03.004, the address read as the new firmware gives it.
             var afterReboot = controller.Received.Skip(controller.Received.LastIndexOf("FWC") + 1).ToList();
-            Assert.True(InOrder(afterReboot, "R26", "CLA", "STA", "W20", "W28", "APL", "R22", "RBA"), string.Join(" ", afterReboot));
+            Assert.True(InOrder(afterReboot, new[] { "R26", "CLA", "STA", "W20", "W28", "APL", "R22", "RBA" }.Take(crossing ? 8 : 6).ToArray()), string.Join(" ", afterReboot));
+            Assert.Equal(crossing, afterReboot.Contains("RBA"));
             Assert.Equal("D02EAB102011", stored.FindDeviceByBleId(controller.Id).DeviceAddress);
 
             await ((IMvxAsyncCommand)update.GoBackCommand).ExecuteAsync();
             await updating;
+            Assert.DoesNotContain(details.AdditionalActions, x => x.Type == DeviceDetailsConfigurationActionType.FirmwareUpdateAvailable);
+            await details.OnBackPressed();
+            await opening;
+
+            opening = myDevices.OnlineDevices.KnownDeviceClickCommand.ExecuteAsync(myDevices.OnlineDevices.Devices.Single());
+            details = await Shown<DeviceDetailsViewModel>();
             Assert.DoesNotContain(details.AdditionalActions, x => x.Type == DeviceDetailsConfigurationActionType.FirmwareUpdateAvailable);
             await details.OnBackPressed();
             await opening;

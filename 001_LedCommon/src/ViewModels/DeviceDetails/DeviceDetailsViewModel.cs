@@ -740,8 +740,8 @@ namespace Led.Common.ViewModels.DeviceDetails
 
         private void ChangeFirmwareVersion()
         {
-            // The record is reloaded by BleId before the version is set on it, so the stored copy
-            // is what gets updated.
+            // The record is reloaded by BleId and the new version set on this copy; the update
+            // screen is what stores it.
             _device = _deviceDbService.FindDeviceByBleId(_device.BleId);
             var newFirmwareVersion = _dbService.GetFirmwareVersion();
             // The version recorded is the latest stored one, not a value read back from the unit.

@@ -333,17 +333,16 @@ namespace Led.Common.ViewModels.FirmwareUpdate
             // Reads the version stored for the device before this upgrade; on crossing 1.03.004
             // its address is refreshed.
             var deviceFirmwareVersion = FirmwareVersion.FromString(_device.FirmwareVersion);
+            _device.FirmwareVersion = deviceFirmware.ToString();
 
             // Only when this upgrade moves the device from below 1.03.004 to that version or
             // higher.
             if (deviceFirmware >= updatedFirmware && deviceFirmwareVersion < updatedFirmware)
             {
                 _device.DeviceAddressUpdated = false;
-                _device.FirmwareVersion = deviceFirmware.ToString();
                 await _bleHelper.UpdateDeviceAddress(_deviceService, _device, Mapper.Map<DeviceItemViewModel>(_device), cancelToken);
             }
-            // The device record is saved every time; FirmwareVersion only changes when the address
-            // was refreshed.
+            // The device record is saved every time, with the new FirmwareVersion.
             _deviceDbService.SaveOrUpdateDevice(_device);
         }
 
