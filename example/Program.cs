@@ -2,8 +2,11 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Led.Common;
+using Led.Common.Model.Manager;
 using Led.Common.ViewModels;
 using Led.Common.ViewModels.Devices;
+using Newtonsoft.Json;
 using Plugin.BLE;
 using Stubs;
 
@@ -11,9 +14,9 @@ namespace Led.Example
 {
     /// <summary>
     /// Starts the app on this machine and prints each screen it shows. Usage:
-    /// Led.Example [data folder] [--accept-terms] [--controllers N]
+    /// Led.Example [data folder] [--accept-terms] [--controllers N] [--open FILE]
     /// --controllers N puts N simulated controllers in range and, on My devices, lists what its
-    /// first scan found.
+    /// first scan found. --open FILE opens a shared .galc file with the app, as SplashScreen does.
     /// </summary>
     public static class Program
     {
@@ -30,12 +33,23 @@ namespace Led.Example
                 ((StubBluetoothLE)CrossBluetoothLE.Current).Adapter.AddDevice(new SimulatedController(number));
             }
 
+            if (Array.IndexOf(args, "--open") >= 0)
+            {
+                App.AppShareInfo = JsonConvert.DeserializeObject<ShareAppInfoModel>(File.ReadAllText(args[Array.IndexOf(args, "--open") + 1]));
+            }
+
             var host = new HostSetup(dataDirectory);
             await host.Start();
 
             if (host.Presenter.Top is TermsOfUseViewModel terms && Array.IndexOf(args, "--accept-terms") >= 0)
             {
                 terms.ConnectCommand.Execute();
+            }
+
+            // The import starts when My devices appears; its first dialog is printed as it is shown.
+            for (var wait = 0; wait < 20 && App.AppShareInfo != null && host.Presenter.Top is MyDevicesViewModel; wait++)
+            {
+                await Task.Delay(250);
             }
 
             if (controllers > 0 && host.Presenter.Top is MyDevicesViewModel myDevices)
