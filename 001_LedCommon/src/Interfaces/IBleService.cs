@@ -21,6 +21,12 @@ namespace Led.Common.Interfaces
         Task StopScan();
 
         /// <summary>
+        /// Asks for the location permission without which a scan finds nothing (Android 6–11);
+        /// true when it is granted.
+        /// </summary>
+        Task<bool> RequestLocationPermission();
+
+        /// <summary>
         /// Only one subscriber is implied by the parameterless unsubscribe.
         /// </summary>
         void SubscribeToBleStateChanged(System.Action<BleChangedEventArgs> action);

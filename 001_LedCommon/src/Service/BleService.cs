@@ -11,6 +11,7 @@ using MvvmCross;
 using MvvmCross.Logging;
 using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Abstractions.EventArgs;
+using Plugin.Permissions;
 using Plugin.Permissions.Abstractions;
 using System;
 using System.Collections.Generic;
@@ -118,6 +119,11 @@ namespace Led.Common.Service
         public async Task StopScan()
         {
             await _adapter.StopScanningForDevicesAsync();
+        }
+
+        public async Task<bool> RequestLocationPermission()
+        {
+            return await _permissions.RequestPermissionAsync<LocationPermission>() == PermissionStatus.Granted;
         }
 
         public async Task<IDeviceService> Connect(Guid deviceId, CancellationToken cancellationToken)

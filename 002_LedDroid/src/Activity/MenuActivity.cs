@@ -108,6 +108,17 @@ namespace Led.Droid.Activity
             await page.OnBackPressed();
         }
 
+        /// <summary>
+        /// The answer to a run-time permission request goes to the libraries that wait for it: the
+        /// location permission My devices asks for through Plugin.Permissions, and Xamarin.Essentials.
+        /// </summary>
+        public override void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults)
+        {
+            Xamarin.Essentials.Platform.OnRequestPermissionsResult(requestCode, permissions, grantResults);
+            Plugin.Permissions.PermissionsImplementation.Current.OnRequestPermissionsResult(requestCode, permissions, grantResults);
+            base.OnRequestPermissionsResult(requestCode, permissions, grantResults);
+        }
+
         private static IFragmentBackNavigation TopPage(FragmentManager fragmentManager)
         {
             var fragment = fragmentManager.Fragments.LastOrDefault(x => x.IsVisible && x is IFragmentBackNavigation);

@@ -289,6 +289,10 @@ namespace Led.Common.ViewModels.Devices
                     && x.IsRemember)
                 .Select(Mapper.Map<DeviceItemViewModel>));
 
+            // Once refused, it is not asked again while this screen lives: the system's dialog pauses
+            // the screen, which runs this again as it comes back.
+            PermissionDenied = PermissionDenied || !await _bleService.RequestLocationPermission();
+
             // All three conditions must hold. While a command is running, _shouldStartScan is
             // false and scanning stays off until StartScanningAfterCommand runs.
             if (BluetoothIsOn && _shouldStartScan && !PermissionDenied)
