@@ -121,11 +121,13 @@ namespace Led.Common.Tests
             await details.OnBackPressed();
             await opening;
 
-            opening = myDevices.OnlineDevices.KnownDeviceClickCommand.ExecuteAsync(myDevices.OnlineDevices.Devices.Single());
+            // Started again, the app has kept the new version and offers no update.
+            _host = await TestHost.StartOnMyDevices(dataFolder);
+            myDevices = Assert.IsType<MyDevicesViewModel>(_host.Presenter.Top);
+            await Until(() => myDevices.OnlineDevices.Devices.Count == 1);
+            _ = myDevices.OnlineDevices.KnownDeviceClickCommand.ExecuteAsync(myDevices.OnlineDevices.Devices.Single());
             details = await Shown<DeviceDetailsViewModel>();
             Assert.DoesNotContain(details.AdditionalActions, x => x.Type == DeviceDetailsConfigurationActionType.FirmwareUpdateAvailable);
-            await details.OnBackPressed();
-            await opening;
         }
 
         [Theory]
