@@ -42,9 +42,9 @@ namespace Led.Common.Tests
         static byte[] Image(int chunks) => new byte[] { 1, 3, 5 }.Concat(Enumerable.Range(0, chunks * 128 - 31).Select(x => (byte)(x % 251 + 1))).ToArray();
 
         /// <summary>
-        /// A new data folder with the image and the controller remembered (unless it runs 1.03.004,
-        /// firmware 1.03.003, so its address is the last group of its id; the default settings), the
-        /// controller in range and the app left on the terms of use, where nothing scans.
+        /// A new data folder with the image and the controller remembered (with the default settings;
+        /// when the update is to cross 1.03.004, as firmware 1.03.003, whose address is the last group
+        /// of its id), the controller in range and the app left on the terms of use, where nothing scans.
         /// </summary>
         async Task<string> Stored(SimulatedController controller, byte[] image, bool crossing = true)
         {
