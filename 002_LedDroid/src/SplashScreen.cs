@@ -103,8 +103,11 @@ namespace Led.Droid
 				        }
 			        }
 		        }
-		        catch (Java.Lang.Exception e)
+		        catch (Exception e)
 		        {
+			        // A file that can't be read or isn't valid JSON is reported, and startup goes on without it.
+			        FirebaseCrashlytics.Instance.RecordException(Java.Lang.Throwable.FromException(e));
+			        Android.Widget.Toast.MakeText(this, StringRes.Error, Android.Widget.ToastLength.Long).Show();
 		        }
 	        }
         }

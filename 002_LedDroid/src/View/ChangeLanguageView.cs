@@ -22,9 +22,9 @@ namespace Led.Droid.View
 		{
 			var view = base.OnCreateView(inflater, container, savedInstanceState);
 			// The last argument scales the divider inset by display density, so it stays the same
-			// size in density-independent units.
+			// size in density-independent units whatever the font scale.
 			view.FindViewById<MvvmCross.DroidX.RecyclerView.MvxRecyclerView>(Resource.Id.recycleView).AddItemDecoration(new CustomDividerItemDecoration(
-				ContextCompat.GetDrawable(Context, Resource.Drawable.list_divider_horizontal_left), true, true, (int)Resources.DisplayMetrics.ScaledDensity));
+				ContextCompat.GetDrawable(Context, Resource.Drawable.list_divider_horizontal_left), true, true, (int)(Resources.DisplayMetrics.Density + 0.5f)));
 			return view;
 		}
 

@@ -45,7 +45,7 @@ namespace Led.Droid.View
             var view = this.BindingInflate(LayoutResource, null);
             var list = view.FindViewById<MvxRecyclerView>(Resource.Id.rv_diagnosticsLogs);
             // The divider inset is 12 scaled pixels.
-            list.AddItemDecoration(new CustomDividerItemDecoration(ContextCompat.GetDrawable(Context, Resource.Drawable.list_divider), false, false, (int)(Resources.DisplayMetrics.ScaledDensity * 12)));
+            list.AddItemDecoration(new CustomDividerItemDecoration(ContextCompat.GetDrawable(Context, Resource.Drawable.list_divider), false, false, (int)(Resources.DisplayMetrics.Density * 12 + 0.5f)));
             // A custom adapter replaces the default one, and it uses the fragment binding context
             // for the item views.
             list.Adapter = new DiagnosticsEventsRealmRecyclerAdapter((IMvxAndroidBindingContext)BindingContext, list);

@@ -75,8 +75,8 @@ namespace Led.Droid.View
             model.LegendPosition = LegendPosition.TopRight;
 
             // Max over every value of every series; an empty series list makes Max throw. Rounded
-            // so the axis ends on a whole number.
-            var max = Math.Round(bar.SeriesList.SelectMany(x => x.Values).Max());
+            // up so the axis ends on a whole number at or above the tallest column.
+            var max = Math.Ceiling(bar.SeriesList.SelectMany(x => x.Values).Max());
             
             var yAxis = new LinearAxis
             {

@@ -35,7 +35,7 @@ namespace Led.Droid.View
             var recyclerView = view.FindViewById<MvxRecyclerView>(Resource.Id.view_recyclerview);
             // Divider spacing is scaled by the display's scaled density so it keeps the same
             // physical size across screens.
-            recyclerView.AddItemDecoration(new CustomDividerItemDecoration(ContextCompat.GetDrawable(Context, Resource.Drawable.ic_divider), true, true, (int)Resources.DisplayMetrics.ScaledDensity));
+            recyclerView.AddItemDecoration(new CustomDividerItemDecoration(ContextCompat.GetDrawable(Context, Resource.Drawable.ic_divider), true, true, (int)(Resources.DisplayMetrics.Density + 0.5f)));
             // The adapter takes the fragment's binding context, so list items bind against this
             // view model.
             recyclerView.Adapter = new SettingListAdapter(BindingContext);

@@ -584,6 +584,7 @@ namespace Led.Droid.View.ConfigurationList
             {
                 TypedArray a = context.Theme.ObtainStyledAttributes(attrs, Resource.Styleable.SwipeRevealLayout, 0, 0);
                 mDragEdge = a.GetInteger(0, DRAG_EDGE_LEFT);
+                a.Recycle();
                 mMode = MODE_NORMAL;
                 mMinFlingVelocity = DEFAULT_MIN_FLING_VELOCITY;
                 mMinDistRequestDisallowParent = DEFAULT_MIN_DIST_REQUEST_DISALLOW_PARENT;
@@ -632,7 +633,7 @@ namespace Led.Droid.View.ConfigurationList
                 switch (_parent.mDragEdge)
                 {
                     case DRAG_EDGE_LEFT:
-                        return Math.Max(Math.Min(left, _parent.mRectMainClose.Left + _parent.mSecondaryView.Width), _parent.mRectMainClose.Left);
+                        return Math.Max(Math.Min(left, _parent.mRectMainClose.Left + _parent.mSecondaryView.Width - _offset), _parent.mRectMainClose.Left);
 
                     case DRAG_EDGE_RIGHT:
                         return Math.Max(Math.Min(left, _parent.mRectMainClose.Left), _parent.mRectMainClose.Left - _parent.mSecondaryView.Width + _offset);
