@@ -43,8 +43,16 @@ namespace Led.Common.Helper
                     }
                     catch (Exception ex)
                     {
-                        // A failed iteration is logged, and the loop carries on with the next one.
+                        // A failed iteration is logged. Like a successful one, it ends a timer
+                        // without autoReset, and otherwise the next one follows after the period.
                         logger.Debug($"------------------Timer iteration with state {state} failed. exception message {ex.Message}");
+                        if (!autoReset)
+                        {
+                            Dispose();
+                            break;
+                        }
+
+                        await Task.Delay(period);
                     }
                 }
             }, Tuple.Create(callback, state),
