@@ -49,12 +49,12 @@ namespace Led.Common.Helper
         }
 
         /// <summary>
-        /// Formats with a copy of the current culture whose currency decimal separator is ".".
+        /// Formats with a copy of the current culture whose number decimal separator is ".".
         /// </summary>
         public static string ToStringInvariant(this float value)
         {
             var culture = (CultureInfo)CultureInfo.CurrentCulture.Clone();
-            culture.NumberFormat.CurrencyDecimalSeparator = ".";
+            culture.NumberFormat.NumberDecimalSeparator = ".";
             return value.ToString(culture);
         }
     }
