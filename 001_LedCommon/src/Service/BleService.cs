@@ -71,18 +71,26 @@ namespace Led.Common.Service
             _adapter.ScanTimeout = timeout;
             // Passing null for the service UUIDs and the device filter scans for every device.
             // Filtering by name happens in OnDeviceFound instead.
-            await _adapter.StartScanningForDevicesAsync((Guid[])null, (Func<IDevice, bool>)null, false, token);
+            try
+            {
+                await _adapter.StartScanningForDevicesAsync((Guid[])null, (Func<IDevice, bool>)null, false, token);
+            }
+            catch
+            {
+                // A scan that fails to start leaves no handlers attached to the adapter.
+                _adapter.DeviceDiscovered -= OnDeviceFound;
+                _adapter.ScanTimeoutElapsed -= OnScanTimeoutElapsed;
+                throw;
+            }
 
             IEnumerable<IDevice> scanResult = null;
-            // Cancelling the token completes the scan with whatever devices were collected so far.
-            // SetResult throws if the task already finished, so cancellation must not race with a
-            // scan timeout that has already completed the source.
-            using (token.Register(() => completionSource.SetResult(devices)))
+            // Cancelling the token completes the scan with whatever devices were collected so far,
+            // unless a scan timeout has already completed the source.
+            using (token.Register(() => completionSource.TrySetResult(devices)))
             {
                 scanResult = await completionSource.Task.ConfigureAwait(false);
             }
-            // The handlers are removed only after the scan result arrives. If the await throws,
-            // they stay attached to the adapter.
+            // The handlers are removed once the scan result arrives.
             _adapter.DeviceDiscovered -= OnDeviceFound;
             _adapter.ScanTimeoutElapsed -= OnScanTimeoutElapsed;
 
@@ -107,12 +115,12 @@ namespace Led.Common.Service
             void OnScanTimeoutElapsed(object sender, EventArgs e)
             {
                 // Guards against completing the source twice, because cancellation may have set
-                // the result first and a second SetResult would throw.
+                // the result first, even between this check and TrySetResult.
                 if (completionSource.Task.IsCanceled || completionSource.Task.IsCompleted || completionSource.Task.IsFaulted)
                 {
                     return;
                 }
-                completionSource.SetResult(devices);
+                completionSource.TrySetResult(devices);
             }
         }
 
@@ -140,14 +148,14 @@ namespace Led.Common.Service
         {
             _logger.Error($"!!!!!!Ble Issue. Start connect tryCount {tryCount}");
             // Each call makes a single connection attempt through DeviceService.Connect. A null or
-            // disconnected result is returned to the caller as it stands, whatever tryCount holds.
-            // The retry count is only read in the check below.
+            // disconnected result is tried again until tryCount reaches the limit, and the last
+            // attempt's result is returned as it stands.
             var deviceService = await DeviceService.Connect(_adapter, deviceId, cancellationToken).ConfigureAwait(false);
             if (deviceService == null || !deviceService.Connected)
             {
                 if (tryCount < _maxConnectTryCount)
                 {
-                    return deviceService;
+                    return await Connect(deviceId, cancellationToken, tryCount + 1).ConfigureAwait(false);
                 }
             }
             // The connection counter goes up only for a service that is both non-null and
@@ -255,8 +263,8 @@ namespace Led.Common.Service
                 return startResponse;
 
             // All fields are written inside one STA transaction. Any failed write sends CAN, and
-            // the CAN response is returned instead of the write error. APL applies the changes
-            // only after every field and the friendly name have been written.
+            // the write error is returned. APL applies the changes only after every field and the
+            // friendly name have been written.
             var fields = parameters.WriteableFields(firmware).ToList();
             foreach (var field in fields)
             {
@@ -286,7 +294,7 @@ namespace Led.Common.Service
                 _logger.Info($"Write command {field.Name}. MessageId {field.MessageId} with n={field.Prefix}. Title {field.Name}. Value {field.CommandValue}. DisplayValue {field.DisplayValue}. Status {startResponse.Status}");
                 if (startResponse.Status != CommandResponseStatus.OK)
                 {
-                    startResponse = await device.SendCommand("CAN", cancelCommand.ToArray(), cancellationToken);
+                    await device.SendCommand("CAN", cancelCommand.ToArray(), cancellationToken);
                     return startResponse;
                 }
             }
@@ -295,7 +303,7 @@ namespace Led.Common.Service
             startResponse = await device.SendCommand("28", writeNameCommand.ToArray(), cancellationToken);
             if (startResponse.Status != CommandResponseStatus.OK)
             {
-                startResponse = await device.SendCommand("CAN", cancelCommand.ToArray(), cancellationToken);
+                await device.SendCommand("CAN", cancelCommand.ToArray(), cancellationToken);
                 return startResponse;
             }
             var saveCommand = CommandGenerator.GenerateControlCommand("APL");
@@ -310,10 +318,16 @@ namespace Led.Common.Service
 
             if (startResponse.Status != CommandResponseStatus.OK)
                 return startResponse;
-            // The result of the name write is overwritten by the result of APL. Only the apply
-            // step's status reaches the caller, and no CAN is sent when the name write fails.
+            // A failed name write sends CAN and its error reaches the caller. Otherwise APL applies
+            // the name and its status is returned.
             var writeNameCommand = CommandGenerator.GenerateWriteCommand("28", friendlyName);
             startResponse = await device.SendCommand("W28", writeNameCommand.ToArray(), cancellationToken);
+            if (startResponse.Status != CommandResponseStatus.OK)
+            {
+                var cancelCommand = CommandGenerator.GenerateControlCommand("CAN");
+                await device.SendCommand("CAN", cancelCommand.ToArray(), cancellationToken);
+                return startResponse;
+            }
             var saveCommand = CommandGenerator.GenerateControlCommand("APL");
             startResponse = await device.SendCommand("APL", saveCommand.ToArray(), cancellationToken);
             return startResponse;
@@ -321,9 +335,9 @@ namespace Led.Common.Service
 
         public async Task<bool> ValidatePin(IDeviceService device, string pinCode, CancellationToken cancellationToken)
         {
-            // A transaction is started only to test the PIN. An invalid PIN or an Unknown status
-            // returns false. Every other outcome, including other errors such as AlreadyStarted,
-            // counts as valid, and the transaction is then cancelled.
+            // A transaction is started only to test the PIN. An Unknown status or any error but
+            // AlreadyStarted (an invalid PIN, a timeout, a lost link) returns false. OK and
+            // AlreadyStarted count as valid, and the transaction is then cancelled.
             var startDigestCommand = CommandGenerator.GenerateControlCommand("STA", pinCode);
             var startResponse = await device.SendCommand("STA", startDigestCommand.ToArray(), cancellationToken);
             switch (startResponse.Status)
@@ -331,7 +345,7 @@ namespace Led.Common.Service
                 case CommandResponseStatus.Unknown:
                     return false;
                 case CommandResponseStatus.Error:
-                    if (startResponse.ErrorType == CommandErrorType.InvalidPin)
+                    if (startResponse.ErrorType != CommandErrorType.AlreadyStarted)
                     {
                         return false;
                     }
