@@ -282,6 +282,8 @@ namespace Led.Common.Service
                     }
                 }
 
+                // Parts left from an earlier command that was cancelled midway are dropped.
+                _responses = new List<CommandResponse>();
                 _multipleCompletionSource = new TaskCompletionSource<List<CommandResponse>>();
                 // Switches the notification handler into multi-part collection mode until the
                 // finally block clears it.
@@ -395,11 +397,12 @@ namespace Led.Common.Service
         private async Task<bool> Reconnect(CancellationToken cancellationToken, int tryCount)
         {
             // A device that is already connected is reused directly, without running Configure or
-            // re-subscribing events.
+            // re-subscribing events, once this service has its characteristics. Otherwise it is
+            // set up below as a new connection would be.
             var device = _adapter.ConnectedDevices
                 .FirstOrDefault(x => x != null && x.Id == DeviceId);
 
-            if (device != null)
+            if (device != null && _rxCharacteristic != null)
             {
                 Connected = true;
                 _device = device;
@@ -422,7 +425,7 @@ namespace Led.Common.Service
                         connectCancellationTokenSource.Cancel();
                     }))
                     {
-                        _device = await _adapter.ConnectToKnownDeviceAsync(DeviceId, cancellationToken: token);
+                        _device = device ?? await _adapter.ConnectToKnownDeviceAsync(DeviceId, cancellationToken: token);
                     }
                 }
             }
@@ -462,6 +465,9 @@ namespace Led.Common.Service
                     // _configureCharacteristic.
                     await ConfigureControllerBeforeUsing();
 
+                    // Handlers left from an earlier link are removed first, so each stays attached once.
+                    _adapter.DeviceDisconnected -= DeviceDisconnected;
+                    _adapter.DeviceConnectionLost -= DeviceConnectionLost;
                     _adapter.DeviceDisconnected += DeviceDisconnected;
                     _adapter.DeviceConnectionLost += DeviceConnectionLost;
 
@@ -504,7 +510,9 @@ namespace Led.Common.Service
             _txCharacteristic = await service.GetCharacteristicAsync(Guid.Parse("49535343-1e4d-4bd9-ba61-23c647249616")).ConfigureAwait(false);
             _configureCharacteristic = await service.GetCharacteristicAsync(Guid.Parse("49535343-4C8A-39B3-2F49-511CFF073B7E")).ConfigureAwait(false);
 
-            // Replies arrive as notifications on the tx characteristic.
+            // Replies arrive as notifications on the tx characteristic. A handler left from an
+            // earlier link is removed first, so each notification is handled once.
+            _txCharacteristic.ValueUpdated -= TxCharacteristicOnValueUpdated;
             _txCharacteristic.ValueUpdated += TxCharacteristicOnValueUpdated;
             await _txCharacteristic.StartUpdatesAsync().ConfigureAwait(false);
 
