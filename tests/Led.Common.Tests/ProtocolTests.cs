@@ -1,10 +1,12 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Led.Common.ControllerProcess;
 using Led.Common.Enums;
 using Led.Common.Exceptions;
+using Led.Common.Helper;
 using Led.Common.Interfaces;
 using Led.Common.Model.Ble;
 using Led.Example;
@@ -134,6 +136,145 @@ namespace Led.Common.Tests
             finally
             {
                 Unlink(controller, device);
+            }
+        }
+
+        [Fact]
+        public async Task A_cancelled_multi_response_command_leaves_none_of_its_frames_to_the_next()
+        {
+            var controller = new SimulatedController(1);
+            var first = true;
+            controller.Handlers["RLE"] = payload =>
+            {
+                if (first)
+                {
+                    // The first read gets one entry and then no terminator.
+                    first = false;
+                    return SimulatedController.Ok(9, 0, 0, 0, 0x41, 0);
+                }
+                controller.Send(SimulatedController.Ok(7, 0, 0, 0, 0x41, 0));
+                return SimulatedController.Ok(0xFF, 0xFF, 0xFF, 0xFF);
+            };
+            var device = await Link(controller);
+            try
+            {
+                var command = CommandGenerator.GenerateRLECommand(7, 1, 0).ToArray();
+                using (var cancellation = new CancellationTokenSource(500))
+                {
+                    var cancelled = await device.SendMultiResponseCommand("RLE", command, cancellation.Token);
+                    Assert.Equal(CommandErrorType.OperationCancelled, cancelled.ErrorType);
+                }
+
+                var response = await device.SendMultiResponseCommand("RLE", command, CancellationToken.None);
+
+                Assert.Equal(new byte[] { 7 }, response.Result.Select(x => x.Response[0]));
+            }
+            finally
+            {
+                Unlink(controller, device);
+            }
+        }
+
+        [Fact]
+        public async Task Connect_tries_again_when_the_controller_comes_into_range_after_the_first_attempt()
+        {
+            await new HostSetup(TestHost.NewDataFolder()).Start();
+            var controller = new SimulatedController(61);
+            var connecting = Mvx.IoCProvider.Resolve<IBleService>().Connect(controller.Id, CancellationToken.None);
+            // The first attempt (four tries 500 ms apart) has given up by then.
+            await Task.Delay(2500);
+            ((StubBluetoothLE)CrossBluetoothLE.Current).Adapter.AddDevice(controller);
+            var device = await connecting;
+            try
+            {
+                Assert.True(device.Connected);
+                var response = await device.SendCommand("R22", CommandGenerator.GenerateReadCommand("22").ToArray(), CancellationToken.None);
+                Assert.Equal(controller.Firmware, response.Response);
+            }
+            finally
+            {
+                Unlink(controller, device);
+            }
+        }
+
+        [Fact]
+        public async Task A_device_made_offline_sets_up_a_controller_that_is_already_linked()
+        {
+            var controller = new SimulatedController(1);
+            var linked = await Link(controller);
+            var offline = Mvx.IoCProvider.Resolve<IBleService>().CreateOfflineDevice(controller.Id);
+            try
+            {
+                using (var cancellation = new CancellationTokenSource(5000))
+                {
+                    var response = await offline.SendCommand("R22", CommandGenerator.GenerateReadCommand("22").ToArray(), cancellation.Token);
+
+                    Assert.Equal(CommandResponseStatus.OK, response.Status);
+                    Assert.Equal(controller.Firmware, response.Response);
+                }
+            }
+            finally
+            {
+                offline.Dispose();
+                Unlink(controller, linked);
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task A_name_the_controller_refuses_is_cancelled_and_reported(bool withSettings)
+        {
+            var controller = new SimulatedController(1);
+            controller.Handlers["W28"] = _ => SimulatedController.Err(ControllerError.SettingsInvalid);
+            var device = await Link(controller);
+            try
+            {
+                var info = Mvx.IoCProvider.Resolve<IBleDeviceInfoService>();
+                var response = withSettings
+                    ? await info.WriteParameters(device, Mvx.IoCProvider.Resolve<IConfigurationManager>().GetDefaultDeviceConfiguration(), "Line 1", controller.Pin, CancellationToken.None, FirmwareVersion.FromString("1.03.004"))
+                    : await info.WriteFriendlyName(device, "Line 1", controller.Pin, CancellationToken.None);
+
+                Assert.Equal((CommandResponseStatus.Error, CommandErrorType.SettingsInvalid), (response.Status, response.ErrorType));
+                Assert.Equal(new[] { "W28", "CAN" }, controller.Received.ToArray().Skip(controller.Received.Count - 2));
+                Assert.False(controller.TransactionOpen);
+            }
+            finally
+            {
+                Unlink(controller, device);
+            }
+        }
+
+        [Fact]
+        public async Task A_timer_whose_callback_throws_still_waits_its_period_and_runs_once_without_auto_reset()
+        {
+            await new HostSetup(TestHost.NewDataFolder()).Start();
+            int repeated = 0, once = 0;
+            var repeating = new Helper.Timer(_ => { Interlocked.Increment(ref repeated); throw new InvalidOperationException(); }, null, 0, 100);
+            var single = new Helper.Timer(_ => { Interlocked.Increment(ref once); throw new InvalidOperationException(); }, null, 0, 100, false);
+            await Task.Delay(350);
+            repeating.Dispose();
+            single.Dispose();
+
+            Assert.InRange(repeated, 1, 5);
+            Assert.Equal(1, once);
+        }
+
+        [Fact]
+        public void A_float_is_written_with_a_decimal_point_under_a_comma_culture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            comma.NumberFormat.NumberGroupSeparator = ".";
+            CultureInfo.CurrentCulture = comma;
+            try
+            {
+                Assert.Equal("1.5", 1.5f.ToStringInvariant());
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
             }
         }
     }
