@@ -463,6 +463,31 @@ namespace Led.Common.Tests
             Assert.Equal("Pump D1E2F3", result.DeviceFriendlyName);
         }
 
+        [Fact]
+        public async Task A_new_configuration_opened_without_a_parameter_closes_on_back()
+        {
+            var host = await TestHost.StartOnMyDevices();
+            var list = await OpenConfigurations(host);
+            var navigation = Resolve<IMvxNavigationService>();
+
+            var closed = navigation.Navigate<EditConfigurationViewModel, EditConfigurationParameter, EditConfigurationResult>(null);
+            var edit = await Shown<EditConfigurationViewModel>(host, 2000);
+            Assert.True(await edit.OnBackPressed());
+            Assert.Null(await closed);
+            Assert.Same(list, host.Presenter.Top);
+
+            // After a change, back asks first and closes once the loss is confirmed.
+            closed = navigation.Navigate<EditConfigurationViewModel, EditConfigurationParameter, EditConfigurationResult>(null);
+            edit = await Shown<EditConfigurationViewModel>(host, 2000);
+            edit.RowClickCommand.Execute(Row(edit.Items, "14"));
+            await PickFromList(host, Text("CfgMachineCount"));
+            await Eventually(() => Row(edit.Items, "11") != null);
+            host.Dialogs.ConfirmAnswers.Enqueue(true);
+            Assert.True(await edit.OnBackPressed());
+            Assert.Null(await closed);
+            Assert.Same(list, host.Presenter.Top);
+        }
+
         static DeviceConfigurationModel Values(params (string Id, string Value)[] values) =>
             new DeviceConfigurationModel(values.Select(x => new ConfigurationFieldModel { Id = x.Id, CommandValue = x.Value }).ToList());
 

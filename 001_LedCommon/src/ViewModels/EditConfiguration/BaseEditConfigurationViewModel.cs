@@ -170,7 +170,7 @@ namespace Led.Common.ViewModels.EditConfiguration
                 {
                     // A screen opened in edit mode closes. One opened in view mode discards
                     // changes by rebuilding and returns to view mode.
-                    if (_parameter.IsEditMode)
+                    if (_parameter?.IsEditMode ?? true)
                     {
                         return await base.OnBackPressed();
                     }
@@ -187,7 +187,7 @@ namespace Led.Common.ViewModels.EditConfiguration
             {//comes from edit mode
                 // Edit mode entered through SaveOrEdit with nothing changed. Back only leaves edit
                 // mode.
-                if (IsEditMode && !_parameter.IsEditMode)
+                if (IsEditMode && !(_parameter?.IsEditMode ?? true))
                 {
                     IsEditMode = false;
                     return true;
