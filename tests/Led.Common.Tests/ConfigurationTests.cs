@@ -488,6 +488,16 @@ namespace Led.Common.Tests
             Assert.Same(list, host.Presenter.Top);
         }
 
+        [Fact]
+        public async Task A_switch_row_written_from_the_configuration_tells_its_switch()
+        {
+            await TestHost.StartOnMyDevices();
+            var row = new ConfigurationRowSwitchItemViewModel();
+
+            Assert.PropertyChanged(row, nameof(row.On), () => row.WriteValue(true));
+            Assert.True(row.On);
+        }
+
         static DeviceConfigurationModel Values(params (string Id, string Value)[] values) =>
             new DeviceConfigurationModel(values.Select(x => new ConfigurationFieldModel { Id = x.Id, CommandValue = x.Value }).ToList());
 

@@ -88,6 +88,7 @@ namespace Led.Common.ViewModels.EditConfiguration.ConfigurationRow
                 if (_on != value)
                 {
                     _on = value;
+                    RaisePropertyChanged(() => On);
                     MvvmCross.Mvx.IoCProvider.Resolve<MvvmCross.Plugin.Messenger.IMvxMessenger>()
                         .Publish(new Messages.SwitchChangedMessage(this));
                 }
