@@ -489,6 +489,19 @@ namespace Led.Common.Tests
         }
 
         [Fact]
+        public async Task The_connected_device_row_is_told_when_the_device_names_arrive()
+        {
+            await TestHost.StartOnMyDevices();
+            var used = Store("Used");
+            StoreDevice("C0FFEE", used);
+            var edit = Mvx.IoCProvider.IoCConstruct<EditConfigurationViewModel>();
+            edit.Prepare(new EditConfigurationParameter(Resolve<IConfigurationManager>().GetConfiguration(used), false));
+
+            await Assert.PropertyChangedAsync(edit, nameof(edit.ShowConnectedDevice), edit.Initialize);
+            Assert.True(edit.ShowConnectedDevice);
+        }
+
+        [Fact]
         public async Task A_switch_row_written_from_the_configuration_tells_its_switch()
         {
             await TestHost.StartOnMyDevices();

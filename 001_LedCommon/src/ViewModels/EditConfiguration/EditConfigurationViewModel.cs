@@ -59,6 +59,7 @@ namespace Led.Common.ViewModels.EditConfiguration
                 // whenever they change.
                 SetProperty(ref _connectedDevicesNames, value);
                 RaisePropertyChanged(() => Header);
+                RaisePropertyChanged(() => ShowConnectedDevice);
             }
         }
         public string Header
