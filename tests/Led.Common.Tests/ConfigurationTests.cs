@@ -349,6 +349,10 @@ namespace Led.Common.Tests
             Assert.Equal(StringRes.NotInCorrectRange, stringEditor.NumberValidationText);
             stringEditor.SaveCommand.Execute();
             Assert.Same(stringEditor, host.Presenter.Top);
+            stringEditor.Value = "250.5";
+            Assert.False(stringEditor.IsValid);
+            stringEditor.SaveCommand.Execute();
+            Assert.Same(stringEditor, host.Presenter.Top);
             stringEditor.Value = "250";
             stringEditor.SaveCommand.Execute();
             await Shown<EditConfigurationViewModel>(host, 2000);

@@ -211,7 +211,7 @@ namespace Led.Common.ViewModels.EditConfiguration
             int numberAsInt;
             // Rejects more than NumbersAfterComma digits after the point, e.g. "2.345" with 2
             // allowed.
-            if (NumbersAfterComma > 0 && Value.Contains(".") && Value.Split(new[] { "." }, StringSplitOptions.None)[1].Length > NumbersAfterComma && !int.TryParse(Value, out numberAsInt))
+            if (Value.Contains(".") && Value.Split(new[] { "." }, StringSplitOptions.None)[1].Length > NumbersAfterComma && !int.TryParse(Value, out numberAsInt))
             {
                 return false;
             }
