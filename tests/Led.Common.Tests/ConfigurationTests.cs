@@ -515,6 +515,29 @@ namespace Led.Common.Tests
             Assert.True(row.On);
         }
 
+        [Theory]
+        [InlineData(0, 30 * 60, true, 45, 30 * 60)]   // minutes over the maximum
+        [InlineData(0, 30, false, 45, 30)]            // seconds over the maximum
+        [InlineData(30, 59 * 60, false, 10, 30)]      // seconds under the minimum
+        public void The_picked_time_follows_the_clamped_pickers(int minSeconds, int maxSeconds, bool minutes, int value, int expectedSeconds)
+        {
+            var pickers = new TimeUnitList(TimeSpan.FromSeconds(minSeconds), TimeSpan.FromSeconds(maxSeconds));
+            pickers.Add(TimeUnits.Min);
+            pickers.Add(TimeUnits.Sec);
+
+            if (minutes)
+            {
+                pickers.Minutes = value;
+            }
+            else
+            {
+                pickers.Seconds = value;
+            }
+
+            Assert.Equal(TimeSpan.FromSeconds(expectedSeconds), pickers.Time);
+            Assert.Equal(new TimeSpan(0, pickers.Minutes, pickers.Seconds), pickers.Time);
+        }
+
         static DeviceConfigurationModel Values(params (string Id, string Value)[] values) =>
             new DeviceConfigurationModel(values.Select(x => new ConfigurationFieldModel { Id = x.Id, CommandValue = x.Value }).ToList());
 

@@ -221,7 +221,7 @@ namespace Led.Common.ViewModels.EditConfiguration
                 if (item != null)
                 {
                     item.CurrentValue = value;
-                    Time = new TimeSpan(Hours, value, Seconds);
+                    Time = new TimeSpan(Hours, Minutes, Seconds);
                 }
             }
         }
@@ -262,7 +262,7 @@ namespace Led.Common.ViewModels.EditConfiguration
                 if (item != null)
                 {
                     item.CurrentValue = value;
-                    Time = new TimeSpan(Hours, Minutes, value);
+                    Time = new TimeSpan(Hours, Minutes, Seconds);
                 }
             }
         }
