@@ -506,6 +506,26 @@ namespace Led.Common.Tests
         }
 
         [Fact]
+        public async Task A_row_a_change_brings_in_is_checked_against_the_device_firmware()
+        {
+            var host = await TestHost.StartOnMyDevices();
+            var current = Store("Current sensor", ("21", "1"), ("0301", "2"));
+            var parameter = new EditDeviceConfigurationParameter(Resolve<IConfigurationManager>().GetConfiguration(current), FirmwareVersion.FromString("1.03.000"), true);
+            _ = Resolve<IMvxNavigationService>().Navigate<EditDeviceConfigurationViewModel, EditDeviceConfigurationParameter, EditConfigurationResult>(parameter);
+            var edit = await Shown<EditDeviceConfigurationViewModel>(host, 2000);
+            Assert.Equal(StringRes.IsNotSupported, Row(edit.Items, "0301").ConfigurationMismatchValue);
+
+            // The 4-20 mA sensor needs 1.03.004; its row comes back when pressure is chosen again.
+            edit.RowClickCommand.Execute(Row(edit.Items, "21"));
+            await PickFromList(host, Text("CfgTimer"));
+            await Eventually(() => Row(edit.Items, "0301") == null);
+            edit.RowClickCommand.Execute(Row(edit.Items, "21"));
+            await PickFromList(host, Text("CfgPressure"));
+            await Eventually(() => Row(edit.Items, "0301") != null);
+            Assert.Equal(StringRes.IsNotSupported, Row(edit.Items, "0301").ConfigurationMismatchValue);
+        }
+
+        [Fact]
         public async Task A_switch_row_written_from_the_configuration_tells_its_switch()
         {
             await TestHost.StartOnMyDevices();

@@ -229,6 +229,7 @@ namespace Led.Common.ViewModels.EditConfiguration
             // assumes the old rows are contiguous in the parent header.
             var position = parent.Rows.IndexOf(itemsToChange.First());
             parent.Rows.ReplaceRange(changedChildren, position, itemsToChange.Count);
+            SetFirmwareEnabled(parent);
         }
 
         private async Task ChangeListValue(ConfigurationRowItemViewModel item)
