@@ -75,6 +75,14 @@ namespace Led.Common.Tests
         }
 
         [Fact]
+        public void Counters_become_parameters_while_locale_OS_version_and_device_id_are_unset()
+        {
+            var parameters = new UsageDataModel { AppLaunchCount = 1 }.ToDictionary();
+            Assert.Equal("1", parameters["AppLaunchCount"]);
+            Assert.Null(parameters["Locale"]);
+        }
+
+        [Fact]
         public async Task History_is_posted_with_the_key_and_what_fails_is_kept_until_SendAll()
         {
             using (var server = new UsageServer())

@@ -29,7 +29,7 @@ namespace Led.Common.Model.Manager
        
         /// <summary>
         /// Every public property becomes a string entry keyed by the property name. A null string
-        /// property such as Locale makes ToString throw.
+        /// property such as Locale gives a null entry.
         /// </summary>
         public Dictionary<string, string> ToDictionary()
         {
@@ -37,7 +37,7 @@ namespace Led.Common.Model.Manager
             foreach (var propertyInfo in GetType().GetProperties())
             {
                 var propName = propertyInfo.Name;
-                var propValue = propertyInfo.GetValue(this).ToString();
+                var propValue = propertyInfo.GetValue(this)?.ToString();
                 result[propName] = propValue;
             }
 
