@@ -1,7 +1,11 @@
 using System;
+using AutoMapper;
 using Led.Common.Helper;
 using Led.Common.Model.Ble;
+using Led.Common.Model.DB;
 using Led.Common.Model.Diagnostics;
+using Led.Common.Service;
+using Led.Common.ViewModels.Logs;
 using Xunit;
 
 namespace Led.Common.Tests
@@ -32,6 +36,28 @@ namespace Led.Common.Tests
 
             Assert.Null(DiagnosticsConstants.GetEventByResponse(1, "4;7;05-03-2024 13:45:00;x"));
             Assert.Null(DiagnosticsConstants.GetEventByResponse(1, "garbage"));
+        }
+
+        [Fact]
+        public void A_stored_latest_log_date_maps_to_the_model_and_back_unchanged_off_UTC()
+        {
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Mapper.Reset();
+                MapperService.CreateMaps();
+                // Realm gives stored dates back in UTC.
+                var stored = new DbLatestLogEntry { LogDate = new DateTimeOffset(2024, 3, 5, 13, 45, 0, TimeSpan.Zero) };
+                var back = Mapper.Map<DbLatestLogEntry>(Mapper.Map<LatestLogEntryModel>(stored));
+                Assert.Equal(stored.LogDate, back.LogDate);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
     }
 }

@@ -173,9 +173,10 @@ namespace Led.Common.Service
         public DateTime Resolve(DbLatestLogEntry source, LatestLogEntryModel destination, DateTime destMember, ResolutionContext context)
         {
             // A stored date in year 1 or earlier counts as unset and maps to DateTime.MinValue,
-            // keeping the sentinel rather than converting it.
+            // keeping the sentinel rather than converting it. Others map as UTC, so the way back
+            // keeps the instant.
             if(source.LogDate.Year <= 1) return DateTime.MinValue;
-            return source.LogDate.DateTime;
+            return source.LogDate.UtcDateTime;
         }
     }
     
