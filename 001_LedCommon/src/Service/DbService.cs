@@ -63,18 +63,17 @@ namespace Led.Common.Service
                 EncryptionKey = storageKey.RealmCode,
                 MigrationCallback = (migration, version) =>
                 {
-                    // The callback receives the old schema version, so each step below runs once
-                    // for a file coming from exactly that version, and a file on version 2 gets
-                    // only the version 2 step.
+                    // The callback receives the old schema version, so a file runs every step
+                    // from its own version on; a file on version 2 gets both steps.
                     foreach (var it in migration.NewRealm.All<DbDevice>())
                     {
-                        if (version == 2)
+                        if (version <= 2)
                         {
                             // Devices stored before the remember flag existed were all treated as
                             // known, so they start out remembered.
                             it.IsRemember = true;
                         }
-                        if (version == 3)
+                        if (version <= 3)
                         {
                             // Keeps the text after the last dash of the old id as the new key; an
                             // id without a dash keeps its whole value.
@@ -144,10 +143,9 @@ namespace Led.Common.Service
                     var dbDeviceStatus = Mapper.Map<DbDeviceStatus>(device.DeviceStatus);
                     if (dbDeviceStatus != null)
                     {
-                        // The status row is keyed by the BLE id here, while UpdateDeviceStatus
-                        // keys it by device address, so one device can end up with two status
-                        // rows.
-                        dbDeviceStatus.Id = device.BleId.ToString();
+                        // The status row is keyed by the device address, as UpdateDeviceStatus
+                        // keys it, so one device keeps one status row.
+                        dbDeviceStatus.Id = dbDevice.Id;
                         dbDevice.DeviceStatus = dbDeviceStatus;
                     }
 
@@ -202,15 +200,27 @@ namespace Led.Common.Service
                 DeviceStatus = oldItem.DeviceStatus
             };
 
+            // The old row's events, index ranges, metrics and latest logs are moved to the new row.
+            var events = oldItem.Events.ToList();
+            var eventIndexes = oldItem.EventIndexes.ToList();
+            var metricCounters = oldItem.MetricCounters.ToList();
+            var metricHistograms = oldItem.MetricHistograms.ToList();
+            var latestLogs = oldItem.LatestLogs.ToList();
+
             // Both rows are removed before the add, because adding with update: false throws when
-            // the key is already taken.
-            if (newItem != null)
+            // the key is already taken; when the new key is the old id they are the same row.
+            if (newItem != null && deviceAddress != id)
             {
                 realm.Remove(newItem);
             }
             realm.Remove(oldItem);
 
             realm.Add(dbDevice, update: false);
+            events.ForEach(x => x.Device = dbDevice);
+            eventIndexes.ForEach(x => x.Device = dbDevice);
+            metricCounters.ForEach(x => x.Device = dbDevice);
+            metricHistograms.ForEach(x => x.Device = dbDevice);
+            latestLogs.ForEach(x => x.Device = dbDevice);
         }
 
         public void UpdateDeviceStatus(string deviceAddress, DeviceStatusModel deviceStatus)
