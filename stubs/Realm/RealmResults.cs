@@ -22,7 +22,8 @@ namespace Realms
     {
         /// <summary>
         /// Applies a string predicate of comparisons "Prop == value" or "Prop != value" (int, bool or
-        /// quoted string values) joined by AND / OR; an empty predicate filters nothing.
+        /// quoted string values) or TRUEPREDICATE / FALSEPREDICATE joined by AND / OR; an empty
+        /// predicate filters nothing.
         /// </summary>
         public static IQueryable<T> Filter<T>(this IQueryable<T> query, string predicate)
         {
@@ -39,6 +40,10 @@ namespace Realms
                 && (tokens[position].Equals(word, StringComparison.OrdinalIgnoreCase) || tokens[position] == symbol) && ++position > 0;
             Expression Comparison()
             {
+                if (Next("TRUEPREDICATE", null) || Next("FALSEPREDICATE", null))
+                {
+                    return Expression.Constant(tokens[position - 1].Equals("TRUEPREDICATE", StringComparison.OrdinalIgnoreCase));
+                }
                 var property = Expression.Property(x, tokens[position++]);
                 var op = tokens[position++];
                 var text = tokens[position++];

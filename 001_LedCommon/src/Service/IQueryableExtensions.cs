@@ -14,16 +14,16 @@ namespace Led.Common.Service
         public static IQueryable<T> In<T>(this IQueryable<T> source, string propertyName, List<string> objList) where T : RealmObject
         {
             // Backslashes are escaped before quotes so the quote escapes are not doubled. An empty
-            // list gives an empty predicate.
-            var predicate = String.Join(" OR ", objList.Select(i => propertyName + " == '" + i?.Replace("\\", "\\\\").Replace("'", "\\'") + "'"));
+            // list matches nothing.
+            var predicate = objList.Any() ? String.Join(" OR ", objList.Select(i => propertyName + " == '" + i?.Replace("\\", "\\\\").Replace("'", "\\'") + "'")) : "FALSEPREDICATE";
 
             return source.Filter(predicate);
         }
 
         public static IQueryable<T> In<T>(this IQueryable<T> source, string propertyName, List<int> objList) where T : RealmObject
         {
-            // For example, the list [1, 2] gives "Id == 1 OR Id == 2".
-            var predicate = String.Join(" OR ", objList.Select(i => $"{propertyName} == {i}"));
+            // For example, the list [1, 2] gives "Id == 1 OR Id == 2"; an empty list matches nothing.
+            var predicate = objList.Any() ? String.Join(" OR ", objList.Select(i => $"{propertyName} == {i}")) : "FALSEPREDICATE";
 
             return source.Filter(predicate);
         }
