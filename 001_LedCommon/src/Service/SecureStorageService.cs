@@ -85,9 +85,9 @@ namespace Led.Common.Service
 
             bites = realmCode.FromByteArray();
             
-            // The save is not awaited, so the new key is returned before it is written and a later
-            // write failure goes unnoticed.
-            Save(key, bites);
+            // The save is awaited, so the new key is written before it is returned and used; a
+            // write failure still goes unnoticed, as Save swallows it.
+            await Save(key, bites);
             
 
             // ExistsBefore false tells the caller that the key is new, so a database encrypted
