@@ -88,22 +88,32 @@ namespace Led.Common
             var dataUsageDbService = Mvx.IoCProvider.Resolve<IDataUsageDbService>();
             var deviceDbService = Mvx.IoCProvider.Resolve<IDeviceDbService>();
             var userDeviceInfoService = Mvx.IoCProvider.Resolve<IUserDeviceInfoService>();
+            var logger = Mvx.IoCProvider.Resolve<IMvxLog>();
 
-            var usageData = dataUsageDbService.GetUsageData();
-            if (usageData != null)
+            // Nothing awaits this method, so a failed send is logged here and the launch still
+            // counted.
+            try
             {
-                usageData.KnownControllersCount = deviceDbService.GetKnownDevices().Count;
-                usageData.Locale = userDeviceInfoService.Locale;
-                usageData.OSVersion = userDeviceInfoService.OsVersion;
-                usageData.DeviceId = userDeviceInfoService.DeviceId;
-
-                var usageDataRemoteService = Mvx.IoCProvider.Resolve<IUsageDataRemoteService>();
-                if (await usageDataRemoteService.Send(usageData).ConfigureAwait(false))
+                var usageData = dataUsageDbService.GetUsageData();
+                if (usageData != null)
                 {
-                    dataUsageDbService.Clear();
-                }
+                    usageData.KnownControllersCount = deviceDbService.GetKnownDevices().Count;
+                    usageData.Locale = userDeviceInfoService.Locale;
+                    usageData.OSVersion = userDeviceInfoService.OsVersion;
+                    usageData.DeviceId = userDeviceInfoService.DeviceId;
 
-                await usageDataRemoteService.SendAll().ConfigureAwait(false);
+                    var usageDataRemoteService = Mvx.IoCProvider.Resolve<IUsageDataRemoteService>();
+                    if (await usageDataRemoteService.Send(usageData).ConfigureAwait(false))
+                    {
+                        dataUsageDbService.Clear();
+                    }
+
+                    await usageDataRemoteService.SendAll().ConfigureAwait(false);
+                }
+            }
+            catch (Exception ex)
+            {
+                logger.Error("SendUsageData " + ex.Message);
             }
             dataUsageDbService.AppLaunchCount(1);
         }
