@@ -15,6 +15,8 @@ using Led.Common.ViewModels.DeviceDetails;
 using Led.Common.ViewModels.Devices;
 using Led.Common.ViewModels.Logs;
 using MvvmCross;
+using MvvmCross.Navigation;
+using MvvmCross.ViewModels;
 using Stubs;
 using Xamarin.Essentials;
 using Xunit;
@@ -343,6 +345,45 @@ namespace Led.Common.Tests
                 $"1,{alarm.AddMinutes(15).ConvertToLocalString()},{Text("EventLog6")},15,{StringRes.Event}",
                 $"0,{alarm.ConvertToLocalString()},{Text("EventLog4")},{Text("EventValuePressureTimeOut")},{StringRes.Error}"
             }, File.ReadAllLines(file));
+        }
+
+        [Fact]
+        public async Task After_the_process_ended_the_screen_and_its_tabs_restored_from_their_state_read_the_controller()
+        {
+            LogAt(DateTime.Now.AddHours(-1), 4, 0, "LowLevel");
+            var diagnostics = await OpenDiagnostics();
+            var saved = new IMvxViewModel[] { diagnostics, diagnostics.Tabs[0], diagnostics.Tabs[1] }.Select(x =>
+            {
+                var bundle = new MvxBundle();
+                x.SaveState(bundle);
+                return bundle;
+            }).ToList();
+            var from = _controller.Received.Count;
+
+            // Started again, the platform makes the screen and its tabs from their state, without
+            // Prepare, and shows them.
+            _host = await TestHost.StartOnMyDevices(StubSettings.DataDirectory);
+            var myDevices = Assert.IsType<MyDevicesViewModel>(_host.Presenter.Top);
+            await Until(() => myDevices.OnlineDevices.Devices.Count == 1 && _controller.Received.Skip(from).Contains("RS1") && !Bluetooth.Adapter.ConnectedDevices.Any());
+            var navigation = Mvx.IoCProvider.Resolve<IMvxNavigationService>();
+            diagnostics = (DiagnosticsViewModel)Mvx.IoCProvider.IoCConstruct(typeof(DiagnosticsViewModel));
+            diagnostics.ReloadState(saved[0]);
+            await navigation.Navigate(diagnostics);
+            for (var i = 0; i < 2; i++)
+            {
+                diagnostics.Tabs[i].ReloadState(saved[i + 1]);
+                await navigation.Navigate(diagnostics.Tabs[i]);
+            }
+
+            await diagnostics.UpdateCommand.ExecuteAsync();
+            diagnostics.ItemIndex = 1;
+            await diagnostics.UpdateCommand.ExecuteAsync();
+
+            Assert.Equal(22, Db.GetMetricCounters(Address).Count);
+            // 22 counters and 13 histogram rows.
+            Assert.Equal(35, ((MetricsViewModel)diagnostics.Tabs[0]).MetricCounts.OfType<MetricCounterViewModel>().Count());
+            Assert.Single(((EventLogsViewModel)diagnostics.Tabs[1]).Events);
+            Assert.Empty(_host.Dialogs.Alerts);
         }
 
         [Theory]

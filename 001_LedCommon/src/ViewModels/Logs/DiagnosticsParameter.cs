@@ -1,5 +1,6 @@
 using System;
 using Led.Common.Interfaces;
+using Newtonsoft.Json;
 
 namespace Led.Common.ViewModels.Logs
 {
@@ -21,6 +22,7 @@ namespace Led.Common.ViewModels.Logs
 
 		public string DeviceName { get; set; }
 
+		[JsonIgnore]
 		public IDeviceService DeviceService { get; set; }
 	}
 }

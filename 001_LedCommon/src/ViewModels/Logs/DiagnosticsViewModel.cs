@@ -6,6 +6,7 @@ using Led.Common.Converters;
 using Led.Common.Interfaces;
 using Led.Common.Messages;
 using Led.Common.Resources;
+using MvvmCross;
 using MvvmCross.Commands;
 using MvvmCross.Navigation;
 using MvvmCross.Plugin.Messenger;
@@ -113,8 +114,10 @@ namespace Led.Common.ViewModels.Logs
 		protected override void ReloadFromBundle(IMvxBundle state)
 		{
 			base.ReloadFromBundle(state);
-			// Only the parameter is restored; the device service reference is not set again here.
+			// The live device service is not saved; an offline one for the same device is made again
+			// and connects on its first command.
 			_parameter = JsonConvert.DeserializeObject<DiagnosticsParameter>(state.Data[nameof(_parameter)]);
+			_deviceService = Mvx.IoCProvider.Resolve<IBleService>().CreateOfflineDevice(_parameter.DeviceId);
 		}
 
 		public async Task ShowInitialViewModels()

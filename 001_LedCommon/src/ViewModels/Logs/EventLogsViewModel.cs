@@ -236,18 +236,22 @@ namespace Led.Common.ViewModels.Logs
         }
 
         private const string DeviceIdBundleKey = "_deviceId";
+        private const string DeviceAddressBundleKey = "_deviceAddress";
 
         protected override void SaveStateToBundle(IMvxBundle bundle)
         {
             base.SaveStateToBundle(bundle);
             bundle.Data[DeviceIdBundleKey] = _deviceId.ToString();
+            bundle.Data[DeviceAddressBundleKey] = _deviceAddress;
         }
 
         protected override void ReloadFromBundle(IMvxBundle state)
         {
             base.ReloadFromBundle(state);
-            // Only the device id is restored. The device address still comes from Prepare.
+            // Prepare is not called again after a restore, so the device id and address come from
+            // here.
             _deviceId = Guid.Parse(state.Data[DeviceIdBundleKey]);
+            _deviceAddress = state.Data[DeviceAddressBundleKey];
         }
 
         public async override Task Initialize()

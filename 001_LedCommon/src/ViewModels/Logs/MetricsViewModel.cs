@@ -172,8 +172,9 @@ namespace Led.Common.ViewModels.Logs
         {
             base.SaveStateToBundle(bundle);
 
-            // Only the device id is kept; the address is not written to the bundle.
+            // Prepare is not called again after a restore, so the id and the address are kept.
             bundle.Data[nameof(_deviceId)] = _deviceId.ToString();
+            bundle.Data[nameof(_deviceAddress)] = _deviceAddress;
         }
 
         protected override void ReloadFromBundle(IMvxBundle state)
@@ -181,6 +182,7 @@ namespace Led.Common.ViewModels.Logs
             base.ReloadFromBundle(state);
 
             _deviceId = Guid.Parse(state.Data[nameof(_deviceId)]);
+            _deviceAddress = state.Data[nameof(_deviceAddress)];
         }
 
         /// <summary>
