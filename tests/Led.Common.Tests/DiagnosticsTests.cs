@@ -287,10 +287,14 @@ namespace Led.Common.Tests
             LogAt(DateTime.Now.AddHours(-2), 4, 0, "LowLevel");
             LogAt(DateTime.Now.AddHours(-1), 5, 1, "LowLevel");
             var diagnostics = await OpenDiagnostics();
+            var clearEnabled = new List<bool>();
+            diagnostics.ClearCommand.CanExecuteChanged += (sender, e) => clearEnabled.Add(diagnostics.ClearCommand.CanExecute());
             diagnostics.ItemIndex = 1;
             var events = (EventLogsViewModel)diagnostics.Tabs[1];
             await diagnostics.UpdateCommand.ExecuteAsync();
             Assert.True(diagnostics.ClearCommand.CanExecute());
+            // Told at the change to the tab with no events yet, and as the update starts and ends.
+            Assert.Equal(new[] { false, false, true }, clearEnabled);
 
             _host.Dialogs.ConfirmAnswers.Enqueue(true);
             diagnostics.ClearCommand.Execute();

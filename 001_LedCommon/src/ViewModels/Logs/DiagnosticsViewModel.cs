@@ -140,6 +140,7 @@ namespace Led.Common.ViewModels.Logs
 			// data.
 			LastUpdate = Tabs[ItemIndex].LastUpdated;
 			ShareCommand.RaiseCanExecuteChanged();
+			ClearCommand.RaiseCanExecuteChanged();
 		}
 
 		#endregion
@@ -162,6 +163,7 @@ namespace Led.Common.ViewModels.Logs
 				// Tabs must already exist; the index is used directly and is not range-checked.
 				LastUpdate = Tabs[value].LastUpdated;
 				ShareCommand.RaiseCanExecuteChanged();
+				ClearCommand.RaiseCanExecuteChanged();
 			}
 		}
 
@@ -191,6 +193,8 @@ namespace Led.Common.ViewModels.Logs
 				// Disables share, clear and back while updating; finally re-enables even if Update
 				// throws.
 				AnyActionEnabled = false;
+				ShareCommand.RaiseCanExecuteChanged();
+				ClearCommand.RaiseCanExecuteChanged();
 				if (await Tabs[ItemIndex].Update())
 				{
 					// The timestamp changes only when the tab reports a successful update.
@@ -200,8 +204,8 @@ namespace Led.Common.ViewModels.Logs
 			finally
 			{
 				AnyActionEnabled = true;
-				// Clear's can-execute is not raised here, only Share's.
 				ShareCommand.RaiseCanExecuteChanged();
+				ClearCommand.RaiseCanExecuteChanged();
 			}
 		}));
 
