@@ -321,6 +321,8 @@ namespace Led.Common.Tests
             LogAt(alarm.AddMinutes(15), 6, 1, "15");
             var diagnostics = await OpenDiagnostics(units: MeasurementSystem.Metric);
             await diagnostics.UpdateCommand.ExecuteAsync();
+            // Counters as an older list of them was stored: one of them the current list no longer has.
+            Db.SaveMetricCounters(Address, Db.GetMetricCounters(Address).Append(new DeviceMetricCounterModel { MetricId = 99, UserValue = 7 }).ToList());
             var shared = Share.Requests.Count;
 
             diagnostics.ShareCommand.Execute();

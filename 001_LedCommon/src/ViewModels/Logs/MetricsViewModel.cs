@@ -796,10 +796,10 @@ namespace Led.Common.ViewModels.Logs
                     csv.NextRecord();
                 }
 
-                csv.WriteRecords(metricCounters.Select(x =>
+                // Counters stored under an older title list whose id the current list no longer
+                // has are left out, as the screen leaves out a list that does not fit.
+                csv.WriteRecords(metricCounters.Where(x => _metricCounterTitles.Any(mc => mc.Id == x.MetricId)).Select(x =>
                 {
-                    // Every stored counter id must be in the current title list; First throws
-                    // otherwise.
                     var metricModel = _metricCounterTitles.First(mc => mc.Id == x.MetricId);
 
                     string userValue = "";
