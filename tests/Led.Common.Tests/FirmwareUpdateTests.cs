@@ -9,9 +9,11 @@ using Led.Common.Resources;
 using Led.Common.ViewModels.DeviceDetails;
 using Led.Common.ViewModels.Devices;
 using Led.Common.ViewModels.FirmwareUpdate;
+using Led.Example;
 using MvvmCross;
 using MvvmCross.Commands;
 using MvvmCross.Navigation;
+using MvvmCross.ViewModels;
 using Stubs;
 using Xunit;
 using static Led.Common.Tests.TestHost;
@@ -184,6 +186,37 @@ namespace Led.Common.Tests
             Assert.True(InOrder(controller.Received, "CLA", "FWS", "FWC", "CLA", "FWS", "FWC"));
             Assert.Null(controller.Image);
             Assert.Equal(new byte[] { 1, 3, 4 }, controller.Firmware);
+        }
+
+        [Fact]
+        public async Task Restored_from_its_state_after_the_process_ended_the_update_links_again_and_runs_to_the_end()
+        {
+            var controller = new SimulatedController(1);
+            var image = Image(5);
+            var dataFolder = await Stored(controller, image);
+            var deviceService = await Mvx.IoCProvider.Resolve<IBleService>().Connect(controller.Id, CancellationToken.None);
+            var before = (FirmwareUpdateViewModel)Mvx.IoCProvider.IoCConstruct(typeof(FirmwareUpdateViewModel));
+            before.Prepare(new FirmwareUpdateParameter(deviceService)
+            {
+                BleId = controller.Id,
+                DeviceName = controller.FriendlyName,
+                PinCode = controller.Pin,
+                DeviceAddress = controller.Id.ToString().Split('-').Last()
+            });
+            var saved = new MvxBundle();
+            before.SaveState(saved);
+
+            // Started again, the platform makes the screen from its state, without Prepare, and shows it.
+            _host = new HostSetup(dataFolder);
+            await _host.Start();
+            var update = (FirmwareUpdateViewModel)Mvx.IoCProvider.IoCConstruct(typeof(FirmwareUpdateViewModel));
+            update.ReloadState(saved);
+            await Mvx.IoCProvider.Resolve<IMvxNavigationService>().Navigate(update);
+
+            await Until(() => update.UploadConfigurationFinished, 30000);
+            Assert.Equal(FirmwareUpdateViewModel.FirmwareUpdateStatus.UploadConfigurationFinished, update.Status);
+            Assert.Equal(image, controller.Image);
+            Assert.Empty(_host.Dialogs.Alerts);
         }
     }
 }

@@ -1,4 +1,5 @@
 using Led.Common.Interfaces;
+using Newtonsoft.Json;
 using System;
 
 namespace Led.Common.ViewModels.FirmwareUpdate
@@ -19,6 +20,7 @@ namespace Led.Common.ViewModels.FirmwareUpdate
         public string DeviceName { get; set; }
         public string PinCode { get; set; }
 
+        [JsonIgnore]
         public IDeviceService DeviceService { get; set; }
     }
 }

@@ -131,7 +131,7 @@ namespace Led.Common.ViewModels.FirmwareUpdate
             // restoring saved state.
             bundle.Data["Status"] = (Status.ToString());
             // The parameter is restored from JSON, so only its serializable members survive;
-            // DeviceService comes back from this JSON too.
+            // DeviceService is not among them and is made again in ReloadFromBundle.
             bundle.Data["_parameter"] = JsonConvert.SerializeObject(_parameter);
         }
 
@@ -140,6 +140,8 @@ namespace Led.Common.ViewModels.FirmwareUpdate
             base.ReloadFromBundle(state);
             Status = (FirmwareUpdateStatus)Enum.Parse(typeof(FirmwareUpdateStatus), state.Data["Status"]);
             _parameter = JsonConvert.DeserializeObject<FirmwareUpdateParameter>(state.Data["_parameter"]);
+            // An offline service for the same device, which connects on its first command.
+            _parameter.DeviceService = Mvx.IoCProvider.Resolve<IBleService>().CreateOfflineDevice(_parameter.BleId);
         }
 
         private async Task StartUpdate(int tryCount = 0, string errorMessage = "")
