@@ -189,6 +189,49 @@ namespace Led.Common.Tests
         }
 
         [Fact]
+        public async Task Back_confirmed_while_the_rebooted_controller_is_reconnected_stops_it_and_nothing_is_written()
+        {
+            var controller = new SimulatedController(1) { RebootMs = 8000 };
+            var closed = await OpenUpdate(controller, controller.Pin, 5);
+            var update = await Shown<FirmwareUpdateViewModel>();
+            await Until(() => update.UpdateFinished);
+            // Past the wait for the reboot: reconnecting.
+            await Task.Delay(4000);
+
+            _host.Dialogs.ConfirmAnswers.Enqueue(true);
+            await update.OnBackPressed();
+            Assert.False(await closed);
+
+            // Back in range after the reboot, the controller is not linked again.
+            var from = controller.Received.Count;
+            await Task.Delay(8000);
+            Assert.Empty(controller.Received.Skip(from));
+            Assert.Empty(Bluetooth.Adapter.ConnectedDevices);
+        }
+
+        [Fact]
+        public async Task Back_confirmed_while_a_failed_settings_write_is_tried_again_closes_the_screen()
+        {
+            var controller = new SimulatedController(1);
+            var apply = controller.Handlers["APL"];
+            controller.Handlers["APL"] = payload =>
+            {
+                controller.Handlers["APL"] = apply;
+                return SimulatedController.Err(ControllerError.FormatInvalid);
+            };
+            var closed = await OpenUpdate(controller, controller.Pin, 5);
+            var update = await Shown<FirmwareUpdateViewModel>();
+
+            // Retry, then back while it waits for the controller.
+            _host.Dialogs.ConfirmAnswers.Enqueue(true);
+            await Until(() => _host.Dialogs.ConfirmAnswers.IsEmpty && update.Status == FirmwareUpdateViewModel.FirmwareUpdateStatus.UpgradeFirmwareFinished);
+            _host.Dialogs.ConfirmAnswers.Enqueue(true);
+            Assert.True(await update.OnBackPressed());
+
+            Assert.False(await closed);
+        }
+
+        [Fact]
         public async Task Restored_from_its_state_after_the_process_ended_the_update_links_again_and_runs_to_the_end()
         {
             var controller = new SimulatedController(1);

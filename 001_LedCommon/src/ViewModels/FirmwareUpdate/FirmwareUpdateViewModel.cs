@@ -49,6 +49,7 @@ namespace Led.Common.ViewModels.FirmwareUpdate
         private string _deviceName;
         private bool _updateFinished;
         private bool _errorAppeared;
+        private bool _cancelled;
         private string _errorMessage = string.Empty;
         private string _messageProgress;
         private FirmwareUpdateStatus _status;
@@ -249,11 +250,14 @@ namespace Led.Common.ViewModels.FirmwareUpdate
             // The device reboots after a successful transfer; this wait gives it time to drop the
             // link before reconnecting.
             MessageProgress = StringRes.FileTransferingCompleted + "\r\n " + StringRes.DeviceWillReboted;
+            // A source left from an earlier pass is already disposed, so back must not cancel it.
+            _cancellationTokenSource = null;
             await Task.Delay(DELAY_AFTER_SUCCESS_MS);
 
-            // Stops as soon as the device reports connected, or after MAX_RECONNECTION_TIME of
-            // summed attempt budgets. Actual elapsed time can differ from that sum.
-            for (var sumConnectionTime = 0; _deviceService.Connected == false && sumConnectionTime < MAX_RECONNECTION_TIME; sumConnectionTime += ONE_CONNECTION_TIME)
+            // Stops as soon as the device reports connected, the user has stopped the update, or
+            // after MAX_RECONNECTION_TIME of summed attempt budgets. Actual elapsed time can differ
+            // from that sum.
+            for (var sumConnectionTime = 0; !_cancelled && _deviceService.Connected == false && sumConnectionTime < MAX_RECONNECTION_TIME; sumConnectionTime += ONE_CONNECTION_TIME)
             {
                 using (_cancellationTokenSource = new CancellationTokenSource(ONE_CONNECTION_TIME))
                 {
@@ -266,6 +270,12 @@ namespace Led.Common.ViewModels.FirmwareUpdate
                     catch (Exception)
                     { }
                 }
+            }
+
+            // The screen has closed; nothing more is written or asked.
+            if (_cancelled)
+            {
+                return;
             }
 
             if (_deviceService.Connected == true)
@@ -311,7 +321,8 @@ namespace Led.Common.ViewModels.FirmwareUpdate
                 MessageProgress += "\r\n" + StringRes.FirmwareUpdateFinishedReconnectFailed;
             }
 
-            if (Status == FirmwareUpdateStatus.UploadConfigurationFailed)
+            // After back was confirmed the screen has closed, and nothing is asked.
+            if (Status == FirmwareUpdateStatus.UploadConfigurationFailed && !_cancelled)
             {
                 // Retry sets Status back to the upgrade-finished state and runs the whole
                 // reconnect and configuration step again. There is no limit on the number of
@@ -382,7 +393,9 @@ namespace Led.Common.ViewModels.FirmwareUpdate
                 if (await _userDialogs.ConfirmAsync(new ConfirmConfig { Message = StringRes.FirmwareUpdateWillStop, OkText = StringRes.Yes, CancelText = StringRes.No }))
                 {
                     // This token belongs to whichever step is running: the transfer, a reconnect
-                    // attempt or the configuration write.
+                    // attempt or the configuration write. The flag stops the reconnect loop, whose
+                    // attempts each have their own token.
+                    _cancelled = true;
                     _cancellationTokenSource?.Cancel();
                     _cancellationTokenSource = null;
                     return await NavigationService.Close(this, false);
