@@ -182,10 +182,10 @@ namespace Led.Common.ViewModels.FirmwareUpdate
                             }
                             break;
                         case CommandErrorType.AlreadyStarted:
-                            // An already started update restarts the count at 0, so this path is
-                            // not limited by the try counter.
+                            // An already started update counts as a failed try, like an
+                            // unresolved alarm.
                             await Task.Delay(1500);
-                            await StartUpdate(0, StringRes.UpdateAlreadyStarted);
+                            await StartUpdate(tryCount + 1, StringRes.UpdateAlreadyStarted);
                             break;
                         case CommandErrorType.UnresolvedAlarmPresent:
                             await Task.Delay(1500);
