@@ -310,9 +310,8 @@ namespace Led.Common.ViewModels.FirmwareUpdate
                         Status = FirmwareUpdateStatus.UploadConfigurationFailed;
                         MessageProgress += "\r\n" + StringRes.FirmwareUpdateFinishedWithError;
                     }
-                    // Not awaited, so it runs past the end of this using block, whose token source
-                    // is then already disposed.
-                    UpdateDeviceAddressAfterUpgrade(cancelToken);
+                    // Awaited inside this using block, so its token keeps the 20-second budget.
+                    await UpdateDeviceAddressAfterUpgrade(cancelToken);
                 }
             }
             else
