@@ -278,6 +278,7 @@ namespace Led.Common.ViewModels.FirmwareUpdate
                 return;
             }
 
+            var failureMessage = StringRes.FirmwareUpdateFinishedReconnectFailed;
             if (_deviceService.Connected == true)
             {
                 MessageProgress += "\r\n" + StringRes.UpdateDeviceStarted;
@@ -309,6 +310,7 @@ namespace Led.Common.ViewModels.FirmwareUpdate
                     {
                         Status = FirmwareUpdateStatus.UploadConfigurationFailed;
                         MessageProgress += "\r\n" + StringRes.FirmwareUpdateFinishedWithError;
+                        failureMessage = StringRes.FirmwareUpdateFinishedWithError;
                     }
                     // Awaited inside this using block, so its token keeps the 20-second budget.
                     await UpdateDeviceAddressAfterUpgrade(cancelToken);
@@ -326,7 +328,7 @@ namespace Led.Common.ViewModels.FirmwareUpdate
                 // Retry sets Status back to the upgrade-finished state and runs the whole
                 // reconnect and configuration step again. There is no limit on the number of
                 // retries.
-                if (await _userDialogs.ConfirmAsync(new ConfirmConfig {Title = StringRes.Warning, Message = StringRes.FirmwareUpdateFinishedReconnectFailed ?? "", OkText = StringRes.Retry, CancelText = StringRes.Cancel}, CancellationToken.None))
+                if (await _userDialogs.ConfirmAsync(new ConfirmConfig {Title = StringRes.Warning, Message = failureMessage ?? "", OkText = StringRes.Retry, CancelText = StringRes.Cancel}, CancellationToken.None))
                 {
                     Status = FirmwareUpdateStatus.UpgradeFirmwareFinished;
                     await UpdateConfigurationAfterSuccess();
