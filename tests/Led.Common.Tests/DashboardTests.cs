@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Led.Common.Enums;
 using Led.Common.Interfaces;
+using Led.Common.Model.Ble;
 using Led.Common.Model.Manager;
 using Led.Common.Resources;
 using Led.Common.ViewModels.DeviceDetails;
@@ -205,6 +207,22 @@ namespace Led.Common.Tests
             Assert.Empty(myDevices.OfflineDevices.Devices);
             Assert.Equal(controller.Id, Assert.Single(myDevices.NewDevices).Id);
             Assert.Empty(Mvx.IoCProvider.Resolve<IDeviceDbService>().GetKnownDevices());
+        }
+
+        /// <summary>A status update raises the problem text (alarm, then level warning) it leaves shown.</summary>
+        [Theory]
+        [InlineData(false, DeviceStateEnum.Alarm, false)]
+        [InlineData(false, DeviceStateEnum.Idle, true)]
+        [InlineData(true, DeviceStateEnum.Idle, false)]
+        public void A_status_update_raises_the_problem_text_it_leaves(bool alarmBefore, DeviceStateEnum state, bool levelWarning)
+        {
+            var item = new DeviceItemViewModel { IsAlarm = alarmBefore };
+            string raised = null;
+            item.PropertyChanged += (sender, e) => raised = e.PropertyName == nameof(item.IncorrectStateString) ? item.IncorrectStateString : raised;
+
+            item.Update(new DeviceStatusModel { DeviceState = state, IsLevelWarning = levelWarning });
+
+            Assert.Equal(item.IncorrectStateString, raised);
         }
 
         [Fact]

@@ -104,6 +104,8 @@ namespace Led.Common.ViewModels.Devices
             {
                 SetProperty(ref _isAlarm, value);
                 RaisePropertyChanged(() => ShowTankLevel);
+                RaisePropertyChanged(() => IncorrectStateString);
+                RaisePropertyChanged(() => IsLastConnectedVisible);
             }
         }
 
@@ -113,6 +115,8 @@ namespace Led.Common.ViewModels.Devices
             set
             {
                 SetProperty(ref _isLevelWarning, value);
+                RaisePropertyChanged(() => IncorrectStateString);
+                RaisePropertyChanged(() => IsLastConnectedVisible);
             }
         }
 
