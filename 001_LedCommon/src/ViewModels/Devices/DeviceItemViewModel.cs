@@ -26,7 +26,11 @@ namespace Led.Common.ViewModels.Devices
         public int Rssi
         {
             get => _rssi;
-            set => SetProperty(ref _rssi, value);
+            set
+            {
+                SetProperty(ref _rssi, value);
+                RaisePropertyChanged(() => RssiPercent);
+            }
         }
 
         public string Name
