@@ -239,16 +239,12 @@ namespace Led.Common.ViewModels.Devices
         }
 
         /// <summary>
-        /// Hashes on the Bluetooth id when it is set, otherwise on the address, and is 0 when
-        /// neither is set.
+        /// The same for every item: Equals matches on the Bluetooth id or on the address alone,
+        /// so two equal items need not share either one.
         /// </summary>
         public override int GetHashCode()
         {
-            if (this.BleId != Guid.Empty)
-            {
-                return this.BleId.GetHashCode();
-            }
-            return DeviceAddress?.GetHashCode() ?? 0;
+            return 0;
         }
     }
 }
