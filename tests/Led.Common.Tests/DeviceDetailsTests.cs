@@ -18,6 +18,7 @@ using Led.Common.ViewModels.EditConfiguration;
 using MvvmCross;
 using MvvmCross.Commands;
 using MvvmCross.Navigation;
+using MvvmCross.ViewModels;
 using Stubs;
 using Xunit;
 using static Led.Common.Tests.TestHost;
@@ -319,6 +320,57 @@ namespace Led.Common.Tests
             await Until(() => myDevices.NewDevices.Any(x => x.Id == controller.Id));
             Assert.Empty(myDevices.OnlineDevices.Devices);
             Assert.Empty(Resolve<IDeviceDbService>().GetKnownDevices());
+        }
+
+        /// <summary>
+        /// After the process is restored, each page is rebuilt from its saved state as MvvmCross
+        /// does (ReloadState, then Start, Prepare and Initialize) and works on a link of its own.
+        /// </summary>
+        [Fact]
+        public async Task The_details_and_the_pin_page_are_rebuilt_from_their_saved_state()
+        {
+            var controller = new SimulatedController(++_number);
+            var details = await Open(controller, "1111");
+            _host.Dialogs.PromptAnswers.Enqueue("Line 1");
+            var renaming = details.SaveOrEditNameCommand.ExecuteAsync();
+            var enterPin = await Shown<EnterPinViewModel>();
+            MvxBundle detailsState = new MvxBundle(), enterPinState = new MvxBundle();
+            details.SaveState(detailsState);
+            enterPin.SaveState(enterPinState);
+            enterPin.PinCode = controller.Pin;
+            await ((IMvxAsyncCommand)enterPin.ConfirmPinCommand).ExecuteAsync();
+            await renaming;
+
+            await NewProcess(controller);
+            var from = controller.Received.Count;
+            var restoredPin = await Restored<EnterPinViewModel>(enterPinState);
+            restoredPin.PinCode = controller.Pin;
+            await ((IMvxAsyncCommand)restoredPin.ConfirmPinCommand).ExecuteAsync();
+            Assert.Equal((string.Empty, "STA CAN"), (restoredPin.ErrorText, Transactions(controller, from)));
+
+            await NewProcess(controller);
+            var restoredDetails = await Restored<DeviceDetailsViewModel>(detailsState);
+            _host.Dialogs.PromptAnswers.Enqueue("Line 2");
+            await restoredDetails.SaveOrEditNameCommand.ExecuteAsync();
+            Assert.Equal(("Line 2", "Line 2"), (controller.FriendlyName, restoredDetails.PageTitle));
+        }
+
+        /// <summary>The app started again over the same data, with My devices leaving the radio alone.</summary>
+        async Task NewProcess(SimulatedController controller)
+        {
+            _host = await TestHost.StartOnMyDevices(StubSettings.DataDirectory);
+            await Assert.IsType<MyDevicesViewModel>(_host.Presenter.Top).StopScanningBeforeCommand();
+            await Until(() => !Bluetooth.Adapter.ConnectedDevices.Contains(controller));
+        }
+
+        static async Task<T> Restored<T>(IMvxBundle state) where T : IMvxViewModel
+        {
+            var viewModel = (T)Mvx.IoCProvider.IoCConstruct(typeof(T));
+            viewModel.ReloadState(state);
+            viewModel.Start();
+            viewModel.Prepare();
+            await viewModel.Initialize();
+            return viewModel;
         }
 
         [Fact]

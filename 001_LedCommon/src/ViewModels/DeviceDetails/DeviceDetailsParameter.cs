@@ -1,6 +1,7 @@
 using Led.Common.Interfaces;
 using Led.Common.Model;
 using Led.Common.Model.Ble;
+using Newtonsoft.Json;
 using System;
 
 namespace Led.Common.ViewModels.DeviceDetails
@@ -14,6 +15,10 @@ namespace Led.Common.ViewModels.DeviceDetails
         /// This flag marks that the device's configuration differs from the one stored for it.
         /// </summary>
         public bool IsConfigurationMismatch { get; set; }
+        /// <summary>
+        /// A live link is not saved with the page's state; ReloadFromBundle makes it anew from BleId.
+        /// </summary>
+        [JsonIgnore]
         public IDeviceService DeviceService { get; set; }
         /// <summary>
         /// This is the configuration as read from the device, as opposed to the locally stored one.

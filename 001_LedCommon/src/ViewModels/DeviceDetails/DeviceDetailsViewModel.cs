@@ -247,6 +247,7 @@ namespace Led.Common.ViewModels.DeviceDetails
         {
             base.ReloadFromBundle(state);
             _parameter = JsonConvert.DeserializeObject<DeviceDetailsParameter>(state.Data[nameof(_parameter)]);
+            _deviceService = _bleService.CreateOfflineDevice(_parameter.BleId);
             _shouldStartScan = Convert.ToBoolean(state.Data[nameof(_shouldStartScan)]);
             _isEditMode = Convert.ToBoolean(state.Data[nameof(_isEditMode)]);
         }

@@ -1,11 +1,12 @@
+using System;
 using System.Threading.Tasks;
 using Acr.UserDialogs;
 using Led.Common.Interfaces;
 using Led.Common.Resources;
+using MvvmCross;
 using MvvmCross.Commands;
 using MvvmCross.Navigation;
 using MvvmCross.ViewModels;
-using Newtonsoft.Json;
 
 namespace Led.Common.ViewModels.Devices
 {
@@ -40,9 +41,9 @@ namespace Led.Common.ViewModels.Devices
         {
             base.SaveStateToBundle(bundle);
 
-            // Saved as JSON so the page can be rebuilt after the process is restored;
+            // The device's id is saved so the page can be rebuilt after the process is restored;
             // ReloadFromBundle reads this same key back.
-            bundle.Data["_deviceService"] = JsonConvert.SerializeObject(_deviceService);
+            bundle.Data["_deviceService"] = _deviceService.DeviceId.ToString();
             bundle.Data["Description"] = Description;
         }
 
@@ -50,8 +51,9 @@ namespace Led.Common.ViewModels.Devices
         {
             base.ReloadFromBundle(state);
 
-            // Reads back the key written in SaveStateToBundle, so both must change together.
-            _deviceService = JsonConvert.DeserializeObject<IDeviceService>(state.Data["_deviceService"]);
+            // Reads back the key written in SaveStateToBundle, so both must change together. The
+            // link is made anew, and connects on the first command.
+            _deviceService = Mvx.IoCProvider.Resolve<IBleService>().CreateOfflineDevice(Guid.Parse(state.Data["_deviceService"]));
             Description = state.Data["Description"];
         }
 
