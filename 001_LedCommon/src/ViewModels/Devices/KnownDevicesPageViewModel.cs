@@ -76,16 +76,15 @@ namespace Led.Common.ViewModels.Devices
             {
                 IsLoading = true;
 
-                // Scanning is stopped before the explicit scan and resumed afterwards; IsLoading
-                // is cleared even if either step throws.
+                // Scanning is stopped before the explicit scan and resumed afterwards; it is
+                // resumed and IsLoading is cleared even if either step throws.
                 await RootViewModel.StopScanningBeforeCommand();
 
                 await RootViewModel.ScanAndRefreshState();
-
-                RootViewModel.StartScanningAfterCommand();
             }
             finally
             {
+                RootViewModel.StartScanningAfterCommand();
                 IsLoading = false;
             }
         }));
