@@ -145,8 +145,12 @@ namespace Led.Common.ViewModels.DevicesForConfiguration
                         {
                             _deviceDbService.ForgetDevice(device.DeviceAddress);
                             // Both the database and the list in memory are updated, so no reload
-                            // is needed.
+                            // is needed; the screen closes when no devices are left.
                             Devices.Remove(device);
+                            if (!Devices.Any())
+                            {
+                                await NavigationService.Close(this);
+                            }
                             return;
                         }
 
