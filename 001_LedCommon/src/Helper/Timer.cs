@@ -30,30 +30,22 @@ namespace Led.Common.Helper
                             break;
 
                         await Task.Run(() => tuple.Item1(tuple.Item2));
-
-                        if (!autoReset)
-                        {
-                            // With autoReset false the callback runs exactly once, and then the
-                            // timer cancels itself.
-                            Dispose();
-                            break;
-                        }
-
-                        await Task.Delay(period);
                     }
                     catch (Exception ex)
                     {
-                        // A failed iteration is logged. Like a successful one, it ends a timer
-                        // without autoReset, and otherwise the next one follows after the period.
+                        // A failed iteration is logged, and then goes on as a successful one does.
                         logger.Debug($"------------------Timer iteration with state {state} failed. exception message {ex.Message}");
-                        if (!autoReset)
-                        {
-                            Dispose();
-                            break;
-                        }
-
-                        await Task.Delay(period);
                     }
+
+                    if (!autoReset)
+                    {
+                        // With autoReset false the callback runs exactly once, and then the
+                        // timer cancels itself.
+                        Dispose();
+                        break;
+                    }
+
+                    await Task.Delay(period);
                 }
             }, Tuple.Create(callback, state),
               CancellationToken.None,
